@@ -1,0 +1,11 @@
+namespace WinARPP
+{
+    /// <summary>
+    /// Sequence file formats.
+    /// </summary>
+    enum SequenceFileFormat
+    {
+        FASTA,
+        FASTQ
+    }
+}

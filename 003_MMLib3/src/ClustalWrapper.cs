@@ -1,0 +1,43 @@
+using System;
+using System.Text;
+using System.Runtime.InteropServices;
+
+namespace MMLib3
+{
+    /// <summary>
+    /// Calls the native Clustal Omega library through P/Invoke; clustalo.dll must be loadable from
+    /// the process search path.
+    /// </summary>
+    public static class ClustalWrapper
+    {
+        [DllImport("clustalo.dll", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
+        static extern int run_clustalo(string options, string input_data, StringBuilder align_output, int align_buf_len);
+
+        public static PolynucleotideCollection<char> RunClustalOmega(PolynucleotideCollection<char> pc)
+        {
+            string fastaRepresentation = Writer.WriteFasta(pc);
+
+            // Output buffer sized as sequence count times input length, assuming the aligned FASTA
+            // never grows past that.
+            int lengthOfOutput = pc.Count * fastaRepresentation.Length;
+
+            StringBuilder strbld = new StringBuilder(lengthOfOutput);
+
+            // The return code is ignored; if the native call fails, the buffer content decides
+            // what ParseFasta sees.
+            run_clustalo(null, fastaRepresentation, strbld, strbld.Capacity);
+
+            try
+            {
+                PolynucleotideCollection<char> result = Reader.ParseFasta(strbld.ToString());
+
+                return result;
+            }
+            catch (Exception ex)
+            {
+                throw ex;
+            }
+        }
+    }
+
+}

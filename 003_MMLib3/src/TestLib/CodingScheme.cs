@@ -1,0 +1,13 @@
+namespace TestLib
+{
+    /// <summary>
+    /// Chooses which symbol encoding the tests use.
+    /// </summary>
+    internal enum CodingScheme
+    {
+        Pure,
+        Byte,
+        Char,
+        PMF    
+    }
+}

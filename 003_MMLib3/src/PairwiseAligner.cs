@@ -123,7 +123,7 @@ namespace MMLib3
         /// </summary>
         public void SetQuery(Polynucleotide<T> p, double[] defaultScores = null)
         {
-            comparer.SetQuery(p: p);
+            comparer.SetQuery(p);
             dimQuery = p.Seq.Length;
             if (dimQuery > dimQueryPhysical)
             {
@@ -139,7 +139,7 @@ namespace MMLib3
         }
         public void SetReference(Polynucleotide<U> p, double[] defaultScores = null)
         {
-            comparer.SetReference(p: p);
+            comparer.SetReference(p);
             dimReference = p.Seq.Length;
             if (dimReference > dimReferencePhysical)
             {
@@ -233,16 +233,16 @@ namespace MMLib3
                 else
                     if (_pair.Index[iIndex2][0] < 0)
                 {
-                    if (comparer.IsGap(_c: _pair.PolyNuc1.Seq[local1]))
+                    if (comparer.IsGap(_pair.PolyNuc1.Seq[local1]))
                         scores[localSub] = 0;
                     if (_pair.Index[iIndex2 - 1][0] < 0)
                     {
                         // A deletion following another deletion is charged at the continue rate,
                         // otherwise at the open rate.
-                        scores[localSub] = comparer.ContinueDeletionScore(I: local0, J: local1);
+                        scores[localSub] = comparer.ContinueDeletionScore(local0, local1);
                     }
                     else
-                        scores[localSub] = comparer.OpenDeletionScore(I: local0, J: local1);
+                        scores[localSub] = comparer.OpenDeletionScore(local0, local1);
                     scores[localSub] += scores[localSub - 1];
                     trackback[localSub] = 0;
                 }
@@ -250,10 +250,10 @@ namespace MMLib3
                 {
                     if (_pair.Index[iIndex2 - 1][1] < 0)
                     {
-                        scores[localSub] = comparer.ContinueInsertionScore(I: local0, J: local1);
+                        scores[localSub] = comparer.ContinueInsertionScore(local0, local1);
                     }
                     else
-                        scores[localSub] = comparer.OpenInsertionScore(I: local0, J: local1);
+                        scores[localSub] = comparer.OpenInsertionScore(local0, local1);
                     scores[localSub] += scores[localSub - 1];
                     trackback[localSub] = 0;
                 }
@@ -264,7 +264,7 @@ namespace MMLib3
                 int localSub = _pair.Index.Length + lowerStart + iIndex;
                 int local0 = end[0] + iIndex + 1;
                 int local1 = end[1] + iIndex + 1;
-                scores[localSub] = scores[localSub - 1] + comparer.ComparisonScore(c0: local0, c1: local1);
+                scores[localSub] = scores[localSub - 1] + comparer.ComparisonScore(local0, local1);
                 trackback[localSub] = 0;
                 indices[localSub] = new int[] { local0, local1 };
             }

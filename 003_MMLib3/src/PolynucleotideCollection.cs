@@ -192,12 +192,13 @@ namespace MMLib3
         /// <summary>
         /// Gets an enumerator for this collection.
         /// </summary>
-        public System.Collections.IEnumerator GetEnumerator()
+        public PolynucEnum<T> GetEnumerator()
         {
             // Order is the Dictionary's own, with no guarantee. Changing members during
             // enumeration makes the next MoveNext throw InvalidOperationException.
             return new PolynucEnum<T>(members);
         }
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 
         /// <summary>
         /// Finds the length of the longest polynucleotide in the collection

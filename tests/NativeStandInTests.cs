@@ -1,0 +1,63 @@
+using MMLib3;
+using Xunit;
+
+namespace Tests
+{
+    public class NativeStandInTests
+    {
+        static PolynucleotideCollection<char> collection(params string[] namesAndSeqs)
+        {
+            PolynucleotideCollection<char> pc = new PolynucleotideCollection<char>();
+            for (int i = 0; i < namesAndSeqs.Length; i += 2)
+            {
+                pc.AddMember(new Polynucleotide<char>(namesAndSeqs[i], namesAndSeqs[i + 1].ToCharArray()));
+            }
+            return pc;
+        }
+
+        [Fact]
+        public void ClustalAlignsSequencesOfDifferentLengthsUnderTheirNames()
+        {
+            PolynucleotideCollection<char> pc = collection(
+                "seqA", "ACGTACGTTTGACCA", "seqB", "ACGTACGTGACCA", "seqC", "ACGTTTACGTTTGACCAGG");
+
+            PolynucleotideCollection<char> aligned = ClustalWrapper.RunClustalOmega(pc);
+
+            Assert.Equal(3, aligned.Count);
+            Assert.True(aligned.HasUniformLength());
+            foreach (string name in new[] { "seqA", "seqB", "seqC" })
+            {
+                Assert.Equal(new string(pc[name].Seq), new string(aligned[name].Seq).Replace("-", string.Empty));
+            }
+        }
+
+        [Fact]
+        public void DnamlTreeCarriesTheOriginalNames()
+        {
+            PolynucleotideCollection<char> pc = collection(
+                "heavy_clone_1", "ACGTACGTTTGACCAGGTAC", "heavy_clone_2", "ACGTACGTTTGACCAGGTAA",
+                "heavy_clone_3", "ACGAACGTTTGCCCAGCTAC", "germline", "TCGAACGATTGCCCAGCTAC");
+
+            string[] result = PhylipWrapper.RunDNAML(pc, "O=4;");
+
+            foreach (string name in new[] { "heavy_clone_1", "heavy_clone_2", "heavy_clone_3", "germline" })
+            {
+                Assert.Contains(name, result[0]);
+            }
+            Assert.Contains("Outgroup", result[1], System.StringComparison.OrdinalIgnoreCase);
+        }
+
+        [Fact]
+        public void DnamlOutgroupMovesToTheUcaLine()
+        {
+            // dnaml has no species 9 of 4 and fails; the wrapper points the outgroup at the UCA.
+            PolynucleotideCollection<char> pc = collection(
+                "heavy_clone_1", "ACGTACGTTTGACCAGGTAC", "heavy_clone_2", "ACGTACGTTTGACCAGGTAA",
+                "heavy_clone_3", "ACGAACGTTTGCCCAGCTAC", "UCA", "TCGAACGATTGCCCAGCTAC");
+
+            string[] result = PhylipWrapper.RunDNAML(pc, "O=9;");
+
+            Assert.Contains("UCA", result[0]);
+        }
+    }
+}

@@ -152,7 +152,7 @@ namespace Tests
         /// <summary>
         /// The comparers written from their callers align the same way as ByteComparerGeneric: the
         /// byte one as the clan and quasi-allele jobs use it (query and reference set later), the
-        /// likelihood one on PMFs as the UCA job does.
+        /// likelihood one on PMFs as the UCA job does. The inserted base is found as an insertion.
         /// </summary>
         [Fact]
         public void JCComparersAlignAnInsertion()
@@ -178,6 +178,10 @@ namespace Tests
                 Assert.Equal(new[] { 0, 0 }, pair[0]);
                 Assert.Equal(new[] { inserted.Length - 1, Germline.Length - 1 }, pair[pair.Length - 1]);
             }
+            Mutation ins = Assert.Single(MutationFinder.GetMutations(bytePair).Mutations);
+            Assert.Equal(MutationType.Insertion, ins.Type);
+            Assert.Equal(20, ins.Position);
+            Assert.Equal("1\tA", ins.Detail);
         }
 
         [Fact]

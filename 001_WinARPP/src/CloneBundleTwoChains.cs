@@ -56,7 +56,7 @@ namespace WinARPP
             // change.
             RI.Chain = LightChainType;
             // Any light chain type other than KAPPA uses the lambda prior.
-            var prias = LightChainType == ChainType.KAPPA ? kappaPrior : lambdaPrior;
+            var prias = LightChainType == ChainType.Kappa ? kappaPrior : lambdaPrior;
             var ucaInferrer = new UCAInferrer(RI,
                 evModel, heavyPrior, prias);
 

@@ -58,14 +58,14 @@ namespace WinARPP
                         // The first light chain read in a block fixes its type; later reads of the
                         // other type still join the light collection under that type.
                         if (!lightchainTypes.ContainsKey(kp))
-                            lightchainTypes.Add(kp, ChainType.KAPPA);
+                            lightchainTypes.Add(kp, ChainType.Kappa);
 
                         cloneBundlesHK[kp][1].AddMember(kappa[name]);
                     }
                     else if (lambda.Contains(name))
                     {
                         if (!lightchainTypes.ContainsKey(kp))
-                            lightchainTypes.Add(kp, ChainType.LAMBDA);
+                            lightchainTypes.Add(kp, ChainType.Lambda);
 
                         cloneBundlesHK[kp][1].AddMember(lambda[name]);
                     }
@@ -225,14 +225,14 @@ namespace WinARPP
                     if (kappa.Contains(name))
                     {
                         if (!lightchainTypes.ContainsKey(kp))
-                            lightchainTypes.Add(kp, ChainType.KAPPA);
+                            lightchainTypes.Add(kp, ChainType.Kappa);
 
                         cloneBundlesHK[kp][1].AddMember(kappa[name]);
                     }
                     else if (lambda.Contains(name))
                     {
                         if (!lightchainTypes.ContainsKey(kp))
-                            lightchainTypes.Add(kp, ChainType.LAMBDA);
+                            lightchainTypes.Add(kp, ChainType.Lambda);
 
                         cloneBundlesHK[kp][1].AddMember(lambda[name]);
                     }

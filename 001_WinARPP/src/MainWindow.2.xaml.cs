@@ -114,9 +114,9 @@ namespace WinARPP
 
             // Paired inference needs a light-chain library, so a run configured for the heavy
             // chain returns NaN instead of a score.
-            if (pp.CT == CloneType.heavy_light_chain_pair)
+            if (pp.CT == CloneType.BothChains)
             {
-                if (pp.RI.Chain == ChainType.eH)
+                if (pp.RI.Chain == ChainType.Heavy)
                 {
                     MessageBox.Show("Please select kappa or lambda for the light chain library and retry.");
                     return double.NaN;
@@ -126,21 +126,21 @@ namespace WinARPP
                 // argument just switches writing on and names the parameters file.
                 if (filename != String.Empty)
                 {
-                    uca_inferrer.WritePosteriorSequences(outPath.FullName + "\\IntermediateHCSequences.fasta", ChainType.eH);
-                    uca_inferrer.WritePosteriorPMFs(outPath.FullName + "\\PosteriorHCPMFs.txt", ChainType.eH);
+                    uca_inferrer.WritePosteriorSequences(outPath.FullName + "\\IntermediateHCSequences.fasta", ChainType.Heavy);
+                    uca_inferrer.WritePosteriorPMFs(outPath.FullName + "\\PosteriorHCPMFs.txt", ChainType.Heavy);
                     uca_inferrer.WritePosteriorSequences(outPath.FullName + "\\IntermediateLCSequences.fasta", pp.RI.Chain);
                     uca_inferrer.WritePosteriorPMFs(outPath.FullName + "\\PosteriorLCPMFs.txt", pp.RI.Chain);
                     uca_inferrer.WriteParameters(filename);
                     uca_inferrer.WriteTree(outPath.FullName + "\\phylogram.outtree");
                 }
             }
-            else if (pp.CT == CloneType.heavy_chain)
+            else if (pp.CT == CloneType.SingleChain)
             {
                 uca_inferrer.Process(pp.Query, p_mutation, pp.RI.FlattenedLibraries, quickTreeCheckBox.IsChecked.Value);
 
                 // Mutation frequencies are taken from the posteriors that match the configured
                 // chain. The heavy-chain Process branch fills either one.
-                if (pp.RI.Chain == ChainType.eH)
+                if (pp.RI.Chain == ChainType.Heavy)
                     mFreq = uca_inferrer.GetMutationFrequencies(uca_inferrer.HNodePosteriors);
                 else
                     mFreq = uca_inferrer.GetMutationFrequencies(uca_inferrer.LNodePosteriors);
@@ -181,7 +181,7 @@ namespace WinARPP
             var lineages = new Dictionary<String, List<String[]>>();
             var chain_types = new Dictionary<String, ChainType>();
             Table partition = new Table(dialog.FileName);
-            if (ct == CloneType.heavy_light_chain_pair)
+            if (ct == CloneType.BothChains)
             {
                 // Row 0 is a header. Columns 0 to 2 are the heavy ID, the light ID and the
                 // light-chain type, and column 3 is the lineage key.
@@ -200,15 +200,15 @@ namespace WinARPP
                     // than "kappa" maps to lambda. The loop below rejects lineages that mix kappa
                     // and lambda.
                     if (!chain_types.ContainsKey(partition.Data[i, 3]))
-                        chain_types.Add(partition.Data[i, 3], partition.Data[i, 2] == "kappa" ? ChainType.kappa : ChainType.lambda);
+                        chain_types.Add(partition.Data[i, 3], partition.Data[i, 2] == "kappa" ? ChainType.Kappa : ChainType.Lambda);
                 }
 
                 foreach (var dictionary_entry in lineages)
                 {
                     foreach (var jn_instance in dictionary_entry.Value)
                     {
-                        if ((jn_instance[2] == "lambda" && (chain_types[dictionary_entry.Key] != ChainType.lambda)) ||
-                            (jn_instance[2] == "kappa" && (chain_types[dictionary_entry.Key] != ChainType.kappa)))
+                        if ((jn_instance[2] == "lambda" && (chain_types[dictionary_entry.Key] != ChainType.Lambda)) ||
+                            (jn_instance[2] == "kappa" && (chain_types[dictionary_entry.Key] != ChainType.Kappa)))
                             throw new ArgumentException("light chains of inconsistent type in lineage " + dictionary_entry.Key);
                     }
                 }
@@ -254,21 +254,21 @@ namespace WinARPP
             {
                 // The chain is set before the uniform prior is computed here. Later rows then
                 // overwrite riGlobal.Chain, so the last non-NULL row decides its final value.
-                riGlobal.Chain = ChainType.eH;
+                riGlobal.Chain = ChainType.Heavy;
                 hpmac = GeneSegmentLibraryBuilder.ComputeUniformPrior(ParseController.GeneSegmentLibraries);
             }
             if (t.Data[4, 0] != "NULL")
             {
-                riGlobal.Chain = ChainType.kappa;
+                riGlobal.Chain = ChainType.Kappa;
                 pmf_heavy = PMFOnRearrangementParameters.Read(t.Data[4, 0]);
             }
             if (t.Data[5, 0] != "NULL")
             {
-                riGlobal.Chain = ChainType.lambda;
+                riGlobal.Chain = ChainType.Lambda;
                 pmf_light = PMFOnRearrangementParameters.Read(t.Data[5, 0]);
             }
 
-            pp.CT = CloneType.heavy_light_chain_pair;
+            pp.CT = CloneType.BothChains;
             PMFOnRearrangementParameters pmf = new PMFOnRearrangementParameters();
 
             foreach (var lineage in lineages)
@@ -285,7 +285,7 @@ namespace WinARPP
                     pp.RI.Chain = chain_types[lineage.Key];
                     // Despite its name, pmf_heavy is the PMF used for kappa lineages, and
                     // pmf_light is used for lambda lineages.
-                    if (chain_types[lineage.Key] == ChainType.kappa)
+                    if (chain_types[lineage.Key] == ChainType.Kappa)
                         pmf = pmf_heavy;
                     else
                         pmf = pmf_light;
@@ -293,7 +293,7 @@ namespace WinARPP
                     foreach (var jn_instance in lineage.Value)
                     {
                         heavies.AddMember(heavy_library[jn_instance[0]]);
-                        if (chain_types[lineage.Key] == ChainType.kappa)
+                        if (chain_types[lineage.Key] == ChainType.Kappa)
                         {
                             // Each light chain is renamed to its heavy-chain ID so that the paired
                             // members share a name and can be looked up by that ID.
@@ -430,7 +430,7 @@ namespace WinARPP
             {
                 // Both paths are passed to getUCAsFromPartition, but paired lineages are read only
                 // when the pair mode is chosen.
-                getUCAsFromPartition(bothChainsRadioButton.IsChecked.Value ? CloneType.heavy_light_chain_pair : CloneType.heavy_chain);
+                getUCAsFromPartition(bothChainsRadioButton.IsChecked.Value ? CloneType.BothChains : CloneType.SingleChain);
                 textBox1.Text += "UCA inference complete.\n";
             }
             else
@@ -440,7 +440,7 @@ namespace WinARPP
                     return;
 
 
-                if (pp.CT == CloneType.heavy_chain)
+                if (pp.CT == CloneType.SingleChain)
                 {
                     if (clustalCheckBox.IsChecked == true && pp.Query.Count > 1)
                     {
@@ -483,7 +483,7 @@ namespace WinARPP
                     // The chain is switched to heavy before the second uniform prior is computed.
                     // That second prior is passed as the heavy prior and the first as the light
                     // prior.
-                    riGlobal.Chain = ChainType.eH;
+                    riGlobal.Chain = ChainType.Heavy;
                     var pmf = ARPPLib.GeneSegmentLibraryBuilder.ComputeUniformPrior(ParseController.GeneSegmentLibraries);
                     getUCA(pp, pmf, prior, outputPath + "\\RearrangementParameters.txt");
                 }

@@ -91,7 +91,7 @@ namespace WinARPP
                 kPrior = PMFOnRearrangementParameters.Read(d.FileName);
             else
             {
-                riGlobal.Chain = ChainType.KAPPA;
+                riGlobal.Chain = ChainType.Kappa;
                 kPrior = GeneSegmentLibraryBuilder.ComputeUniformPrior(ParseController.GeneSegmentLibraries);
             }
             #endregion
@@ -105,7 +105,7 @@ namespace WinARPP
                 lPrior = PMFOnRearrangementParameters.Read(d.FileName);
             else
             {
-                riGlobal.Chain = ChainType.LAMBDA;
+                riGlobal.Chain = ChainType.Lambda;
                 lPrior = GeneSegmentLibraryBuilder.ComputeUniformPrior(ParseController.GeneSegmentLibraries);
             }
             #endregion
@@ -140,8 +140,8 @@ namespace WinARPP
                     // so each set of reads is paired with the chain state that matches it.
                     PC = kPC;
                     d1.Query = this.pc;
-                    d1.RI.Chain = ChainType.KAPPA;
-                    riGlobal.Chain = ChainType.KAPPA;
+                    d1.RI.Chain = ChainType.Kappa;
+                    riGlobal.Chain = ChainType.Kappa;
 
                     // Only groups of two or more are aligned and split. A single read is written
                     // directly as group 0 and marked Singleton.
@@ -177,8 +177,8 @@ namespace WinARPP
                 {
                     PC = lPC;
                     d1.Query = this.pc;
-                    d1.RI.Chain = ChainType.LAMBDA;
-                    riGlobal.Chain = ChainType.LAMBDA;
+                    d1.RI.Chain = ChainType.Lambda;
+                    riGlobal.Chain = ChainType.Lambda;
 
                     if (cloneL.Count > 1)
                     {
@@ -716,7 +716,7 @@ namespace WinARPP
                 return false;
             if (laterMutation.Type != earlierMutation.Type)
                 return false;
-            if (laterMutation.Type == MutationType.substitution && earlierMutation.Detail[0] == laterMutation.Detail[2])
+            if (laterMutation.Type == MutationType.Substitution && earlierMutation.Detail[0] == laterMutation.Detail[2])
                 return true;
             return false;
         }

@@ -548,7 +548,7 @@ namespace WinARPP
             // Compute a partition separately for each chain, then reconcile the result.
             KinshipInferrer ki = new KinshipInferrer(readRunInfo(), clustalCheckBox.IsChecked.Value, quickTreeCheckBox.IsChecked.Value);
             Partition<string> disjointPartition;
-            if (pb.CloneType == CloneType.PAIRED)
+            if (pb.CloneType == CloneType.BothChains)
             {
                 Semipartition<string> disjointPrepartition = ki.GetPrepartition(pb.HeavyRPPosterior, pb.KappaRPPosterior, pb.LambdaRPPosterior);
                 Semipartition<string> disjointSemipartition;
@@ -613,14 +613,14 @@ namespace WinARPP
             char c;
             // The one-letter prefix marks each output cell with the clone type or chain, so
             // results from different runs can be combined without their names colliding.
-            if (pb.CloneType == CloneType.PAIRED)
+            if (pb.CloneType == CloneType.BothChains)
                 c = 'P';
             else
             {
                 // Any chain type other than heavy or kappa falls through to 'L'.
-                if (pb.ChainType == ChainType.HEAVY)
+                if (pb.ChainType == ChainType.Heavy)
                     c = 'H';
-                else if (pb.ChainType == ChainType.KAPPA)
+                else if (pb.ChainType == ChainType.Kappa)
                     c = 'K';
                 else
                     c = 'L';

@@ -569,7 +569,7 @@ namespace WinARPP
                 allHCDR3Collection.AddMember(HKeyValuePairs[cloneKeys[0]]);
 
                 //Create Parse Engine
-                ParseEngine<double[]> pe = new ParseEngine<double[]>(HKeyValuePairs.MaxLength, ParseController.GeneSegmentLibraries, ChainType.H,
+                ParseEngine<double[]> pe = new ParseEngine<double[]>(HKeyValuePairs.MaxLength, ParseController.GeneSegmentLibraries, ChainType.Heavy,
                     riGlobal.ExcThreshold, riGlobal.ExcThreshold, riGlobal.ExcThreshold, jccCompare);
 
 

@@ -311,7 +311,7 @@ namespace WinARPP
 
             ProcessingPacket PP = new ProcessingPacket();
             riGlobal = readRunInfo(); ;
-            PP.CT=CloneType.RearrangementOnly;
+            PP.CT=CloneType.SingleChain;
 
             foreach (KeyValuePair<string, List<string>> kvp in cloneAssignments)
             {
@@ -346,7 +346,7 @@ namespace WinARPP
                     }
                     catch { }
 
-                    PP.RI.Chain=ChainType.lightChain;
+                    PP.RI.Chain=ChainType.Kappa;
                     List<string> kappaClones = GetClones(kappaSeqs, prior);
                     foreach (string elem in kappaClones)
                     {
@@ -369,7 +369,7 @@ namespace WinARPP
                     }
                     catch { }
 
-                    PP.RI.Chain=ChainType.heavyChain;
+                    PP.RI.Chain=ChainType.Lambda;
                     List<string> lambdaClones = GetClones(lambdaSeqs, prior);
                     foreach (string elem in lambdaClones)
                     {
@@ -551,15 +551,15 @@ namespace WinARPP
             // First, determine whether one chain or both chains are analyzed.
             ARPPLib.CloneType cloneType=new ARPPLib.CloneType();
             if ((bool) singleChainRadioButton.IsChecked)
-                cloneType = CloneType.RearrangementOnly;
+                cloneType = CloneType.SingleChain;
             else
                 if ((bool)bothChainsRadioButton.IsChecked)
-                    cloneType = CloneType.Combinatorial;
+                    cloneType = CloneType.BothChains;
 
             Microsoft.Win32.OpenFileDialog FD = new Microsoft.Win32.OpenFileDialog();
             PolynucleotideCollection<char> query=null;
             PolynucleotideCollection<char> heavyCol = null, lightChainCollection = null;
-            if (cloneType == CloneType.RearrangementOnly)
+            if (cloneType == CloneType.SingleChain)
             {
                 FD.Title = "Open fasta file containing sequence alignment.";
                 FD.Filter = "FASTA files|*.fasta; *.fas | All files | *.*";
@@ -569,7 +569,7 @@ namespace WinARPP
                 MakeSafeForNodeName(query);
                 outputPath = Directory.GetParent(FD.FileName).FullName;
             }
-            else if (cloneType == CloneType.Combinatorial)
+            else if (cloneType == CloneType.BothChains)
             {
                 FD.Title = "Open fasta file containing HEAVY CHAIN sequence alignment.";
                 FD.Filter = "FASTA files|*.fasta; *.fas | All files | *.*";

@@ -76,7 +76,7 @@ namespace WinARPP
                 }
                 else
                 {
-                    var heavyGenes = new GeneSegmentLibraryCollection(ChainType.HEAVY, Species, false);
+                    var heavyGenes = new GeneSegmentLibraryCollection(ChainType.Heavy, Species, false);
                     HeavyRPPrior = GeneSegmentLibraryBuilder.ComputeUniformPrior(heavyGenes.GeneSegmentLibraries);
                 }
                 // The posterior is optional and stays null when its line is "NULL" or empty.
@@ -94,7 +94,7 @@ namespace WinARPP
                 }
                 else
                 {
-                    var kappaGenes = new GeneSegmentLibraryCollection(ChainType.KAPPA, Species, false);
+                    var kappaGenes = new GeneSegmentLibraryCollection(ChainType.Kappa, Species, false);
                     KappaRPPrior = GeneSegmentLibraryBuilder.ComputeUniformPrior(kappaGenes.GeneSegmentLibraries);
                 }
                 if (filenames[7] != "NULL" && filenames[7] != String.Empty)
@@ -112,7 +112,7 @@ namespace WinARPP
                 }
                 else
                 {
-                    var lambdaGenes = new GeneSegmentLibraryCollection(ChainType.LAMBDA, Species, false);
+                    var lambdaGenes = new GeneSegmentLibraryCollection(ChainType.Lambda, Species, false);
                     LambdaRPPrior = GeneSegmentLibraryBuilder.ComputeUniformPrior(lambdaGenes.GeneSegmentLibraries);
                 }
                 if (filenames[8] != "NULL" && filenames[8] != String.Empty)
@@ -126,7 +126,7 @@ namespace WinARPP
             // used and the single-chain fields stay null.
             if ((HeavyChains != null) && (KappaChains != null || LambdaChains != null))
             {
-                CloneType = CloneType.FULL;
+                CloneType = CloneType.BothChains;
             }
             else if (KappaChains != null && LambdaChains != null)
             {
@@ -134,26 +134,26 @@ namespace WinARPP
             }
             else
             {
-                CloneType = CloneType.ONE_CHAIN;
+                CloneType = CloneType.SingleChain;
                 // Single-chain run: the one loaded chain is copied into the generic fields that
                 // single-chain code reads.
                 if(HeavyChains != null)
                 {
-                    ChainType = ChainType.HEAVY;
+                    ChainType = ChainType.Heavy;
                     Polynucleotides = HeavyChains;
                     RPPosterior = HeavyRPPosterior;
                     RPPrior = HeavyRPPrior;
                 }
                 else if (KappaChains != null)
                 {
-                    ChainType = ChainType.KAPPA;
+                    ChainType = ChainType.Kappa;
                     Polynucleotides = KappaChains;
                     RPPosterior = KappaRPPosterior;
                     RPPrior = KappaRPPrior;
                 }
                 else if (LambdaChains != null)
                 {
-                    ChainType = ChainType.LAMBDA;
+                    ChainType = ChainType.Lambda;
                     Polynucleotides = LambdaChains;
                     RPPosterior = LambdaRPPosterior;
                     RPPrior = LambdaRPPrior;

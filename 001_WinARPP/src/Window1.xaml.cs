@@ -353,7 +353,7 @@ namespace WinARPP
                 PolynucleotideCollection<char> pct = new PolynucleotideCollection<char>();
                 pct.AddMember(ch);
                 uInf.Process(pct, mu, riGlobal.FlattenedLibraries, (bool)quickTreeCheckBox.IsChecked);
-                if (riGlobal.Chain == ChainType.H)
+                if (riGlobal.Chain == ChainType.Heavy)
                 {
                     rList.Add(uInf.HRearrParams);
                 }

@@ -1,5 +1,4 @@
 using System;
-using ARSim;
 using MMLib3;
 using System.Linq;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-using ARSim;
 using MMLib3;
 
 namespace ARPPLib

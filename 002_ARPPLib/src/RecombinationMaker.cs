@@ -6,7 +6,6 @@ using MMLib3;
 using Troschuetz.Random.Generators;
 using Troschuetz.Random.Distributions.Discrete;
 using Troschuetz.Random;
-using Troschuetz.Random.Distributions.Continuous;
 using MathNet.Numerics.LinearAlgebra;
 
 

@@ -1,5 +1,4 @@
 using System;
-using ARSim;
 using System.Linq;
 using MMLib3;
 

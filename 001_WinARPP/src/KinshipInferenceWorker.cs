@@ -6,7 +6,6 @@ using System.Windows;
 using TBKMath;
 using WinARPP.Properties;
 using ARPPLib;
-using RallaRio.Commands;
 using MMLib3;
 
 namespace WinARPP

@@ -14,7 +14,7 @@ namespace WinARPP
     public class KinshipInferrer
     {
         public bool UseMultipleSequenceAlignment = false;
-        private RunInfo runInfo = null;
+        private RunInfo runInfo;
         public bool Quicktree = false;
 
         ParallelWorkManager<string, HashSet<string>> manager;

@@ -12,7 +12,6 @@ using System.Windows.Input;
 using Microsoft.Win32;
 using Troschuetz.Random;
 using TBKMath;
-using MathNet.Numerics;
 using System.Runtime.ExceptionServices;
 
 

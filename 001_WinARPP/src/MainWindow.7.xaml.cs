@@ -7,13 +7,10 @@ using System.Linq;
 using System.Numerics;
 using Microsoft.Win32;
 using MMLib3;
-using PAL;
 using ARPPLib;
 using TBKMath;
-using Util;
 using Troschuetz.Random;
 using WinARPP;
-using CHAs;
 
 namespace WinARPP
 {

@@ -1,6 +1,5 @@
 using ARPPLib;
 using MMLib3;
-using PAL;
 using System.Xml.Serialization;
 using System.Numerics;
 using TBKMath;

@@ -10,22 +10,12 @@ using System.Runtime.Serialization.Formatters.Binary;
 using System.Windows;
 
 using Microsoft.Win32;
-using TBKDialog;
 using System.Collections.Concurrent;
 using System.ComponentModel;
-using WinARPP.QC;
 using System.Threading;
 using System.Windows.Threading;
-using WinARPP.ErrorLog;
-using TBKTools;
-using WinARPP.CombineAnnot;
-using WinARPP.DemarginalizeList;
-using ARPPLib.Aggregators;
-using WinARPP.StatsSummary;
 using System.Diagnostics;
 using TBKMath;
-using WinARPP.ClanSizeProb;
-using WinARPP.ShellManager;
 
 namespace WinARPP
 {

@@ -27,6 +27,128 @@ namespace WinARPP
             DependencyProperty.Register("EnableUserInput", typeof(Boolean), typeof(MainWindow), new PropertyMetadata(true));
 
         /// <summary>
+        /// Set from a worker thread when a posterior run ends, so the value is passed to the
+        /// window's own thread.
+        /// </summary>
+        public bool EnableUserInput
+        {
+            get { return (bool)GetValue(EnableUserInputProperty); }
+            set { Dispatcher.Invoke(() => SetValue(EnableUserInputProperty, value)); }
+        }
+
+        public PolynucleotideCollection<char> PC
+        {
+            get { return pc; }
+            set { pc = value; }
+        }
+
+        private double zThreshold = -1.96;
+        private bool doTest = true;
+        private readonly object lockObject = new object();
+        private readonly object computePosteriorLock = new object();
+        private System.Text.StringBuilder geneUsage;
+        private bool getGeneUsageComplete;
+        private double preParThreshold = 0.001;
+        private PropertyChangedEventHandler n;
+
+        public MainWindow()
+        {
+            InitializeComponent();
+            speciesComboBox.ItemsSource = Enum.GetValues(typeof(Species));
+            speciesComboBox.SelectedItem = Species.Homo_sapiens;
+            chainComboBox.ItemsSource = Enum.GetValues(typeof(ChainType));
+            chainComboBox.SelectedIndex = 0;
+            threadsBox.Text = Environment.ProcessorCount.ToString();
+            riGlobal = readRunInfo();
+
+            fileManager = new FileManager();
+            fileManager.CreateEnvironment();
+
+            if (Properties.Settings.Default.showStartMessage)
+            {
+                // The welcome window's DialogResult is its "show at startup" check box.
+                Properties.Settings.Default.showStartMessage = new WelcomeWindow().ShowDialog() != false;
+                Properties.Settings.Default.Save();
+            }
+
+            OnParseCompleted += ThreadParseCompleted;
+            OnComputePosteriorCompleted += ThreadComputePosteriorCompleted;
+        }
+
+        /// <summary>
+        /// The run settings as the settings panel shows them; each run gets a new ID from the
+        /// clock.
+        /// </summary>
+        private RunInfo readRunInfo()
+        {
+            RunInfo ri = new RunInfo();
+            ri.Species = (Species)speciesComboBox.SelectedItem;
+            ri.Chain = (ChainType)chainComboBox.SelectedItem;
+            ri.ProbMutation = mutationProbabilityBox.AsDouble(0.05);
+            ri.GapProbabilities = new GapProbabilities();
+            ri.GapProbabilities.OpenInsertionProbability = openInsertionBox.AsDouble(ri.GapProbabilities.OpenInsertionProbability);
+            ri.GapProbabilities.ContinueInsertionProbability = continueInsertionBox.AsDouble(ri.GapProbabilities.ContinueInsertionProbability);
+            ri.GapProbabilities.OpenDeletionProbability = openDeletionBox.AsDouble(ri.GapProbabilities.OpenDeletionProbability);
+            ri.GapProbabilities.ContinueDeletionProbability = continueDeletionBox.AsDouble(ri.GapProbabilities.ContinueDeletionProbability);
+            ri.ExcThreshold = exclusionThresholdBox.AsDouble(4.6);
+            ri.NThreads = threadsBox.AsInt(Environment.ProcessorCount);
+            ri.FlattenedLibraries = flattenedLibrariesCheckBox.IsChecked.Value;
+            ri.SeekDDFusions = ddFusionsCheckBox.IsChecked.Value;
+            ri.ID = DateTime.Now.ToString("yyyyMMdd-HHmmss");
+            return ri;
+        }
+
+        /// <summary>
+        /// Reads a FASTA or FASTQ file chosen in a dialog (null when cancelled); output then goes
+        /// to the file's folder.
+        /// </summary>
+        private PolynucleotideCollection<char> readPolynucCollection(bool keepDuplicateNames)
+        {
+            OpenFileDialog d = new OpenFileDialog();
+            d.Title = "Open FASTA/FASTQ file with IG sequence collection.";
+            d.Filter = "sequence files|*.fasta;*.fas;*.fastq|all files|*.*";
+            if (d.ShowDialog() != true)
+                return null;
+            outputPath = System.IO.Path.GetDirectoryName(d.FileName);
+            if (System.IO.Path.GetExtension(d.FileName) == ".fastq")
+            {
+                format = SequenceFileFormat.FASTQ;
+                return Reader.ReadFastq(d.FileName);
+            }
+            format = SequenceFileFormat.FASTA;
+            return Reader.ReadFasta(d.FileName, keepDuplicateNames);
+        }
+
+        /// <summary>
+        /// string.Empty when cancelled; otherwise output goes to the chosen file's folder.
+        /// </summary>
+        private string getArppSummaryFileName(string title)
+        {
+            OpenFileDialog d = new OpenFileDialog();
+            d.Title = title;
+            d.Filter = "text files|*.txt|all files|*.*";
+            if (d.ShowDialog() != true)
+                return string.Empty;
+            outputPath = System.IO.Path.GetDirectoryName(d.FileName);
+            return d.FileName;
+        }
+
+        /// <summary>
+        /// Splits pc into consecutive chunks of chunkSize members; the last may be smaller.
+        /// </summary>
+        private PolynucleotideCollection<char>[] pc_split(PolynucleotideCollection<char> pc, int chunkSize)
+        {
+            var chunks = new System.Collections.Generic.List<PolynucleotideCollection<char>>();
+            foreach (Polynucleotide<char> p in pc)
+            {
+                if (chunks.Count == 0 || chunks[chunks.Count - 1].Count == chunkSize)
+                    chunks.Add(new PolynucleotideCollection<char>() { Name = pc.Name });
+                chunks[chunks.Count - 1].AddMember(p);
+            }
+            return chunks.ToArray();
+        }
+
+        /// <summary>
         /// Bundles a run's settings, clone type and the query, heavy-chain and light-chain
         /// collections so they travel as one object.
         /// </summary>

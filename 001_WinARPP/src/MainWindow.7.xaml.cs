@@ -72,6 +72,7 @@ namespace WinARPP
             }
 
             OnParseCompleted += ThreadParseCompleted;
+            OnParseAllcompleted += ThreadParseAllCompleted;
             OnComputePosteriorCompleted += ThreadComputePosteriorCompleted;
         }
 
@@ -131,6 +132,64 @@ namespace WinARPP
                 return string.Empty;
             outputPath = System.IO.Path.GetDirectoryName(d.FileName);
             return d.FileName;
+        }
+
+        /// <summary>
+        /// Parses every sequence of a FASTA/FASTQ file on NThreads threads (parse_by_thread);
+        /// ThreadParseAllCompleted writes the results into the run's output folder.
+        /// </summary>
+        private void parseButton_Click(object sender, RoutedEventArgs e)
+        {
+            PC = readPolynucCollection(false);
+            if (pc == null)
+                return;
+            riGlobal = readRunInfo();
+            riGlobal.FileName = pc.Name;
+            riGlobal.NSequences = pc.Count;
+            fileManager.SetOutputFiles(riGlobal.ID);
+            exception_writer = System.IO.File.CreateText(fileManager.ErrorLogFile);
+            summaryDict = new System.Collections.Generic.Dictionary<string, ARPPSummary>();
+            auxDict = new System.Collections.Generic.Dictionary<string, string>();
+            timer = System.Diagnostics.Stopwatch.StartNew();
+            progressBar1.Maximum = pc.Count;
+            parsedCount = 0;
+            // Built once here, so the threads do not race to build it.
+            ParseController<byte> controller = ParseController;
+            var pcSplit = pc_split(pc, pc.Count / riGlobal.NThreads + 1);
+            numActiveThread = pcSplit.Length;
+            textBox1.Text += "Parsing...";
+            EnableUserInput = false;
+            foreach (var s in pcSplit)
+                new System.Threading.Thread(parse_by_thread) { IsBackground = true }.Start(s);
+        }
+
+        /// <summary>
+        /// Runs on the last parsing thread: writes the summaries, the auxiliary information, the
+        /// run log and the timing log; an empty error log is deleted.
+        /// </summary>
+        private void ThreadParseAllCompleted(object sender, EventArgs e)
+        {
+            exception_writer.Close();
+            using (var sw = System.IO.File.CreateText(fileManager.SummaryFile))
+            {
+                sw.WriteLine(ARPPSummary.SummaryHeader());
+                foreach (ARPPSummary summary in summaryDict.Values)
+                    sw.WriteLine(ARPPSummary.ToString(summary));
+            }
+            using (var sw = System.IO.File.CreateText(fileManager.AuxiliaryInformationFile))
+            {
+                foreach (var aux in auxDict)
+                    sw.WriteLine(aux.Key + "\t" + aux.Value);
+            }
+            riGlobal.ElapsedTime = timer.Elapsed;
+            System.IO.File.AppendAllText(fileManager.RunLogFile, riGlobal.ToString());
+            System.IO.File.AppendAllText(fileManager.TimingFile, riGlobal.ID + "\t" + riGlobal.ElapsedTime + "\r\n");
+            if (new System.IO.FileInfo(fileManager.ErrorLogFile).Length == 0)
+                System.IO.File.Delete(fileManager.ErrorLogFile);
+            else
+                textBox1AppendText("Warning: Not all sequences were successfully parsed. Please see " + fileManager.ErrorLogFile + " for more information.\n");
+            textBox1AppendText("done.\nOutput written to " + System.IO.Path.GetDirectoryName(fileManager.SummaryFile) + "\n");
+            EnableUserInput = true;
         }
 
         /// <summary>

@@ -78,25 +78,28 @@ namespace WinARPP
 
         /// <summary>
         /// The run settings as the settings panel shows them; each run gets a new ID from the
-        /// clock.
+        /// clock. Read through the window's thread, as demarginalize calls it from a worker thread.
         /// </summary>
         private RunInfo readRunInfo()
         {
-            RunInfo ri = new RunInfo();
-            ri.Species = (Species)speciesComboBox.SelectedItem;
-            ri.Chain = (ChainType)chainComboBox.SelectedItem;
-            ri.ProbMutation = mutationProbabilityBox.AsDouble(0.05);
-            ri.GapProbabilities = new GapProbabilities();
-            ri.GapProbabilities.OpenInsertionProbability = openInsertionBox.AsDouble(ri.GapProbabilities.OpenInsertionProbability);
-            ri.GapProbabilities.ContinueInsertionProbability = continueInsertionBox.AsDouble(ri.GapProbabilities.ContinueInsertionProbability);
-            ri.GapProbabilities.OpenDeletionProbability = openDeletionBox.AsDouble(ri.GapProbabilities.OpenDeletionProbability);
-            ri.GapProbabilities.ContinueDeletionProbability = continueDeletionBox.AsDouble(ri.GapProbabilities.ContinueDeletionProbability);
-            ri.ExcThreshold = exclusionThresholdBox.AsDouble(4.6);
-            ri.NThreads = threadsBox.AsInt(Environment.ProcessorCount);
-            ri.FlattenedLibraries = flattenedLibrariesCheckBox.IsChecked.Value;
-            ri.SeekDDFusions = ddFusionsCheckBox.IsChecked.Value;
-            ri.ID = DateTime.Now.ToString("yyyyMMdd-HHmmss");
-            return ri;
+            return Dispatcher.Invoke(() =>
+            {
+                RunInfo ri = new RunInfo();
+                ri.Species = (Species)speciesComboBox.SelectedItem;
+                ri.Chain = (ChainType)chainComboBox.SelectedItem;
+                ri.ProbMutation = mutationProbabilityBox.AsDouble(0.05);
+                ri.GapProbabilities = new GapProbabilities();
+                ri.GapProbabilities.OpenInsertionProbability = openInsertionBox.AsDouble(ri.GapProbabilities.OpenInsertionProbability);
+                ri.GapProbabilities.ContinueInsertionProbability = continueInsertionBox.AsDouble(ri.GapProbabilities.ContinueInsertionProbability);
+                ri.GapProbabilities.OpenDeletionProbability = openDeletionBox.AsDouble(ri.GapProbabilities.OpenDeletionProbability);
+                ri.GapProbabilities.ContinueDeletionProbability = continueDeletionBox.AsDouble(ri.GapProbabilities.ContinueDeletionProbability);
+                ri.ExcThreshold = exclusionThresholdBox.AsDouble(4.6);
+                ri.NThreads = threadsBox.AsInt(Environment.ProcessorCount);
+                ri.FlattenedLibraries = flattenedLibrariesCheckBox.IsChecked.Value;
+                ri.SeekDDFusions = ddFusionsCheckBox.IsChecked.Value;
+                ri.ID = DateTime.Now.ToString("yyyyMMdd-HHmmss");
+                return ri;
+            });
         }
 
         /// <summary>

@@ -161,16 +161,16 @@ namespace ARPPLib
             result.DProbs = dict[SegmentType.D];
 
 
-            // This counts the alignment positions after the codon that starts at Cys in the top V
-            // pair. For example, an index of length 300 with Cys at 280 gives 300 - 283 = 17. When
-            // there is no Cys feature, or the codon runs past the end, it stays 0.
+            // This counts the alignment positions after the codon that starts at Cys2Start in the top V
+            // pair. For example, an index of length 300 with Cys2Start at 280 gives 300 - 283 = 17. When
+            // there is no Cys2Start feature, or the codon runs past the end, it stays 0.
             int lastvpos = 0;
-            if (parf.VScores.TopItem.PolynucleotidePair.Features.ContainsKey(GeneFeatures.Cys) &&
-                parf.VScores.TopItem.PolynucleotidePair.Features[GeneFeatures.Cys] + 3 <
+            if (parf.VScores.TopItem.PolynucleotidePair.Features.ContainsKey(GeneFeatures.Cys2Start) &&
+                parf.VScores.TopItem.PolynucleotidePair.Features[GeneFeatures.Cys2Start] + 3 <
                 parf.VScores.TopItem.PolynucleotidePair.Index.Length)
             {
                 lastvpos = parf.VScores.TopItem.PolynucleotidePair.Index.Length -
-                    (parf.VScores.TopItem.PolynucleotidePair.Features[GeneFeatures.Cys] + 3);
+                    (parf.VScores.TopItem.PolynucleotidePair.Features[GeneFeatures.Cys2Start] + 3);
             }
             // Mutations are taken from the top-scoring V pair, not from the V gene chosen in
             // RearrangPars, so the two can differ.
@@ -283,12 +283,12 @@ namespace ARPPLib
             result.JProbs = dict[SegmentType.J];
             result.DProbs = dict[SegmentType.D];
 
-            if (parf.VScores.TopItem.PolynucleotidePair.Features.ContainsKey(GeneFeatures.Cys) &&
-                parf.VScores.TopItem.PolynucleotidePair.Features[GeneFeatures.Cys] + 3 <
+            if (parf.VScores.TopItem.PolynucleotidePair.Features.ContainsKey(GeneFeatures.Cys2Start) &&
+                parf.VScores.TopItem.PolynucleotidePair.Features[GeneFeatures.Cys2Start] + 3 <
                 parf.VScores.TopItem.PolynucleotidePair.Index.Length)
             {
                 int lastvpos = parf.VScores.TopItem.PolynucleotidePair.Index.Length;
-                int vALDEnds = parf.VScores.TopItem.PolynucleotidePair.Features[GeneFeatures.Cys]; 
+                int vALDEnds = parf.VScores.TopItem.PolynucleotidePair.Features[GeneFeatures.Cys2Start]; 
 
             }
             
@@ -625,31 +625,23 @@ namespace ARPPLib
                 }
             }
 
-            // If the J end falls outside the aligned region, it is extrapolated past the last
-            // column using the offset between germline and alignment. For example, an index of
-            // length 300 whose last germline position is 290, with JEnds at 295, gives 295 + 299 -
-            // 290 = 304.
-            if (gs.Features.ContainsKey(GeneFeatures.JEnds) && 
-                !pair.Features.ContainsKey(GeneFeatures.JEnds))
+            // If the segment's Last base falls outside the aligned region, it is extrapolated past
+            // the last column using the offset between germline and alignment, so it may exceed the
+            // index length. For example, an index of length 300 whose last germline position is
+            // 290, with Last at 295, gives 295 + 299 - 290 = 304.
+            if (gs.Features.ContainsKey(GeneFeatures.Last) && 
+                !pair.Features.ContainsKey(GeneFeatures.Last))
                 {
-                pair.Features.Add(GeneFeatures.JEnds, gs.Features[GeneFeatures.JEnds] + 
+                pair.Features.Add(GeneFeatures.Last, gs.Features[GeneFeatures.Last] + 
                     pair.Index.Length - 1 - pair.Index[pair.Index.Length - 1][1]);
             }
-            // Cys uses the same end-based extrapolation, so it may exceed the index length. The
-            // GetSummary checks compare against the length for this reason.
-            if (gs.Features.ContainsKey(GeneFeatures.Cys) && 
-                !pair.Features.ContainsKey(GeneFeatures.Cys))
+            if (gs.Features.ContainsKey(GeneFeatures.JInvStart) &&
+                !pair.Features.ContainsKey(GeneFeatures.JInvStart))
             {
-                pair.Features.Add(GeneFeatures.Cys, gs.Features[GeneFeatures.Cys] + 
-                    pair.Index.Length - 1 - pair.Index[pair.Index.Length - 1][1]);
-            }
-            if (gs.Features.ContainsKey(GeneFeatures.Trp) &&
-                !pair.Features.ContainsKey(GeneFeatures.Trp))
-            {
-                // Trp is extrapolated from the start of the alignment instead. For example, Trp at
+                // JInvStart is extrapolated from the start of the alignment instead. For example, JInvStart at
                 // germline position 10 with the first column at germline 4 gives 6, and it can be
                 // negative.
-                pair.Features.Add(GeneFeatures.Trp, gs.Features[GeneFeatures.Trp] -
+                pair.Features.Add(GeneFeatures.JInvStart, gs.Features[GeneFeatures.JInvStart] -
                     pair.Index[0][1]);
             }
         }

@@ -92,9 +92,9 @@ namespace ARPPLib
 
         public static void DetermineFunction(RearrangementMap<byte, byte> rMap, ARPPSummary summary)
         {
-            GeneFeatures gf1 = GeneFeatures.Extra0;
-            GeneFeatures gf2 = GeneFeatures.Extra1;
-            GeneFeatures gf3 = GeneFeatures.Extra2;
+            GeneFeatures gf1 = GeneFeatures.Cys1Start;
+            GeneFeatures gf2 = GeneFeatures.Cys2Start;
+            GeneFeatures gf3 = GeneFeatures.JInvStart;
 
             // Get V Info
             if (rMap.VPair.Features.ContainsKey(gf1))
@@ -322,11 +322,11 @@ namespace ARPPLib
 
             int cys1Position = -1;
 
-            if (rm.VPair.Features.ContainsKey(GeneFeatures.Extra1))
+            if (rm.VPair.Features.ContainsKey(GeneFeatures.Cys2Start))
             {
                 // The +2 here and the -1 on the next use place vStart one past the query position
-                // in column Extra1+1.
-                cys1Position = rm.VPair.Features[GeneFeatures.Extra1] + 2;
+                // in column Cys2Start+1.
+                cys1Position = rm.VPair.Features[GeneFeatures.Cys2Start] + 2;
             }
 
             int vStart = rm.VPair.Index[cys1Position - 1][0] + 1;
@@ -530,12 +530,12 @@ namespace ARPPLib
 
             int cys1Position = -1;
 
-            if (rm.VPair.Features.ContainsKey(GeneFeatures.Extra1))
+            if (rm.VPair.Features.ContainsKey(GeneFeatures.Cys2Start))
             {
-                cys1Position = rm.VPair.Features[GeneFeatures.Extra1] + 2;
+                cys1Position = rm.VPair.Features[GeneFeatures.Cys2Start] + 2;
             }
 
-            // vStart uses the same Extra1 position as the byte overload, so the D and J padding
+            // vStart uses the same Cys2Start position as the byte overload, so the D and J padding
             // below matches that layout.
             int vStart = rm.VPair.Index[cys1Position - 1][0] + 1;
             // D gene

@@ -89,10 +89,10 @@ namespace ARPPLib
                     if (!gsInfo.FeaturesList.ContainsKey(sequence.Name))
                         throw new KeyNotFoundException("No features for "+sequence.Name+" were found.");
                     gs.Features = gsInfo.FeaturesList[sequence.Name];
-                    // CDREnd is the last index of the unpadded sequence and AnchorStart is 0, so
+                    // Last is the last index of the unpadded sequence and First is 0, so
                     // both are set before any P-nucleotide shift.
-                    gs.Features.Add(GeneFeatures.CDREnd, sequence.Seq.Length - 1);
-                    gs.Features.Add(GeneFeatures.AnchorStart, 0);
+                    gs.Features.Add(GeneFeatures.Last, sequence.Seq.Length - 1);
+                    gs.Features.Add(GeneFeatures.First, 0);
                     if (!gsInfo.CompletenessList.ContainsKey(sequence.Name))
                         throw new KeyNotFoundException("No end completeness statuses for " + sequence.Name + " were found.");
                     gs.Complete = gsInfo.CompletenessList[sequence.Name];
@@ -105,7 +105,7 @@ namespace ARPPLib
                     {
                         // This break ends the whole loop, not just this sequence, so later
                         // sequences are skipped without any error.
-                        if (!gs.Features.ContainsKey(GeneFeatures.ConservedC))
+                        if (!gs.Features.ContainsKey(GeneFeatures.Cys2Start))
                             break;
                         // Reassigns the same completeness dictionary already set above.
                         gs.Complete = gsInfo.CompletenessList[sequence.Name];
@@ -123,12 +123,12 @@ namespace ARPPLib
                     }
                     else if (segment == SegmentType.J) // segment = SegmentType.J
                     {
-                        if (!gs.Features.ContainsKey(GeneFeatures.ConservedF))
+                        if (!gs.Features.ContainsKey(GeneFeatures.JInvStart))
                             break;
                         if (gs.Complete[NucleicAcidEnd.ThreePrimed])
                         {
                             // J segments get their P-region on the 5' end, which pushes every
-                            // feature right by maxPRegionLength. For example ConservedF 30 becomes
+                            // feature right by maxPRegionLength. For example JInvStart 30 becomes
                             // 36.
                             appendPNucleotides(ref sequence.Seq, NucleicAcidEnd.FivePrimed);
                             gs.PRegionLength = maxPRegionLength;
@@ -137,11 +137,11 @@ namespace ARPPLib
                     }
                     else
                     {
-                        // D segments get P-regions on both ends; CDREnd is taken before padding,
+                        // D segments get P-regions on both ends; Last is taken before padding,
                         // so after the shift it points to the last original base.
                         gs.Features = new Dictionary<GeneFeatures, int>();
-                        gs.Features.Add(GeneFeatures.CDREnd, sequence.Seq.Length - 1);
-                        gs.Features.Add(GeneFeatures.AnchorStart, 0);
+                        gs.Features.Add(GeneFeatures.Last, sequence.Seq.Length - 1);
+                        gs.Features.Add(GeneFeatures.First, 0);
                         appendPNucleotides(ref sequence.Seq, NucleicAcidEnd.ThreePrimed);
                         gs.PRegionLength = maxPRegionLength;
                         appendPNucleotides(ref sequence.Seq, NucleicAcidEnd.FivePrimed);
@@ -421,25 +421,25 @@ namespace ARPPLib
 
             if (segmentType == SegmentType.V)
             {
-                // The uniform range is every index after ConservedC, with positions counted back
-                // from CDREnd. For example, length 300 and ConservedC 290 give 9 points.
-                // ConservedC must lie before the last index or the rate divides by zero.
-                double rate = 1.0 / (geneSegment.Pn.Seq.Length-geneSegment.Features[GeneFeatures.ConservedC]-1) / (geneCount * alleleCount);
-                for (int i = geneSegment.Features[GeneFeatures.ConservedC]+1; i < geneSegment.Pn.Seq.Length; i++)
+                // The uniform range is every index after Cys2Start, with positions counted back
+                // from Last. For example, length 300 and Cys2Start 290 give 9 points.
+                // Cys2Start must lie before the last index or the rate divides by zero.
+                double rate = 1.0 / (geneSegment.Pn.Seq.Length-geneSegment.Features[GeneFeatures.Cys2Start]-1) / (geneCount * alleleCount);
+                for (int i = geneSegment.Features[GeneFeatures.Cys2Start]+1; i < geneSegment.Pn.Seq.Length; i++)
                 {
-                    int position = geneSegment.Features[GeneFeatures.CDREnd] - i;
+                    int position = geneSegment.Features[GeneFeatures.Last] - i;
                     posPMF.Add(position, rate);
 
                 }
             }
             else if (segmentType == SegmentType.J)
             {
-                // The J range runs from the start up to ConservedF, exclusive. A ConservedF of 0
+                // The J range runs from the start up to JInvStart, exclusive. A JInvStart of 0
                 // yields an empty PMF and an infinite rate.
-                double rate = 1.0 / geneSegment.Features[GeneFeatures.ConservedF] / (geneCount * alleleCount);
-                for (int i = 0; i < geneSegment.Features[GeneFeatures.ConservedF]; i++)
+                double rate = 1.0 / geneSegment.Features[GeneFeatures.JInvStart] / (geneCount * alleleCount);
+                for (int i = 0; i < geneSegment.Features[GeneFeatures.JInvStart]; i++)
                 {
-                    int position = i - geneSegment.Features[GeneFeatures.AnchorStart];
+                    int position = i - geneSegment.Features[GeneFeatures.First];
                     posPMF.Add(position, rate);
                 }
             }
@@ -456,11 +456,11 @@ namespace ARPPLib
             double rate = 2.0 / ((geneSegment.Pn.Seq.Length-minD)*(geneSegment.Pn.Seq.Length-minD + 1)) / (geneCount * alleleCount);
             for (int i = 0; i < geneSegment.Pn.Seq.Length-minD; i++)
             {
-                int start = i - geneSegment.Features[GeneFeatures.AnchorStart]; 
+                int start = i - geneSegment.Features[GeneFeatures.First]; 
                 posPMF.Add(start, new Dictionary<int, double>());
                 for (int j = i + minD; j < geneSegment.Pn.Seq.Length; j++)
                 {
-                    int end = geneSegment.Features[GeneFeatures.CDREnd] - j;
+                    int end = geneSegment.Features[GeneFeatures.Last] - j;
                     posPMF[start].Add(end, rate);
                 }
             }

@@ -241,7 +241,7 @@ namespace ARPPLib
             }
 
             // This should never happen, but if it does, it won't crash the parse
-            if (!vScores.TopItem.PolynucleotidePair.Features.ContainsKey(GeneFeatures.C_1_IndexInAlignment))
+            if (!vScores.TopItem.PolynucleotidePair.Features.ContainsKey(GeneFeatures.Cys2Start))
             {
                 vScores.Purge(vDeltaThreshold);
                 ans.VScores = vScores;
@@ -257,14 +257,14 @@ namespace ARPPLib
             // directly. Otherwise it is extrapolated one-to-one from the last aligned pair; for
             // example, index 300 with 290 columns whose last query position is 280 gives 300 + 280
             // - 289 = 291.
-            if (vScores.TopItem.PolynucleotidePair.Features[GeneFeatures.C_1_IndexInAlignment] < vScores.TopItem.PolynucleotidePair.Index.Length
-                                && vScores.TopItem.PolynucleotidePair.Features[GeneFeatures.C_1_IndexInAlignment] > -1)
+            if (vScores.TopItem.PolynucleotidePair.Features[GeneFeatures.Cys2Start] < vScores.TopItem.PolynucleotidePair.Index.Length
+                                && vScores.TopItem.PolynucleotidePair.Features[GeneFeatures.Cys2Start] > -1)
             {
-                cys1Pos = vScores.TopItem.PolynucleotidePair.Index[vScores.TopItem.PolynucleotidePair.Features[GeneFeatures.C_1_IndexInAlignment]][0];
+                cys1Pos = vScores.TopItem.PolynucleotidePair.Index[vScores.TopItem.PolynucleotidePair.Features[GeneFeatures.Cys2Start]][0];
             }
             else
             {
-                cys1Pos = vScores.TopItem.PolynucleotidePair.Features[GeneFeatures.C_1_IndexInAlignment]
+                cys1Pos = vScores.TopItem.PolynucleotidePair.Features[GeneFeatures.Cys2Start]
                                 + vScores.TopItem.PolynucleotidePair.Index.Last()[0] - (vScores.TopItem.PolynucleotidePair.Index.Length - 1);
             }
             
@@ -289,7 +289,7 @@ namespace ARPPLib
 
             // cys2Pos is an alignment column, not a query position; it marks the column two past
             // the cysteine, where the V score is read as Q1.
-            cys2Pos = vScores.TopItem.PolynucleotidePair.Features[GeneFeatures.C_1_IndexInAlignment] + 2;
+            cys2Pos = vScores.TopItem.PolynucleotidePair.Features[GeneFeatures.Cys2Start] + 2;
 
 
 
@@ -376,10 +376,10 @@ namespace ARPPLib
             ScoreKeeper<QueryGermlineGenePair<T, byte>>_dScores = new ScoreKeeper<QueryGermlineGenePair<T, byte>>();
             int jStartPosition;
             bool IndexWasFeatureDerived = true;
-            // If the J top hit has no rearrangement feature, the last aligned column is used
+            // If the J top hit has no JInvStart feature, the last aligned column is used
             // instead, and no CDR3 is reported.
-            if (jScores.TopItem.PolynucleotidePair.Features.ContainsKey(GeneFeatures.FivePrimeRearrangedNucleotide))
-                jStartPosition = jScores.TopItem.PolynucleotidePair.Features[GeneFeatures.FivePrimeRearrangedNucleotide];
+            if (jScores.TopItem.PolynucleotidePair.Features.ContainsKey(GeneFeatures.JInvStart))
+                jStartPosition = jScores.TopItem.PolynucleotidePair.Features[GeneFeatures.JInvStart];
             else
             {
                 jStartPosition = jScores.TopItem.PolynucleotidePair.Index.Length - 1;
@@ -489,10 +489,10 @@ namespace ARPPLib
                         // Extends out the extendible parts of the d alignment
                         ParseEngine<T>.ExtendScoresRight(comparer, _dScores[i].Item.PolynucleotidePair);
                         ParseEngine<T>.ExtendScoresLeft(comparer, _dScores[i].Item.PolynucleotidePair);
-                        // D candidates lacking a non-negative C_2 index after extension are
+                        // D candidates lacking a non-negative Last index after extension are
                         // dropped.
-                        if (!_dScores[i].Item.PolynucleotidePair.Features.ContainsKey(GeneFeatures.C_2_IndexInAlignment)
-                                || _dScores[i].Item.PolynucleotidePair.Features[GeneFeatures.C_2_IndexInAlignment] < 0)
+                        if (!_dScores[i].Item.PolynucleotidePair.Features.ContainsKey(GeneFeatures.Last)
+                                || _dScores[i].Item.PolynucleotidePair.Features[GeneFeatures.Last] < 0)
                             Bads.Add(i);
 
                     }

@@ -34,9 +34,9 @@ namespace ARPPLib
                 parsedAlignment.DGene = null;
             
             int offset = -1;
-            if (rMap.VPair.Features.ContainsKey (GeneFeatures.CDR3))
-                offset = rMap.VPair.Features [GeneFeatures.CDR3] + 2;
-            // Needs the CDR3 feature: without it offset stays -1 and Index[-2] throws. D and J
+            if (rMap.VPair.Features.ContainsKey (GeneFeatures.Cys2Start))
+                offset = rMap.VPair.Features [GeneFeatures.Cys2Start] + 2;
+            // Needs the Cys2Start feature: without it offset stays -1 and Index[-2] throws. D and J
             // positions are shifted by this query position.
             int firstNucleotide = rMap.VPair.Index [offset - 1] [0] + 1; //Index of first Aminoacid after CDR3
             
@@ -97,8 +97,8 @@ namespace ARPPLib
             // Same CDR3 requirement as the map overload: a missing feature makes the index below
             // go out of range.
             int offset = -1;
-            if (vPair.Features.ContainsKey(GeneFeatures.CDR3))
-                offset = vPair.Features[GeneFeatures.CDR3] + 2;
+            if (vPair.Features.ContainsKey(GeneFeatures.Cys2Start))
+                offset = vPair.Features[GeneFeatures.Cys2Start] + 2;
             int firstNucleotide = vPair.Index[offset - 1][0] + 1; //Index of first Aminoacid after CDR3
 
             ParsedARAlignment<T, U> parsedAlignment = new ParsedARAlignment<T, U>();

@@ -330,7 +330,7 @@ namespace ARPPLib
         }
 
         /// <summary>
-        /// Keeps V through CDREnd + 3, then VDN, then J from its conserved position onward. There
+        /// Keeps V through Last + 3, then VDN, then J from its conserved position onward. There
         /// is no D segment and no DJN.
         /// </summary>
         public char[] MakeCharSequenceWithCDR3(RearrangementParameters pars)
@@ -338,14 +338,14 @@ namespace ARPPLib
             List<byte> seq = new List<byte>();
 
             int start = 0;
-            int end = GeneSegmentLibraries[SegmentType.V].GetGeneSegment(pars.VGeneSegmentName).Features[GeneFeatures.CDREnd] + 3;
+            int end = GeneSegmentLibraries[SegmentType.V].GetGeneSegment(pars.VGeneSegmentName).Features[GeneFeatures.Last] + 3;
 
             seq.AddRange(sequences[pars.VGeneSegmentName].Pn.Subsequence(start, end));
 
             
             seq.AddRange(Converter.ToBytes(pars.VDN));
 
-            start = GeneSegmentLibraries[SegmentType.J].GetGeneSegment(pars.JGeneSegmentName).Features[GeneFeatures.JConservedFrom];
+            start = GeneSegmentLibraries[SegmentType.J].GetGeneSegment(pars.JGeneSegmentName).Features[GeneFeatures.JInvStart];
             end = sequences[pars.JGeneSegmentName].Pn.Seq.Length - 1;
             seq.AddRange(sequences[pars.JGeneSegmentName].Pn.Subsequence(start, end));
             return Converter.ToChars(seq.ToArray());
@@ -356,14 +356,14 @@ namespace ARPPLib
             List<byte> seq = new List<byte>();
 
             int start = 0;
-            int end = GeneSegmentLibraries[SegmentType.V].GetGeneSegment(pars.VGeneSegmentName).Features[GeneFeatures.CDREnd] + 2;
+            int end = GeneSegmentLibraries[SegmentType.V].GetGeneSegment(pars.VGeneSegmentName).Features[GeneFeatures.Last] + 2;
 
             seq.AddRange(sequences[pars.VGeneSegmentName].Pn.Subsequence(start, end));
 
 
             seq.AddRange(Converter.ToBytes(pars.VDN));
 
-            start = GeneSegmentLibraries[SegmentType.J].GetGeneSegment(pars.JGeneSegmentName).Features[GeneFeatures.JConservedFrom];
+            start = GeneSegmentLibraries[SegmentType.J].GetGeneSegment(pars.JGeneSegmentName).Features[GeneFeatures.JInvStart];
             end = sequences[pars.JGeneSegmentName].Pn.Seq.Length - 1;
             seq.AddRange(sequences[pars.JGeneSegmentName].Pn.Subsequence(start, end));
             return seq.ToArray();

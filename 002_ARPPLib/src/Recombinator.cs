@@ -46,10 +46,10 @@ namespace ARPPLib
             double nNucleotideScore)
         {
             // All later positions are measured from the V segment's CDR3 start. Without a V pair,
-            // a CDR3Start feature or any aligned positions, no layout can be placed, so the method
+            // a Cys2Start feature or any aligned positions, no layout can be placed, so the method
             // returns before touching LogLikelihoods.
             if (vPair == null) return;
-            if (!vPair.PolynucleotidePair.Features.ContainsKey(GeneFeatures.CDR3Start)) { return; }
+            if (!vPair.PolynucleotidePair.Features.ContainsKey(GeneFeatures.Cys2Start)) { return; }
             if (vPair.PolynucleotidePair.Index.Length == 0) { return; }
 
             var rearangementParameters = new RearrangementParameters
@@ -70,12 +70,12 @@ namespace ARPPLib
 
             // NDN lengths
             int nLength_stopcodon = 0;
-            // CDR3Start was already checked above, so the else branch only guards against the
+            // Cys2Start was already checked above, so the else branch only guards against the
             // dictionary changing. The stored value x stands for index x-2, which is why 2 is
             // added back.
-            if (vPair.PolynucleotidePair.Features.ContainsKey(GeneFeatures.CDR3Start))
+            if (vPair.PolynucleotidePair.Features.ContainsKey(GeneFeatures.Cys2Start))
             {   // Coded feature = x  represents index x-2
-                nLength_stopcodon = vPair.PolynucleotidePair.Features[GeneFeatures.CDR3Start] + 2;
+                nLength_stopcodon = vPair.PolynucleotidePair.Features[GeneFeatures.Cys2Start] + 2;
             }
             else return;
 
@@ -87,23 +87,23 @@ namespace ARPPLib
             int vCDR3Length;
             // If the CDR3 start falls inside the alignment, its query position is read directly.
             // Otherwise it is extrapolated from the last aligned entry, assuming one query base
-            // per entry. For example, with 100 entries, a last query position of 97 and CDR3Start
+            // per entry. For example, with 100 entries, a last query position of 97 and Cys2Start
             // 104: 104 + 97 - 99 + 2 = 104.
-            if (vPair.PolynucleotidePair.Features[GeneFeatures.CDR3Start] < vPair.PolynucleotidePair.Index.Length &&
-                vPair.PolynucleotidePair.Features[GeneFeatures.CDR3Start] > -1)
+            if (vPair.PolynucleotidePair.Features[GeneFeatures.Cys2Start] < vPair.PolynucleotidePair.Index.Length &&
+                vPair.PolynucleotidePair.Features[GeneFeatures.Cys2Start] > -1)
             {
                 // vCDR3Length is the offset added to every D and J query index below, so that they
                 // can be compared with vIndex on the same axis.
-                vCDR3Length = vPair.PolynucleotidePair.Index[vPair.PolynucleotidePair.Features[GeneFeatures.CDR3Start]][0] + 2;
+                vCDR3Length = vPair.PolynucleotidePair.Index[vPair.PolynucleotidePair.Features[GeneFeatures.Cys2Start]][0] + 2;
             }
             else
             {
-                vCDR3Length = vPair.PolynucleotidePair.Features[GeneFeatures.CDR3Start] +
+                vCDR3Length = vPair.PolynucleotidePair.Features[GeneFeatures.Cys2Start] +
                                 vPair.PolynucleotidePair.Index.Last()[0] -
                                     (vPair.PolynucleotidePair.Index.Length - 1) + 2;
             }
 
-            // Each vScoreii is a candidate last base kept from V. The scan starts at CDR3Start+1
+            // Each vScoreii is a candidate last base kept from V. The scan starts at Cys2Start+1
             // (nLength_stopcodon-1), so V is never cut before the CDR3 start codon. Score and
             // Index are indexed together and are assumed to have the same length.
             for (int vScoreii = nLength_stopcodon - 1; vScoreii < vPair.PolynucleotidePair.Score.Length; vScoreii++)
@@ -117,21 +117,21 @@ namespace ARPPLib
                     var vScore = vPair.PolynucleotidePair.Score[vScoreii];
 
                     // V Region Trimming
-                    if (vPair.PolynucleotidePair.Features[GeneFeatures.Cys] < vPair.PolynucleotidePair.Index.Length)
+                    if (vPair.PolynucleotidePair.Features[GeneFeatures.Last] < vPair.PolynucleotidePair.Index.Length)
                     {
-                        // RV is the number of germline bases between the cut point and the Cys
+                        // RV is the number of germline bases between the cut point and the Last
                         // marker, that is, how much of V is trimmed.
-                        rearangementParameters.RV = vPair.PolynucleotidePair.Index[vPair.PolynucleotidePair.Features[GeneFeatures.Cys]][1] -
+                        rearangementParameters.RV = vPair.PolynucleotidePair.Index[vPair.PolynucleotidePair.Features[GeneFeatures.Last]][1] -
                             vPair.PolynucleotidePair.Index[vScoreii][1];
                     }
                     else
                     {
-                        // The Cys marker lies past the last alignment entry, so its germline
+                        // The Last marker lies past the last alignment entry, so its germline
                         // position is extrapolated one base per entry. For example, with 100
-                        // entries, a last germline position of 95 and Cys 102: 95 + 102 - 100 + 1
+                        // entries, a last germline position of 95 and Last 102: 95 + 102 - 100 + 1
                         // = 98, and the cut point's germline position is subtracted from that.
                         rearangementParameters.RV = vPair.PolynucleotidePair.Index[vPair.PolynucleotidePair.Index.Length - 1][1] +
-                            vPair.PolynucleotidePair.Features[GeneFeatures.Cys] -
+                            vPair.PolynucleotidePair.Features[GeneFeatures.Last] -
                             vPair.PolynucleotidePair.Index.Length + 1 - vPair.PolynucleotidePair.Index[vScoreii][1];
                     }
 
@@ -144,10 +144,10 @@ namespace ARPPLib
                         // This is the length of an unmutated J segment.
                         int jLength = jPair.PolynucleotidePair.Index.Length;
 
-                        // If J carries a Trpf feature, J start points are searched only before
+                        // If J carries a JInvStart feature, J start points are searched only before
                         // that marker, so J is never trimmed past it.
-                        if (jPair.PolynucleotidePair.Features.ContainsKey(GeneFeatures.Trpf))
-                            jLength = jPair.PolynucleotidePair.Features[GeneFeatures.Trpf];
+                        if (jPair.PolynucleotidePair.Features.ContainsKey(GeneFeatures.JInvStart))
+                            jLength = jPair.PolynucleotidePair.Features[GeneFeatures.JInvStart];
 
                         // jj starts at 1 because jScore reads Score[jj-1]. That read needs an
                         // index of 0 or more.
@@ -214,18 +214,18 @@ namespace ARPPLib
                                                             // RD1 is the 5' D trimming, measured from the end of
                                                             // the P region, in the same way as RJ.
                                                             rearangementParameters.RD1 = dPair.PolynucleotidePair.Index[dScoreii][1] - dPair.GermlineGene.PRegionLength;
-                                                            // If the Cys marker of D lies inside the alignment,
+                                                            // If the Last marker of D lies inside the alignment,
                                                             // RD2 is read directly. Otherwise it is extrapolated
                                                             // one germline base per entry, in the same way as
                                                             // RV.
-                                                            if (dPair.PolynucleotidePair.Index.Length > dPair.PolynucleotidePair.Features[GeneFeatures.Cys] && dPair.PolynucleotidePair.Features[GeneFeatures.Cys] > -1)
+                                                            if (dPair.PolynucleotidePair.Index.Length > dPair.PolynucleotidePair.Features[GeneFeatures.Last] && dPair.PolynucleotidePair.Features[GeneFeatures.Last] > -1)
                                                             {
-                                                                rearangementParameters.RD2 = dPair.PolynucleotidePair.Index[dPair.PolynucleotidePair.Features[GeneFeatures.Cys]][1] - dPair.PolynucleotidePair.Index[dEndii][1];
+                                                                rearangementParameters.RD2 = dPair.PolynucleotidePair.Index[dPair.PolynucleotidePair.Features[GeneFeatures.Last]][1] - dPair.PolynucleotidePair.Index[dEndii][1];
                                                             }
                                                             else
                                                             {
                                                                 rearangementParameters.RD2 = dPair.PolynucleotidePair.Index[dPair.PolynucleotidePair.Index.Length - 1][1] +
-                                                                    (dPair.PolynucleotidePair.Features[GeneFeatures.Cys] - dPair.PolynucleotidePair.Index.Length + 1) -
+                                                                    (dPair.PolynucleotidePair.Features[GeneFeatures.Last] - dPair.PolynucleotidePair.Index.Length + 1) -
                                                                     dPair.PolynucleotidePair.Index[dEndii][1];
                                                             }
                                                             // nDJN is the number of query bases strictly between
@@ -316,7 +316,7 @@ namespace ARPPLib
                                             rearangementParameters.RD1 = dScoreii - (dPair.GermlineGene.PRegionLength - 1);
 
                                             // R2 is nibbled according to current index
-                                            rearangementParameters.RD2 = dPair.PolynucleotidePair.Features[GeneFeatures.Cys] - dEndii;
+                                            rearangementParameters.RD2 = dPair.PolynucleotidePair.Features[GeneFeatures.Last] - dEndii;
 
                                             // With no J, the bases after the D end, up to the
                                             // query's end, count as DJ insertions.
@@ -466,21 +466,21 @@ namespace ARPPLib
 
             // Unlike the flat-charge overload, this one returns only after the segment names have
             // been set. It does not check for an empty Index or a CDR3 start below 1.
-            if (!vPair.PolynucleotidePair.Features.ContainsKey(GeneFeatures.CDR3Start)) { return; }
+            if (!vPair.PolynucleotidePair.Features.ContainsKey(GeneFeatures.Cys2Start)) { return; }
 
             // NDN lengths
             // Coded feature = x  represents index x-2
-            int nLength_stopcodon = vPair.PolynucleotidePair.Features[GeneFeatures.CDR3Start] + 2;
+            int nLength_stopcodon = vPair.PolynucleotidePair.Features[GeneFeatures.Cys2Start] + 2;
 
             // This gives characteristic length for unmutated V segments based on CDR3-start codon (in J)
             int vCDR3Length;
-            if (vPair.PolynucleotidePair.Features[GeneFeatures.CDR3Start] < vPair.PolynucleotidePair.Index.Length)
+            if (vPair.PolynucleotidePair.Features[GeneFeatures.Cys2Start] < vPair.PolynucleotidePair.Index.Length)
             {
-                vCDR3Length = vPair.PolynucleotidePair.Index[vPair.PolynucleotidePair.Features[GeneFeatures.CDR3Start]][0] + 2;
+                vCDR3Length = vPair.PolynucleotidePair.Index[vPair.PolynucleotidePair.Features[GeneFeatures.Cys2Start]][0] + 2;
             }
             else
             {
-                vCDR3Length = vPair.PolynucleotidePair.Features[GeneFeatures.CDR3Start] +
+                vCDR3Length = vPair.PolynucleotidePair.Features[GeneFeatures.Cys2Start] +
                                 vPair.PolynucleotidePair.Index.Last()[0] -
                                     (vPair.PolynucleotidePair.Index.Length - 1) + 2;
             }
@@ -492,15 +492,15 @@ namespace ARPPLib
                     var vScore = vPair.PolynucleotidePair.Score[vScoreii];
 
                     // V Region Trimming
-                    if (vPair.PolynucleotidePair.Features[GeneFeatures.Cys] < vPair.PolynucleotidePair.Index.Length)
+                    if (vPair.PolynucleotidePair.Features[GeneFeatures.Last] < vPair.PolynucleotidePair.Index.Length)
                     {
-                        rearangementParameters.RV = vPair.PolynucleotidePair.Index[vPair.PolynucleotidePair.Features[GeneFeatures.Cys]][1] -
+                        rearangementParameters.RV = vPair.PolynucleotidePair.Index[vPair.PolynucleotidePair.Features[GeneFeatures.Last]][1] -
                             vPair.PolynucleotidePair.Index[vScoreii][1];
                     }
                     else
                     {
                         rearangementParameters.RV = vPair.PolynucleotidePair.Index[vPair.PolynucleotidePair.Index.Length - 1][1] +
-                            vPair.PolynucleotidePair.Features[GeneFeatures.Cys] -
+                            vPair.PolynucleotidePair.Features[GeneFeatures.Last] -
                             vPair.PolynucleotidePair.Index.Length + 1 - vPair.PolynucleotidePair.Index[vScoreii][1];
                     }
 
@@ -513,8 +513,8 @@ namespace ARPPLib
                         // This is the length of an unmutated J segment.
                         int jLength = jPair.PolynucleotidePair.Index.Length;
 
-                        if (jPair.PolynucleotidePair.Features.ContainsKey(GeneFeatures.Trpf))
-                            jLength = jPair.PolynucleotidePair.Features[GeneFeatures.Trpf];
+                        if (jPair.PolynucleotidePair.Features.ContainsKey(GeneFeatures.JInvStart))
+                            jLength = jPair.PolynucleotidePair.Features[GeneFeatures.JInvStart];
 
                         for (int jj = 1; jj < jLength; jj++)
                         {
@@ -568,14 +568,14 @@ namespace ARPPLib
                                                             int dEndIndex = dPair.PolynucleotidePair.Index[dEndii][0] + vCDR3Length;
 
                                                             rearangementParameters.RD1 = dPair.PolynucleotidePair.Index[dScoreii][1] - dPair.GermlineGene.PRegionLength;
-                                                            if (dPair.PolynucleotidePair.Index.Length > dPair.PolynucleotidePair.Features[GeneFeatures.Cys])
+                                                            if (dPair.PolynucleotidePair.Index.Length > dPair.PolynucleotidePair.Features[GeneFeatures.Last])
                                                             {
-                                                                rearangementParameters.RD2 = dPair.PolynucleotidePair.Index[dPair.PolynucleotidePair.Features[GeneFeatures.Cys]][1] - dPair.PolynucleotidePair.Index[dEndii][1];
+                                                                rearangementParameters.RD2 = dPair.PolynucleotidePair.Index[dPair.PolynucleotidePair.Features[GeneFeatures.Last]][1] - dPair.PolynucleotidePair.Index[dEndii][1];
                                                             }
                                                             else
                                                             {
                                                                 rearangementParameters.RD2 = dPair.PolynucleotidePair.Index[dPair.PolynucleotidePair.Index.Length - 1][1] +
-                                                                    (dPair.PolynucleotidePair.Features[GeneFeatures.Cys] - dPair.PolynucleotidePair.Index.Length + 1) -
+                                                                    (dPair.PolynucleotidePair.Features[GeneFeatures.Last] - dPair.PolynucleotidePair.Index.Length + 1) -
                                                                     dPair.PolynucleotidePair.Index[dEndii][1];
                                                             }
                                                             rearangementParameters.nDJN = jIndex - dEndIndex - 1;
@@ -671,7 +671,7 @@ namespace ARPPLib
                                             rearangementParameters.RD1 = dScoreii - (dPair.GermlineGene.PRegionLength - 1);
 
                                             // R2 is nibbled according to current index
-                                            rearangementParameters.RD2 = dPair.PolynucleotidePair.Features[GeneFeatures.Cys] - dEndii;
+                                            rearangementParameters.RD2 = dPair.PolynucleotidePair.Features[GeneFeatures.Last] - dEndii;
 
                                             rearangementParameters.nDJN = vPair.Query.Seq.Length - 1 - dEndIndex - 1;
                                             if (rearangementParameters.nDJN >= 0)
@@ -749,21 +749,21 @@ namespace ARPPLib
             else
                 rearangementParameters.JGeneSegmentName = "No J";
 
-            if (!vPair.PolynucleotidePair.Features.ContainsKey(GeneFeatures.CDR3Start)) { return; }
+            if (!vPair.PolynucleotidePair.Features.ContainsKey(GeneFeatures.Cys2Start)) { return; }
 
             // NDN lengths
             // Coded feature = x  represents index x-2
-            int nLength_stopcodon = vPair.PolynucleotidePair.Features[GeneFeatures.CDR3Start] + 2;
+            int nLength_stopcodon = vPair.PolynucleotidePair.Features[GeneFeatures.Cys2Start] + 2;
 
             // This gives characteristic length for unmutated V segments based on CDR3-start codon (in J)
             int vCDR3Length;
-            if (vPair.PolynucleotidePair.Features[GeneFeatures.CDR3Start] < vPair.PolynucleotidePair.Index.Length)
+            if (vPair.PolynucleotidePair.Features[GeneFeatures.Cys2Start] < vPair.PolynucleotidePair.Index.Length)
             {
-                vCDR3Length = vPair.PolynucleotidePair.Index[vPair.PolynucleotidePair.Features[GeneFeatures.CDR3Start]][0] + 2;
+                vCDR3Length = vPair.PolynucleotidePair.Index[vPair.PolynucleotidePair.Features[GeneFeatures.Cys2Start]][0] + 2;
             }
             else
             {
-                vCDR3Length = vPair.PolynucleotidePair.Features[GeneFeatures.CDR3Start] +
+                vCDR3Length = vPair.PolynucleotidePair.Features[GeneFeatures.Cys2Start] +
                                 vPair.PolynucleotidePair.Index.Last()[0] -
                                     (vPair.PolynucleotidePair.Index.Length - 1) + 2;
             }
@@ -775,15 +775,15 @@ namespace ARPPLib
                     var vScore = vPair.PolynucleotidePair.Score[vScoreii];
 
                     // V Region Trimming
-                    if (vPair.PolynucleotidePair.Features[GeneFeatures.Cys] < vPair.PolynucleotidePair.Index.Length)
+                    if (vPair.PolynucleotidePair.Features[GeneFeatures.Last] < vPair.PolynucleotidePair.Index.Length)
                     {
-                        rearangementParameters.RV = vPair.PolynucleotidePair.Index[vPair.PolynucleotidePair.Features[GeneFeatures.Cys]][1] -
+                        rearangementParameters.RV = vPair.PolynucleotidePair.Index[vPair.PolynucleotidePair.Features[GeneFeatures.Last]][1] -
                             vPair.PolynucleotidePair.Index[vScoreii][1];
                     }
                     else
                     {
                         rearangementParameters.RV = vPair.PolynucleotidePair.Index[vPair.PolynucleotidePair.Index.Length - 1][1] +
-                            vPair.PolynucleotidePair.Features[GeneFeatures.Cys] -
+                            vPair.PolynucleotidePair.Features[GeneFeatures.Last] -
                             vPair.PolynucleotidePair.Index.Length + 1 - vPair.PolynucleotidePair.Index[vScoreii][1];
                     }
 
@@ -796,8 +796,8 @@ namespace ARPPLib
                         // This is the length of an unmutated J segment.
                         int jLength = jPair.PolynucleotidePair.Index.Length;
 
-                        if (jPair.PolynucleotidePair.Features.ContainsKey(GeneFeatures.Trpf))
-                            jLength = jPair.PolynucleotidePair.Features[GeneFeatures.Trpf];
+                        if (jPair.PolynucleotidePair.Features.ContainsKey(GeneFeatures.JInvStart))
+                            jLength = jPair.PolynucleotidePair.Features[GeneFeatures.JInvStart];
 
                         for (int jj = 1; jj < jLength; jj++)
                         {
@@ -841,14 +841,14 @@ namespace ARPPLib
                                                             int dEndIndex = dPair.PolynucleotidePair.Index[dEndii][0] + vCDR3Length;
 
                                                             rearangementParameters.RD1 = dPair.PolynucleotidePair.Index[dScoreii][1] - dPair.GermlineGene.PRegionLength;
-                                                            if (dPair.PolynucleotidePair.Index.Length > dPair.PolynucleotidePair.Features[GeneFeatures.Cys])
+                                                            if (dPair.PolynucleotidePair.Index.Length > dPair.PolynucleotidePair.Features[GeneFeatures.Last])
                                                             {
-                                                                rearangementParameters.RD2 = dPair.PolynucleotidePair.Index[dPair.PolynucleotidePair.Features[GeneFeatures.Cys]][1] - dPair.PolynucleotidePair.Index[dEndii][1];
+                                                                rearangementParameters.RD2 = dPair.PolynucleotidePair.Index[dPair.PolynucleotidePair.Features[GeneFeatures.Last]][1] - dPair.PolynucleotidePair.Index[dEndii][1];
                                                             }
                                                             else
                                                             {
                                                                 rearangementParameters.RD2 = dPair.PolynucleotidePair.Index[dPair.PolynucleotidePair.Index.Length - 1][1] +
-                                                                    (dPair.PolynucleotidePair.Features[GeneFeatures.Cys] - dPair.PolynucleotidePair.Index.Length + 1) -
+                                                                    (dPair.PolynucleotidePair.Features[GeneFeatures.Last] - dPair.PolynucleotidePair.Index.Length + 1) -
                                                                     dPair.PolynucleotidePair.Index[dEndii][1];
                                                             }
                                                             rearangementParameters.nDJN = jIndex - dEndIndex - 1;
@@ -936,7 +936,7 @@ namespace ARPPLib
                                             rearangementParameters.RD1 = dScoreii - (dPair.GermlineGene.PRegionLength - 1);
 
                                             // R2 is nibbled according to current index
-                                            rearangementParameters.RD2 = dPair.PolynucleotidePair.Features[GeneFeatures.Cys] - dEndii;
+                                            rearangementParameters.RD2 = dPair.PolynucleotidePair.Features[GeneFeatures.Last] - dEndii;
 
                                             rearangementParameters.nDJN = vPair.Query.Seq.Length - 1 - dEndIndex - 1;
                                             if (rearangementParameters.nDJN >= 0)

@@ -21,22 +21,6 @@ namespace MMLib3
         FirstMatch,
         LastMatch,
         ScoreExtensionRight,
-        ScoreExtensionLeft,
-        AnchorStart,
-        CDREnd,
-        ConservedC,
-        ConservedF,
-        Cys,
-        Trp,
-        Trpf,
-        CDR3,
-        JEnds,
-        JConservedFrom,
-        C_1_IndexInAlignment,
-        C_2_IndexInAlignment,
-        FivePrimeRearrangedNucleotide,
-        Extra0,
-        Extra1,
-        Extra2
+        ScoreExtensionLeft
     }
 }

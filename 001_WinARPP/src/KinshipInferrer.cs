@@ -7,6 +7,7 @@ using MMLib3;
 using System.Diagnostics;
 using TBKMath;
 using System.Windows;
+using System.Windows.Threading;
 using RallaRio;
 
 namespace WinARPP
@@ -19,6 +20,7 @@ namespace WinARPP
 
         ParallelWorkManager<string, HashSet<string>> manager;
         ProgressWindow pw;
+        DispatcherFrame frame;
 
         public KinshipInferrer(RunInfo ri, bool useMultipleSequenceAlignment, bool quickTree)
         {
@@ -303,9 +305,14 @@ namespace WinARPP
             pw.canvas.Width = manager.PPI.Width;
             pw.Show();
 
-            // Results arrive through AllWorkCompleted, which only reports a count, so sp is
-            // returned empty and failed is never filled here.
+            // AllWorkCompleted ends the nested frame, which keeps the window's dispatcher running the
+            // progress bars until every block is done; failed is never filled here.
+            frame = new DispatcherFrame();
             manager.Go();
+            if (prepartition.Blocks.Count > 0)
+                Dispatcher.PushFrame(frame);
+            foreach (HashSet<string> b in manager.AggregatedResults)
+                sp.AddBlock(b);
             
             if (failed.Count > 0)
             {
@@ -325,6 +332,7 @@ namespace WinARPP
             // The handler runs on a worker thread, so the text box is updated through its
             // dispatcher.
             this.pw.textBox1.Dispatcher.BeginInvoke((Action)(() => { this.pw.textBox1.Text = String.Format("Done. There are {0} entries in the aggregated results.", results.Count); }));
+            frame.Continue = false;
         }
 
         public Semipartition<string> PartitionSemipartition(Semipartition<string> prepartition, PolynucleotideCollection<char> polynucleotides, PMFOnRearrangementParameters RPPrior, string outputfilename)

@@ -581,7 +581,7 @@ namespace WinARPP
                         sw.Flush();
                     }
                     disjointSemipartition = ki.PartitionSemipartition(mergedPrepartition, pb.HeavyChains, pb.KappaChains, pb.LambdaChains, pb.HeavyRPPrior, pb.KappaRPPrior, pb.LambdaRPPrior, resultsPath);
-                    t = mergedPrepartition.Decompose();
+                    t = disjointSemipartition.Decompose();
                     disjointPartition = Partition<string>.Join(disjointPartition, t.Item2);
                 }
             }
@@ -605,7 +605,7 @@ namespace WinARPP
                         sw.Flush();
                     }
                     disjointSemipartition = ki.PartitionSemipartition(mergedPrepartition, pb.Polynucleotides, pb.RPPrior, resultsPath);
-                    t = mergedPrepartition.Decompose();
+                    t = disjointSemipartition.Decompose();
                     disjointPartition = Partition<string>.Join(disjointPartition, t.Item2);
                 }
             }

@@ -167,13 +167,14 @@ namespace WinARPP
         }
 
         /// <summary>
-        /// Column 0 holds the member name and column 1 the integer metaclan number. A name listed
-        /// under several numbers joins each of those metaclans.
+        /// Row 0 is the header of Metaclans.txt; below it column 0 holds the member name and column
+        /// 1 the integer metaclan number. A name listed under several numbers joins each of those
+        /// metaclans.
         /// </summary>
         public static Dictionary<int, List<string>> ReadMetaclans(Table table)
         {
             Dictionary<int, List<string>> metaclans = new Dictionary<int, List<string>>();
-            for (int i = 0; i < table.NRows; ++i)
+            for (int i = 1; i < table.NRows; ++i)
             {
                 int mcnum = int.Parse(table.Data[i, 1]);
                 if (!metaclans.ContainsKey(mcnum))

@@ -763,9 +763,8 @@ namespace WinARPP
             outputPath = Path.GetDirectoryName(dlg.FileName);
             Table t = new Table(dlg.FileName);
             List<string[]> pairwiseComparisonChart = new List<string[]>();
-            // The loop starts at row 1, so the first row of CDR3Comparison.txt is treated as a
-            // header and skipped.
-            for (int i = 1; i < t.NRows; i++)
+            // CDR3Comparison.txt has no header row, so every row is a compared pair.
+            for (int i = 0; i < t.NRows; i++)
             {
                 pairwiseComparisonChart.Add(new string[] { t.Data[i, 0], t.Data[i, 1] });
             }

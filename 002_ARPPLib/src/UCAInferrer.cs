@@ -512,8 +512,6 @@ namespace ARPPLib
                     this.HNodePosteriors.Add(inputTree, newHeavyInputUCA);
                 }
                 catch (Exception e) { throw new Exception("Exception aligning clone", e); }
-                // totalMDL adds up both chains, though only this.MDL of the last chain stays
-                // visible after the method ends.
                 totalMDL = this.MDL; // both normal heavy and pseudo-chain processing score into this
                 // light
                 lInputTree = this.placeSequencesOnTree(this.newick, lMembers);
@@ -588,6 +586,7 @@ namespace ARPPLib
                 catch (Exception e) { throw new Exception("Exception aligning clone", e); }
                 totalMDL += this.MDL; // both normal heavy and pseudo-chain processing score into this
             }
+            this.MDL = totalMDL;
             // Now, having determined tree, do thorough posterior processing
             Polynucleotide<double[]> posteriorUCA;
             // The posteriors here come from trees built in whichever branch ran. posteriorUCA is

@@ -6,7 +6,7 @@ using MMLib3;
 
 namespace WinARPP
 {
-    class QuasialleleBundle
+    public class QuasialleleBundle
     {
         public PolynucleotideCollection<byte> Polynucleotides;
         private Dictionary<string, Dictionary<string, double>> distances;

@@ -158,6 +158,11 @@ namespace Tests
                 "U\tIGHV4-34*01,0.5;IGHV1-2*01,0.5;|IGHJ4*02,1;\n");
             var ki = new KinshipInferrer(runInfo(ChainType.Heavy), false, true);
             Assert.Equal(new[] { "U,X,Y", "Y,Z" }, blocks(ki.GetPrepartition(marginals)));
+
+            // Paired keys add the light genes, kappa before lambda; a read without light genes is in no block.
+            var light = ClanHelper<byte, byte>.ReadMarginalsFromString("X\tIGKV1-39*01,1;|IGKJ1*01,1;\nY\tIGKV1-39*02,1;|IGKJ1*01,1;\n");
+            var lambda = ClanHelper<byte, byte>.ReadMarginalsFromString("X\tIGLV2-14*01,1;|IGLJ1*01,1;\nZ\tIGLV2-14*01,1;|IGLJ1*01,1;\n");
+            Assert.Equal(new[] { "X,Y", "Z" }, blocks(ki.GetPrepartition(marginals, light, lambda)));
         }
 
         [Fact]

@@ -166,6 +166,25 @@ namespace Tests
         }
 
         [Fact]
+        public void F1_APairedRunOfHeavyAndLambdaChainsNeedsNoKappaFiles()
+        {
+            var ki = new KinshipInferrer(runInfo(ChainType.Heavy), false, true);
+            var heavy = ClanHelper<byte, byte>.ReadMarginalsFromString("X\tIGHV1-2*01,1;|IGHJ4*02,1;\nZ\tIGHV3-23*01,1;|IGHJ4*02,1;\n");
+            var lambda = ClanHelper<byte, byte>.ReadMarginalsFromString("X\tIGLV2-14*01,1;|IGLJ1*01,1;\nZ\tIGLV2-14*01,1;|IGLJ1*01,1;\n");
+            Semipartition<string> prepartition = ki.GetPrepartition(heavy, null, lambda);
+            Assert.Equal(new[] { "X", "Z" }, blocks(prepartition));
+
+            var h = new PolynucleotideCollection<char>();
+            var l = new PolynucleotideCollection<char>();
+            foreach (string name in new[] { "X", "Z" })
+            {
+                h.AddMember(new Polynucleotide<char>(name, "ACGT".ToCharArray()));
+                l.AddMember(new Polynucleotide<char>(name, "ACGT".ToCharArray()));
+            }
+            Assert.Equal(new[] { "X", "Z" }, blocks(ki.PartitionSemipartition(prepartition, h, null, l, null, null, null, Path.Combine(dir, "FinalPartition.txt"))));
+        }
+
+        [Fact]
         public void F1_BlocksOverThirtyAreSetAsideAndSingletonsKeptWithoutScoring()
         {
             var big = new HashSet<string>(Enumerable.Range(0, 31).Select(i => "s" + i));

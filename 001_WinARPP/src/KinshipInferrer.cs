@@ -55,7 +55,7 @@ namespace WinARPP
                 cloneBundlesHK[kp][1] = new PolynucleotideCollection<char>();//Light
                 foreach (string name in block)
                 {
-                    if (kappa.Contains(name))
+                    if (kappa != null && kappa.Contains(name))
                     {
                         // The first light chain read in a block fixes its type; later reads of the
                         // other type still join the light collection under that type.
@@ -64,7 +64,7 @@ namespace WinARPP
 
                         cloneBundlesHK[kp][1].AddMember(kappa[name]);
                     }
-                    else if (lambda.Contains(name))
+                    else if (lambda != null && lambda.Contains(name))
                     {
                         if (!lightchainTypes.ContainsKey(kp))
                             lightchainTypes.Add(kp, ChainType.Lambda);
@@ -224,14 +224,14 @@ namespace WinARPP
                 cloneBundlesHK[kp][1] = new PolynucleotideCollection<char>();//Light
                 foreach (string name in block)
                 {
-                    if (kappa.Contains(name))
+                    if (kappa != null && kappa.Contains(name))
                     {
                         if (!lightchainTypes.ContainsKey(kp))
                             lightchainTypes.Add(kp, ChainType.Kappa);
 
                         cloneBundlesHK[kp][1].AddMember(kappa[name]);
                     }
-                    else if (lambda.Contains(name))
+                    else if (lambda != null && lambda.Contains(name))
                     {
                         if (!lightchainTypes.ContainsKey(kp))
                             lightchainTypes.Add(kp, ChainType.Lambda);
@@ -489,7 +489,7 @@ namespace WinARPP
                 Dictionary<string, double> jscoresK = new Dictionary<string, double>();
                 // Kappa is checked first, so a read with both kappa and lambda marginals is keyed
                 // on its kappa genes only.
-                if (kMarginals.ContainsKey(kvp.Key))
+                if (kMarginals != null && kMarginals.ContainsKey(kvp.Key))
                 {
                     foreach (KeyValuePair<string, double> item in kMarginals[kvp.Key].VMarginals)
                     {
@@ -510,7 +510,7 @@ namespace WinARPP
                     }
 
                 }
-                else if (lMarginals.ContainsKey(kvp.Key))
+                else if (lMarginals != null && lMarginals.ContainsKey(kvp.Key))
                 {
                     foreach (KeyValuePair<string, double> item in lMarginals[kvp.Key].VMarginals)
                     {

@@ -161,13 +161,20 @@ namespace RallaRio
                                            WorkCompletedEventArgs<U> p) // event arguments
         {
             // AggregatedResults is created in Go, so this handler only works after Go has run.
+            int thisPacketNumber = -1;
             lock (this.AggregatedResults)
             {
                 // move data to the localized storage area
                 this.AggregatedResults.AddRange(p.Results);
+                // The next packet is claimed, or the thread retires, under the lock, so no two
+                // threads take the same packet and only the last one to retire sees 0.
+                if (nextPacketNumber < numPackets)
+                    thisPacketNumber = nextPacketNumber++;
+                else
+                    nActiveWorkers--;
 
                 // if this is the last thread firing an event, decrement tally and return all results
-                if (nActiveWorkers == 1 && nextPacketNumber >= numPackets)  // last thread finishing decrements activeWorkers to 0
+                if (nActiveWorkers == 0)  // last thread finishing decrements activeWorkers to 0
                 {
                     WorkCompletedEventArgs<U> e = new WorkCompletedEventArgs<U>(
                         AggregatedResults, -1);
@@ -179,12 +186,8 @@ namespace RallaRio
             }
 
             // overwrite old progress indicators with the nextPacket
-            if (nextPacketNumber < numPackets)
+            if (thisPacketNumber >= 0)
             {
-                // The packet number is read before the increment, so two threads finishing
-                // together could read the same value.
-                int thisPacketNumber = nextPacketNumber;
-                Interlocked.Increment(ref nextPacketNumber);  // assign data.packet[thisPacket]		
                 Tuple<IEnumerable<T>, int> Target = new Tuple<IEnumerable<T>, int>(
                     data[thisPacketNumber], p.IndicatorIndex);
                 Thread t = new Thread(worker.Task);
@@ -215,12 +218,6 @@ namespace RallaRio
                              this.taskSize[thisPacketNumber].ToString();
                      }));
                 }
-            }
-            else
-            {
-                // A thread that finds no packet left retires, so the active count only falls after
-                // all packets are handed out.
-                Interlocked.Decrement(ref nActiveWorkers);
             }
             if (nActiveWorkers == 0)
             {
@@ -277,7 +274,8 @@ namespace RallaRio
 
             int n_bars_required = 0;
             // Starts at most maxNumberThreads threads; the rest of the packets are started from
-            // threadWorkCompleted as threads finish.
+            // threadWorkCompleted as threads finish, which waits on the lock until all are counted.
+            lock (AggregatedResults)
             for (int i = 0; i < Math.Min(numPackets, maxNumberThreads); i++)
             {
                 Thread t = new Thread(worker.Task);
@@ -286,8 +284,6 @@ namespace RallaRio
                 Tuple<IEnumerable<T>, int> Target = new Tuple<IEnumerable<T>, int>(data[i],n_bars_required);
                 
                 t.Start(Target);
-                // Counted after Start, so a very short packet can finish before the count includes
-                // its thread.
                 nActiveWorkers += 1;  // iterate counter after thread starts
                 nextPacketNumber += 1;
                 n_bars_required += 1;

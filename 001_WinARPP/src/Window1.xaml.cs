@@ -457,7 +457,11 @@ namespace WinARPP
             var auxInfoList = new Dictionary<string, string>();
 
 			double thresh = riGlobal.ExcThreshold;
-            ParseController<byte> pc1 = this.ParseController;
+            // Each thread parses with a controller of its own, made from this run's settings: a
+            // ParseEngine reuses one aligner and comparer across calls.
+            ParseController<byte> pc1 = new ParseController<byte>(pc.MaxLength, riGlobal.ProbMutation, thresh, thresh, thresh, riGlobal.Chain, riGlobal.Species,
+                new ByteComparerGeneric(new KimuraEvolutionModel(JCEvolutionModel.ProbabilityToDistance(riGlobal.ProbMutation), new double[] { 2 }), new GapScores(riGlobal.GapProbabilities)),
+                riGlobal.FlattenedLibraries, riGlobal.SeekDDFusions);
             foreach (Polynucleotide<char> p in pc)
             {
                 try

@@ -156,8 +156,6 @@ namespace WinARPP
             timer = System.Diagnostics.Stopwatch.StartNew();
             progressBar1.Maximum = pc.Count;
             parsedCount = 0;
-            // Built once here, so the threads do not race to build it.
-            ParseController<byte> controller = ParseController;
             var pcSplit = pc_split(pc, pc.Count / riGlobal.NThreads + 1);
             numActiveThread = pcSplit.Length;
             textBox1.Text += "Parsing...";

@@ -558,7 +558,7 @@ namespace WinARPP
                 rename_map.Add(t.Data[i, 0], t.Data[i, 1]);
             }
 
-            foreach (var p in pc)
+            foreach (var p in pc.Cast<Polynucleotide<char>>().ToList())
             {
                 // Only names found in the key are renamed. All other names are left unchanged.
                 if (rename_map.ContainsKey(p.Name))

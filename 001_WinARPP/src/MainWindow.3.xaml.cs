@@ -61,7 +61,7 @@ namespace WinARPP
                     d2.Title = "Save clan member sequence names.";
                     d2.Filter = "text files|*.txt|all files|*.*";
                     if (d2.ShowDialog().Value)
-                        MMLib3.Writer.WriteFasta(clan.Members, d2.FileName);
+                        System.IO.File.WriteAllLines(d2.FileName, clan.MemberNames);
                     textBox1.Text += "Done.\n";
                 }
                 else textBox1.Text += "Done.\n";

@@ -464,7 +464,7 @@ namespace WinARPP
                 }
             var oldTitles = MMLib3.Reader.ReadFasta(openFileDialog.FileName);
 
-            foreach (var item in oldTitles)
+            foreach (var item in oldTitles.Cast<Polynucleotide<char>>().ToList())
             {
                 // Original titles are cut at the first '.', so "Q12.3" becomes "Q12", to line up
                 // with the renamed titles.

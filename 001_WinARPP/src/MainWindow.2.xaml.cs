@@ -230,9 +230,7 @@ namespace WinARPP
             Table t = new Table(dialog.FileName);
             // Rows 0 to 2 of the info table hold the heavy, kappa and lambda library paths, and
             // rows 3 to 5 hold the prior PMF paths. "NULL" marks a row with no file.
-            var hpmac = PMFOnRearrangementParameters.Read(t.Data[3, 0]);
-            var pmf_heavy = PMFOnRearrangementParameters.Read(t.Data[4, 0]);
-            var pmf_light = PMFOnRearrangementParameters.Read(t.Data[5, 0]);
+            PMFOnRearrangementParameters hpmac = null, pmf_heavy = null, pmf_light = null;
 
 
             PolynucleotideCollection<char> heavy_library;
@@ -324,7 +322,7 @@ namespace WinARPP
 
                     // hpmac is the heavy-chain prior and pmf is the prior for this lineage's light
                     // chain. The MDL return value is discarded.
-                    getUCA(pp, hpmac, pmf, "parameters.txt");
+                    getUCA(pp, hpmac, pmf, outPath.FullName + "\\RearrangementParameters.txt");
                 }
             }
 

@@ -228,9 +228,6 @@ namespace WinARPP
                 {
                     foreach (KeyValuePair<string, MutationList> kv2 in kv1.Value)
                     {
-                        // Summarize fills TotalBases and the counts read on the next line, so it
-                        // has to run before they are written.
-                        MutationFinder.Summarize(kv2.Value);
                         outfile.WriteLine(kv1.Key + "\t" + kv2.Key + "\t" + kv2.Value.TotalBases + "\t" + kv2.Value.TotalSubstitutions + "\t" + kv2.Value.NucleotidesDeleted + "\t" + kv2.Value.NucleotidesInserted);
                         }
                     }

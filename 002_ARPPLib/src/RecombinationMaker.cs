@@ -306,8 +306,9 @@ namespace ARPPLib
             seq.AddRange(sequences[pars.VGeneSegmentName].Pn.Subsequence(start, end));
 
             
-            // The D segment and VDN are skipped only when the D name is "NULL".
-            if (pars.DGeneSegmentName != "NULL")
+            // The D segment and VDN are skipped when the D name is "NULL" (drawn here without D)
+            // or "No D" (parsed without D).
+            if (pars.DGeneSegmentName != "NULL" && pars.DGeneSegmentName != "No D")
             {
                 seq.AddRange(Converter.ToBytes(pars.VDN));
 

@@ -788,7 +788,8 @@ namespace ARPPLib
             {
                 output += "):" + len.ToString(); // branch length equal to previous one for binary convention
             }
-            output += ")Root;";
+            // The root is named as the UCA it holds, as on the rerooted dnaml tree.
+            output += ")UCA;";
             return output;
         }
 

@@ -79,9 +79,10 @@ namespace WinARPP
         {
 			get
 			{
-                // Built lazily on first use and cached. Its maximum sequence length comes from pc
-                // at that moment, and it is 0 if pc is still null.
-                if (_parse_controller == null)
+                // Built lazily on first use and cached, and built again when the run's chain or
+                // species has changed. Its maximum sequence length comes from pc at that moment,
+                // and it is 0 if pc is still null.
+                if (_parse_controller == null || _parse_controller.Chain != riGlobal.Chain || _parse_controller.SourceSpecies != riGlobal.Species)
                 {
                     GapScores gs = new GapScores(riGlobal.GapProbabilities);
                     int max_seq = 0;

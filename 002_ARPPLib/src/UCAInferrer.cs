@@ -1053,7 +1053,7 @@ namespace ARPPLib
                 // With query length 100 ending at index 95 and UCA length 98 ending at index 96,
                 // this gives min(5, 2) - 1 = 1 extra column.
                 int max = Math.Min(query.MaxLength - pair.Index[pair.Index.Length - 1][0], uca.Seq.Length - pair.Index[pair.Index.Length - 1][1]) - 1;
-                for (int i = 0; i < max; i++)
+                for (int i = 1; i <= max; i++)
                 {
                     newUCA.Add(uca.Seq[i + pair.Index[pair.Index.Length - 1][1]]);
                     int k = 0;

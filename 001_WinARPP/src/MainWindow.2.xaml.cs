@@ -760,7 +760,7 @@ namespace WinARPP
                 assembly[x].Add(p.CDR3.Name);
             }
 
-            string output = "ClanID\tReadID\tVGene\tJGene\tCDR3Length\tClanSize\n";
+            string output = "ReadID\tClanID\tVGene\tJGene\tCDR3Length\tClanSize\n";
             {
                 int i = 0;
                 var indices = new Dictionary<ClanType, int>();

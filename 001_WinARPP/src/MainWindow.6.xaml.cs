@@ -377,11 +377,11 @@ namespace WinARPP
                                 }
                             }
 
-                        // If the clones share no V or no J gene, the pair is recorded as negative
-                        // infinity and deltaMDL is skipped.
+                        // If the clones share no V or no J gene, the pair is recorded as unrelated,
+                        // positive infinity as deltaMDL gives, and deltaMDL is skipped.
                         if ((j * v) == 0.0)
                         {
-                            outfile.WriteLine("\t" + Double.NegativeInfinity);
+                            outfile.WriteLine("\t" + Double.PositiveInfinity);
                             }
                         else
                         {

@@ -699,6 +699,8 @@ namespace WinARPP
         private void evaluateKinshipInPairs()
         {
             PC = readPolynucCollection(false);
+            // The run settings are read before the uniform prior is built from their chain.
+            riGlobal = readRunInfo();
 
             // Read the prior. If we cancel, we assume a uniform prior.
             PMFOnRearrangementParameters prior = new PMFOnRearrangementParameters();

@@ -209,6 +209,8 @@ namespace WinARPP
             }
             // Test kinship and write report.
             {
+                // The run settings are read before the uniform prior is built from their chain.
+                riGlobal = readRunInfo();
                 PMFOnRearrangementParameters prior = new PMFOnRearrangementParameters();
                 FD = new Microsoft.Win32.OpenFileDialog();
                 FD.Title = "Open PMF on Rearrangement Parameters file, or cancel to use uniform prior.";

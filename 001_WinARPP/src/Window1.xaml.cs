@@ -179,21 +179,25 @@ namespace WinARPP
                 try
                 {
                     var charB = Converter.ToPolynucleotideByte(p);
-                    // Distance is reset to the run-wide mutation probability before the VH
-                    // alignment, so the alignment does not use the rate set for the previous
-                    // sequence.
-                    comparer.Distance = JCEvolutionModel.ProbabilityToDistance(riGlobal.ProbMutation);
-                    // align to VH
+                    ParsedARFactors<byte, byte> ar;
+                    // The comparer and the parse engine are shared by all threads through
+                    // ParseController, so each thread aligns and parses under its lock.
+                    lock (pc1)
+                    {
+                        // Distance is reset to the run-wide mutation probability before the VH
+                        // alignment, so the alignment does not use the rate set for the previous
+                        // sequence.
+                        comparer.Distance = JCEvolutionModel.ProbabilityToDistance(riGlobal.ProbMutation);
+                        // align to VH
 
-                    PolynucleotidePair<byte, byte> pp = pc1.AlignToVH(charB);
-                    MutationList ml = MutationFinder.GetMutations(pp, 0, 0, 0);
-                    // AddOne
-                    double mutProb = ((double)ml.TotalSubstitutions + 1) / ((double)ml.TotalBases + 25);
-                    // The comparer is shared by all threads through ParseController. Each thread
-                    // sets Distance from its own sequence and then parses, so it relies on that
-                    // value between these lines.
-                    comparer.Distance = JCEvolutionModel.ProbabilityToDistance(mutProb);
-                    ParsedARFactors<byte, byte> ar = pc1.Parse(charB, riGlobal.Chain);
+                        PolynucleotidePair<byte, byte> pp = pc1.AlignToVH(charB);
+                        MutationList ml = MutationFinder.GetMutations(pp, 0, 0, 0);
+                        // AddOne
+                        double mutProb = ((double)ml.TotalSubstitutions + 1) / ((double)ml.TotalBases + 25);
+                        // Each thread sets Distance from its own sequence and then parses.
+                        comparer.Distance = JCEvolutionModel.ProbabilityToDistance(mutProb);
+                        ar = pc1.Parse(charB, riGlobal.Chain);
+                    }
 
                     Polynucleotide<double[]> forIC = Converter.ToPolynucleotidePMF(charB);
                     double[] normFactors = LikelihoodByteComparer.ScoreArray(forIC);

@@ -63,11 +63,9 @@ namespace TBKMath
         /// </summary>
         public List<string>[] ToTable()
         {
-            List<List<string>> table = new List<List<string>>();
-            for (int i = 0; i < Blocks.Count; i++)
-                foreach (T item in Blocks[i])
-                    table.Add(new List<string>() { item.ToString(), i.ToString() });
-            return table.ToArray();
+            Partition<T> partition = new Partition<T>();
+            partition.Blocks.AddRange(Blocks);
+            return partition.ToTable().ToArray();
         }
     }
 }

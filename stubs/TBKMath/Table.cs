@@ -14,8 +14,8 @@ namespace TBKMath
     public class Table
     {
         public string[,] Data { get; private set; }
-        public int NRows { get; private set; }
-        public int NColumns { get; private set; }
+        public int NRows { get { return Data.GetLength(0); } }
+        public int NColumns { get { return Data.GetLength(1); } }
 
         public Table(string fileName) : this(File.ReadAllLines(fileName)) { }
 
@@ -24,9 +24,7 @@ namespace TBKMath
         Table(string[] lines)
         {
             List<string[]> rows = lines.Where(l => l.Trim().Length > 0).Select(l => l.TrimEnd('\r').Split('\t')).ToList();
-            NRows = rows.Count;
-            NColumns = rows.Count == 0 ? 0 : rows.Max(r => r.Length);
-            Data = new string[NRows, NColumns];
+            Data = new string[rows.Count, rows.Count == 0 ? 0 : rows.Max(r => r.Length)];
             for (int i = 0; i < NRows; i++)
                 for (int j = 0; j < NColumns; j++)
                     Data[i, j] = j < rows[i].Length ? rows[i][j] : string.Empty;

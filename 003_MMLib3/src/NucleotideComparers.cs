@@ -115,6 +115,11 @@ namespace MMLib3
             return NucleotideEncoding<T>.LogPi;
         }
 
+        public override double DefaultQueryScore(int posInQuery)
+        {
+            return DefaultQueryScore();
+        }
+
         /// <summary>
         /// Running sum of the default query scores: entry i covers positions 0..i.
         /// </summary>
@@ -143,11 +148,6 @@ namespace MMLib3
         {
             return expectedLogScore(Converter.ToPMF(query.Seq[posInQuery]), Converter.ToPMF(reference.Seq[posInReference]));
         }
-
-        public override double DefaultQueryScore(int posInQuery)
-        {
-            return NucleotideEncoding<byte>.LogPi;
-        }
     }
 
     /// <summary>
@@ -167,11 +167,6 @@ namespace MMLib3
         public override double ComparisonScore(int posInQuery, int posInReference)
         {
             return expectedLogScore(query.Seq[posInQuery], Converter.ToPMF(reference.Seq[posInReference]));
-        }
-
-        public override double DefaultQueryScore(int posInQuery)
-        {
-            return NucleotideEncoding<double[]>.LogPi;
         }
     }
 

@@ -19,7 +19,7 @@ namespace MMLib3
         {
             model = new JCEvolutionModel(distance);
             this.gapScores = gapScores;
-            mutationCost = Math.Log(1 - Math.Exp(-distance));
+            Distance = distance;
         }
 
         /// <summary>

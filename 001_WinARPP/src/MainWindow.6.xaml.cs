@@ -337,8 +337,6 @@ namespace WinARPP
             PMFOnRearrangementParameters prior,
             Dictionary<string, ParsedARMarginals> marginals)
         {
-            riGlobal = readRunInfo();
-
             using (StreamWriter outfile = System.IO.File.CreateText(fileName))
             {
                 // For each sequence, the inner loop stops at the sequence itself, so every

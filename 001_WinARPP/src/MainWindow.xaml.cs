@@ -166,7 +166,6 @@ namespace WinARPP
 
         private void testKinship(List<PolynucleotideCollection<char>> clans, PMFOnRearrangementParameters prior)
         {
-            riGlobal = readRunInfo();
             StringBuilder cloans = new StringBuilder();
             StringBuilder report = new StringBuilder();
             foreach (PolynucleotideCollection<char> clan in clans)

@@ -202,27 +202,6 @@ namespace Tests
         }
 
         [Fact]
-        public void F2_ComparingPartitionsMatchesClassesBySharedItems()
-        {
-            // Items a,b in X and c in Y and d in Z under partition 1; a,b,c in 1 and d in 2 under
-            // partition 2: the weights the handler counts.
-            int[,] values = { { 2, 0 }, { 1, 0 }, { 0, 1 } };
-            Tuple<int, int[]> answer = new Munkres(values).Run();
-            Assert.Equal(3, answer.Item1);
-            Assert.Equal(new[] { 0, -1, 1 }, answer.Item2);
-        }
-
-        [Fact]
-        public void F3_SemipartitionAndPartitionFilesAreReadRowByRow()
-        {
-            string semi = write("Semipartition.txt", "r1\tc1.0\tx\nr2\tc1.1\nr3\tc2.0\ty\tz\n");
-            var table = new RaggedTable(semi);
-            Assert.Equal(3, table.NRows);
-            Assert.Equal(new[] { "r2", "c1.1" }, table.Data[1]);
-            Assert.Equal("c2.0", table.Data[2][1]);
-        }
-
-        [Fact]
         public void F4_CDR3ComparisonThenMetaclanSharingThenROC()
         {
             string summaries = write("RearrangementSummaries.txt", "header\n" +

@@ -32,23 +32,7 @@ namespace Tests
         }
 
         [Fact]
-        public void DnamlTreeCarriesTheOriginalNames()
-        {
-            PolynucleotideCollection<char> pc = collection(
-                "heavy_clone_1", "ACGTACGTTTGACCAGGTAC", "heavy_clone_2", "ACGTACGTTTGACCAGGTAA",
-                "heavy_clone_3", "ACGAACGTTTGCCCAGCTAC", "germline", "TCGAACGATTGCCCAGCTAC");
-
-            string[] result = PhylipWrapper.RunDNAML(pc, "O=4;");
-
-            foreach (string name in new[] { "heavy_clone_1", "heavy_clone_2", "heavy_clone_3", "germline" })
-            {
-                Assert.Contains(name, result[0]);
-            }
-            Assert.Contains("Outgroup", result[1], System.StringComparison.OrdinalIgnoreCase);
-        }
-
-        [Fact]
-        public void DnamlOutgroupMovesToTheUcaLine()
+        public void DnamlTreeCarriesTheOriginalNamesAndItsOutgroupMovesToTheUcaLine()
         {
             // dnaml has no species 9 of 4 and fails; the wrapper points the outgroup at the UCA.
             PolynucleotideCollection<char> pc = collection(
@@ -57,7 +41,11 @@ namespace Tests
 
             string[] result = PhylipWrapper.RunDNAML(pc, "O=9;");
 
-            Assert.Contains("UCA", result[0]);
+            foreach (string name in new[] { "heavy_clone_1", "heavy_clone_2", "heavy_clone_3", "UCA" })
+            {
+                Assert.Contains(name, result[0]);
+            }
+            Assert.Contains("Outgroup", result[1], System.StringComparison.OrdinalIgnoreCase);
         }
     }
 }

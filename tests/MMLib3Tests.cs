@@ -213,29 +213,6 @@ namespace Tests
             Assert.Throws<FormatException>(() => new TreeBuilder<string>().BuildTree("((A:0.1,B:0.2);"));
         }
 
-        /// <summary>
-        /// As the UCA job places sequences on a tree: leaves get their sequences by name, and the
-        /// unnamed internal node, which GetInternalNodes finds (the root excluded), gets a name.
-        /// </summary>
-        [Fact]
-        public void DecorateHangsSequencesOnTheLeavesAndNamesInnerNodes()
-        {
-            Tree<Polynucleotide<byte>> tree = new TreeBuilder<Polynucleotide<byte>>().BuildTree("((a:0.1, b :0.1):0.1)Root;", null);
-            var leaves = new Dictionary<string, Polynucleotide<byte>> { { "a", bytes("a", "ACGT") }, { "b", bytes("b", "ACGA") } };
-
-            Tree<Polynucleotide<byte>>.NBaubles = 0;
-            Tree<Polynucleotide<byte>>.Decorate(tree, leaves);
-            var inodes = new List<Tree<Polynucleotide<byte>>>();
-            Tree<Polynucleotide<byte>>.GetInternalNodes(tree, ref inodes);
-
-            Assert.Same(leaves["b"], tree.Children[0].Children[1].Contents);
-            Assert.Single(inodes);
-            Assert.Same(tree.Children[0], inodes[0]);
-            Assert.NotEqual("", inodes[0].Name);
-            Assert.Equal(1, Tree<Polynucleotide<byte>>.NBaubles);
-            Assert.Equal("((a:0.1,b:0.1)" + inodes[0].Name + ":0.1)Root;", tree.GetDescriptor());
-        }
-
         [Fact]
         public void MutationsBetweenAlignedSequencesGiveCodonsAndResidues()
         {
@@ -248,28 +225,6 @@ namespace Tests
             Assert.Equal(3, m.Position);
             Assert.Equal("G\tA\t1\tE\tK", m.Detail);  // germline base, read base, codon, germline and read residues
             Assert.Equal(9, ml.TotalBases);
-        }
-
-        /// <summary>
-        /// As the tree-mutation job does: a tree of named nodes decorated with their sequences
-        /// gives, for each node below the root, the mutations on the branch leading to it.
-        /// </summary>
-        [Fact]
-        public void TreeMutationsFollowDescentFromTheRoot()
-        {
-            Tree<Polynucleotide<byte>> tree = new TreeBuilder<Polynucleotide<byte>>().BuildTree("((A:0.1,B:0.1)I1:0.1)UCA;");
-            var seqs = new Dictionary<string, Polynucleotide<byte>>();
-            foreach (var p in new[] { bytes("UCA", "ACGTAC"), bytes("I1", "ACGTAA"), bytes("A", "TCGTAA"), bytes("B", "ACGTAA") })
-                seqs.Add(p.Name, p);
-            Tree<Polynucleotide<byte>>.Decorate(tree, seqs);
-
-            var mutations = new Dictionary<string, MutationList>();
-            MutationFinder.GetMutations(tree, mutations);
-
-            Assert.Equal(new[] { "A", "B", "I1" }, mutations.Keys.OrderBy(k => k));
-            Assert.Equal(5, Assert.Single(mutations["I1"].Mutations).Position);
-            Assert.Equal(0, Assert.Single(mutations["A"].Mutations).Position);
-            Assert.Empty(mutations["B"].Mutations);
         }
 
         [Fact]

@@ -95,26 +95,6 @@ namespace Tests
             finally { File.Delete(file); }
         }
 
-        [Fact]
-        public void PmfTableWrittenIsReadBack()
-        {
-            var pc = new PolynucleotideCollection<double[]>();
-            pc.AddMember(new Polynucleotide<double[]>("UCA", Converter.ToPMFs("ACR-".ToCharArray())));
-            pc.AddMember(new Polynucleotide<double[]>("I1", Converter.ToPMFs("TTGA".ToCharArray())));
-            string file = tempFile(".txt");
-            try
-            {
-                Writer.WriteNTPMF(file, pc);
-                var read = Reader.ReadNTPMF(file);
-
-                Assert.Equal(2, read.Count);
-                Assert.Equal("ACR-", new string(Converter.ToChars(read["UCA"].Seq)));
-                Assert.Equal(new double[] { 0.5, 0.5, 0, 0, 0 }, read["UCA"].Seq[2]);
-                Assert.Equal("TTGA", new string(Converter.ToChars(read["I1"].Seq)));
-            }
-            finally { File.Delete(file); }
-        }
-
         /// <summary>
         /// A copy with one substitution and one deleted base aligns back onto the germline, column
         /// by column, and the mutations between them are the two that were made.

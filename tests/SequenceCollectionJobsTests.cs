@@ -208,9 +208,16 @@ namespace Tests
                 new[] { 0.0, 0.0, 0.2, 0.8, 0.0 },
                 new[] { 0.1, 0.6, 0.1, 0.2, 0.0 },
             }));
+            pmf.AddMember(new Polynucleotide<double[]>("UCA", Converter.ToPMFs("ACR-".ToCharArray())));
+            pmf.AddMember(new Polynucleotide<double[]>("I1", Converter.ToPMFs("TTGA".ToCharArray())));
             string f = Path.Combine(dir, "uca.txt");
             Writer.WriteNTPMF(f, pmf);
-            var modal = Converter.GetModalPolynucleotideCharCollection(Reader.ReadNTPMF(f));
+            var read = Reader.ReadNTPMF(f);
+            Assert.Equal(3, read.Count);
+            Assert.Equal("ACR-", new string(Converter.ToChars(read["UCA"].Seq)));
+            Assert.Equal(new double[] { 0.5, 0.5, 0, 0, 0 }, read["UCA"].Seq[2]);
+            Assert.Equal("TTGA", new string(Converter.ToChars(read["I1"].Seq)));
+            var modal = Converter.GetModalPolynucleotideCharCollection(read);
             Assert.Equal("uca", modal.Name);
             Assert.Equal("ACG", new string(modal["u1"].Seq));
         }

@@ -213,31 +213,6 @@ namespace Tests
         }
 
         [Fact]
-        public void ClanTakesTheMatchingRowsOfASummaryAndTheirSequences()
-        {
-            string summary = file("summary.txt", "READID\tVGene\tJGene\tCDR3\tCDR3Length",
-                "s1\tIGHV1-2*02\tIGHJ4*02\tx\t18",
-                "s2\tIGHV1-2*04\tIGHJ4*02\tx\t18",
-                "s3\tIGHV1-2*02\tIGHJ4*01\tx\t18",
-                "s4\tIGHV1-2*02\tIGHJ4*02\tx\t15",
-                "s5\tIGHV1-24*01\tIGHJ4*02\tx\t18",
-                "s6\tIGHV1-2*02\tIGHJ4*02\tx\tNo CDR3",
-                "s7\tIGHV1-2*02\tIGHJ4*02\tx\t18");
-            string fasta = file("seqs.fasta", ">s1", "acgtacgt", ">s3", "GGGG", ">s7", "TTTT", "CC");
-
-            // V given without an allele matches any allele; J given with one must match exactly.
-            var clan = new Clan { VGene = "IGHV1-2", JGene = "IGHJ4*02", CDR3Length = 18 };
-            clan.RetrieveNamesFromRearrangementSummary(summary);
-            Assert.Equal(new[] { "s1", "s2", "s7" }, clan.MemberNames);
-
-            // s2 is not in the sequence file and is left out.
-            clan.RetrieveFromSequenceFile(fasta);
-            Assert.Equal(2, clan.Members.Count);
-            Assert.Equal("ACGTACGT", new string(clan.Members["s1"].Seq));
-            Assert.Equal("TTTTCC", new string(clan.Members["s7"].Seq));
-        }
-
-        [Fact]
         public void FileManagerSetOutputFilesMakesTheRunFolderAndNamesItsFiles()
         {
             var fm = new FileManager { OutputDirectory = dir };

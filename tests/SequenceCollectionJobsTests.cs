@@ -32,7 +32,7 @@ namespace Tests
             return pc;
         }
 
-        static string summaryRow(string name, string v, string j, int cdr3Length)
+        static string summaryRow(string name, string v, string j, object cdr3Length)
         {
             var cells = new string[30];
             for (int c = 0; c < 30; c++) cells[c] = "0";
@@ -147,18 +147,25 @@ namespace Tests
                 summaryRow("q1", "IGHV1-2*02", "IGHJ4*02", 15),
                 summaryRow("q2", "IGHV1-2*04", "IGHJ4*01", 15),
                 summaryRow("q3", "IGHV1-2*02", "IGHJ4*02", 12),
-                summaryRow("q4", "IGHV3-23*01", "IGHJ4*02", 15));
+                summaryRow("q4", "IGHV3-23*01", "IGHJ4*02", 15),
+                summaryRow("q5", "IGHV1-24*01", "IGHJ4*02", 15),
+                summaryRow("q6", "IGHV1-2*02", "IGHJ4*02", "No CDR3"));
             var clan = new Clan { VGene = "IGHV1-2", JGene = "IGHJ4", CDR3Length = 15 };
             clan.RetrieveNamesFromRearrangementSummary(summaries);
             Assert.Equal(new[] { "q1", "q2" }, clan.MemberNames);
+            // A gene given with its allele must match exactly.
+            var exact = new Clan { VGene = "IGHV1-2", JGene = "IGHJ4*02", CDR3Length = 15 };
+            exact.RetrieveNamesFromRearrangementSummary(summaries);
+            Assert.Equal(new[] { "q1" }, exact.MemberNames);
 
             string titles = Path.Combine(dir, "clanTitles.txt");
             File.WriteAllLines(titles, clan.MemberNames);
             var table = new TBKMath.Table(titles);
             Assert.Equal(new[] { "q1", "q2" }, Enumerable.Range(0, table.NRows).Select(i => table.Data[i, 0]));
 
-            clan.RetrieveFromSequenceFile(file("clan.fasta", ">q1\nACGT\n>q3\nGGGG\n"));
+            clan.RetrieveFromSequenceFile(file("clan.fasta", ">q1\nacgt\nAC\n>q3\nGGGG\n"));
             Assert.Equal(new[] { "q1" }, clan.Members.GetNames());
+            Assert.Equal("ACGTAC", new string(clan.Members["q1"].Seq));
         }
 
         // A8: button12_Click collects the queries whose V gene is IGHV4-39*01.

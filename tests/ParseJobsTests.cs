@@ -67,6 +67,13 @@ namespace Tests
             return pc;
         }
 
+        /// <summary>A ParseController as the window makes one from the run's settings, for queries up to maxLength.</summary>
+        static ParseController<byte> controller(int maxLength)
+        {
+            return new ParseController<byte>(maxLength, mu, thresh, thresh, thresh, ChainType.Heavy, Species.Homo_sapiens,
+                new ByteComparerGeneric(new KimuraEvolutionModel(JCEvolutionModel.ProbabilityToDistance(mu), new double[] { 2 }), new GapScores(new GapProbabilities())));
+        }
+
         /// <summary>
         /// B1 as the Parse button runs it: the collection split as pc_split splits it, each part
         /// parsed on its own thread as parse_by_thread parses it, the parts merged as
@@ -87,8 +94,7 @@ namespace Tests
             var errors = new List<string>();
             var threads = parts.Select(part => new Thread(() =>
             {
-                var pc1 = new ParseController<byte>(part.MaxLength, mu, thresh, thresh, thresh, ChainType.Heavy, Species.Homo_sapiens,
-                    new ByteComparerGeneric(new KimuraEvolutionModel(JCEvolutionModel.ProbabilityToDistance(mu), new double[] { 2 }), new GapScores(new GapProbabilities())));
+                var pc1 = controller(part.MaxLength);
                 foreach (Polynucleotide<char> p in part)
                 {
                     try
@@ -141,8 +147,7 @@ namespace Tests
         public void B2_AlignToVHPairsEachQueryWithItsGermlineV()
         {
             // As alignToVH with the window's ParseController, sized from the collection.
-            var pc1 = new ParseController<byte>(collection.MaxLength, mu, thresh, thresh, thresh, ChainType.Heavy, Species.Homo_sapiens,
-                new ByteComparerGeneric(new KimuraEvolutionModel(JCEvolutionModel.ProbabilityToDistance(mu), new double[] { 2 }), new GapScores(new GapProbabilities())));
+            var pc1 = controller(collection.MaxLength);
             string file = Path.Combine(Directory.CreateTempSubdirectory("ParseJobs").FullName, "TrimmedAndAligned.fasta");
             using (var sw = File.CreateText(file))
                 foreach (string[] m in made)
@@ -218,8 +223,7 @@ namespace Tests
         {
             // Why each parsing thread sizes its controller from its own part of the collection.
             Polynucleotide<byte> query = Converter.ToPolynucleotideByte(collection["s1"]);
-            var pc1 = new ParseController<byte>(query.Seq.Length - 1, mu, thresh, thresh, thresh, ChainType.Heavy, Species.Homo_sapiens,
-                new ByteComparerGeneric(new KimuraEvolutionModel(JCEvolutionModel.ProbabilityToDistance(mu), new double[] { 2 }), new GapScores()));
+            var pc1 = controller(query.Seq.Length - 1);
 
             ParsedARFactors<byte, byte> fac = pc1.Parse(query, ChainType.Heavy);
             Assert.Null(fac.VScores);

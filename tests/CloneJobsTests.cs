@@ -23,6 +23,7 @@ namespace Tests
         public void Dispose()
         {
             Directory.Delete(dir, true);
+            foreach (string f in Directory.GetFiles(Path.GetTempPath(), Path.GetFileName(dir) + "?*")) File.Delete(f); // the files written as dir + "\\name"
         }
 
         private static RearrangementParameters rp(string v, string d, string j, string vdn, string djn)

@@ -167,6 +167,7 @@ namespace Tests
                 Assert.StartsWith(v.Substring(0, v.Length - gs.PRegionLength - 1), query);
                 Assert.StartsWith(lines[4 * i + 3].Replace("-", ""), v);
             }
+            Directory.Delete(Path.GetDirectoryName(file), true);
         }
 
         [Fact]
@@ -216,6 +217,7 @@ namespace Tests
             Assert.Equal(new[] { "none", "vOnly" }, new[] { sc[0].QueryName, sc[1].QueryName });
             Assert.Equal(new[] { "", "IGHV1-2*01" }, new[] { sc[0].RearrangPars.VGeneSegmentName, sc[1].RearrangPars.VGeneSegmentName });
             Assert.Equal("", sc[1].CDR3);
+            Directory.Delete(Path.GetDirectoryName(file), true);
         }
 
         [Fact]

@@ -228,7 +228,7 @@ namespace Tests
             Assert.Equal("1", t.Data[1, 10]);
 
             // Metaclans.txt as assignClansButton_Click writes it: a header, then read and clan.
-            string metaclans = write("Metaclans.txt", "ClanID\tReadID\tVGene\tJGene\tCDR3Length\tClanSize\n" +
+            string metaclans = write("Metaclans.txt", "ReadID\tClanID\tVGene\tJGene\tCDR3Length\tClanSize\n" +
                 "P1\t0\tIGHV1-2\tIGHJ4\t18\t2\nP2\t0\tIGHV1-2\tIGHJ4\t18\t2\nP3\t1\tIGHV3-23\tIGHJ4\t21\t1\n");
             Dictionary<int, List<string>> history = ClanHelper<byte, byte>.ReadMetaclans(new Table(metaclans));
             Assert.Equal(new[] { "P1", "P2" }, history[0]);

@@ -98,13 +98,20 @@ namespace Tests
             return File.ReadAllLines(path).Skip(1).Select(l => l.Split('\t')).ToArray();
         }
 
+        /// <summary>D1's clonotype files for a summary file.</summary>
+        private ClonotypeAssigner assign(string summaryFile)
+        {
+            var ca = new ClonotypeAssigner();
+            ca.ReadSummary(summaryFile);
+            ca.MakeAssignments();
+            ca.Write(dir);
+            return ca;
+        }
+
         /// <summary>The clonotype files D1 writes for these reads; returns the Clonotypes file.</summary>
         private string clonotypes(string name, IEnumerable<Polynucleotide<char>> reads)
         {
-            var ca = new ClonotypeAssigner();
-            ca.ReadSummary(summaries(name, reads));
-            ca.MakeAssignments();
-            ca.Write(dir);
+            assign(summaries(name, reads));
             return dir + "\\" + name + "Clonotypes.txt";
         }
 
@@ -126,14 +133,32 @@ namespace Tests
         [Fact]
         public void D1ClonotypesGroupTheParsedReadsOfOneRearrangementApartFromOtherNRegions()
         {
-            string file = clonotypes("reads", clone("a", cloneA, new[] { 40 }, new[] { 100, 160 }).Concat(clone("b", cloneB)));
+            string file = summaries("reads", clone("a", cloneA, new[] { 40 }, new[] { 100, 160 }).Concat(clone("b", cloneB)));
+            // Rows made from a0's: its CDR3 bar one base under another J allele, at 14 of 290 V bases
+            // mutated; its CDR3 under another J gene; no CDR3 (skipped on reading); an unconvertible
+            // CDR3 (cleaned away).
+            string[] a0 = File.ReadLines(file).First(l => l.StartsWith("a0\t")).Split('\t');
+            string cdr3 = a0[16], oneOff = cdr3.Substring(0, 4) + (cdr3[4] == 'A' ? 'G' : 'A') + cdr3.Substring(5);
+            Func<string, string, string, string> row = (name, j, c) =>
+                string.Join("\t", a0.Select((x, i) => i == 0 ? name : i == 9 ? j : i == 16 ? c : i == 24 ? "290" : i == 25 ? "14" : x));
+            File.AppendAllLines(file, new[] { row("x", "IGHJ4*01", oneOff), row("j6", "IGHJ6*02", cdr3), row("none", "IGHJ4*02", "No CDR3"), row("bad", "IGHJ4*02", "TGT!CGA") });
+            ClonotypeAssigner ca = assign(file);
 
-            string[][] types = rows(file);
-            Assert.Equal(2, types.Length);
-            Assert.Equal(new[] { "0", "IGHV3-23", "IGHJ4", "3" }, types[0].Take(3).Append(types[0][6]));
+            Assert.Equal(7, ca.RawCount);
+            Assert.Equal(6, ca.Count);
+            Assert.Equal(ca.ClonotypeHeader, File.ReadLines(dir + "\\readsClonotypes.txt").First());
+            string[][] types = rows(dir + "\\readsClonotypes.txt");
+            Assert.Equal(3, types.Length);
+            Assert.Equal(new[] { "0", "IGHV3-23", "IGHJ4", cdr3, cdr3.Length.ToString(), "4" }, types[0].Take(5).Append(types[0][6]));
             Assert.Equal("1", types[1][6]);
-            var assigned = rows(dir + "\\readsCloneAssignments.txt").ToDictionary(r => r[0], r => r[1]);
-            Assert.Equal(new[] { "0", "0", "0", "1" }, new[] { "a0", "a1", "a2", "b0" }.Select(r => assigned[r]));
+            Assert.StartsWith("2\tIGHV3-23\tIGHJ6\t", string.Join("\t", types[2]));
+            var assigned = rows(dir + "\\readsCloneAssignments.txt").ToDictionary(r => r[0], r => r);
+            Assert.Equal(new[] { "0", "0", "0", "0", "1", "2" }, new[] { "a0", "a1", "a2", "x", "b0", "j6" }.Select(r => assigned[r][1]));
+            // A read's rate is (substitutions + 1) / (bases + 10); the clone's is its members' mean.
+            Assert.Equal(0.05, double.Parse(assigned["x"][5]), 12);
+            Assert.Equal(assigned.Values.Where(r => r[1] == "0").Average(r => double.Parse(r[5])), double.Parse(types[0][7]), 12);
+            // The one-base difference of x shows in its expected mismatch count against the consensus.
+            Assert.True(double.Parse(assigned["x"][4]) > double.Parse(assigned["a1"][4]) + 0.5);
         }
 
         [Fact]
@@ -203,6 +228,8 @@ namespace Tests
             Assert.True(inf.MDL > 0 && !double.IsInfinity(inf.MDL));
             Assert.Equal("IGKV3-20*01", inf.LRearrParams.TopItem.VGeneSegmentName);
             Assert.Equal(double.PositiveInfinity, RearrangementParameters.GetMDL(inf.LRearrParams, uniformPrior(ChainType.Lambda)));
+            // So is the MDL of no rearrangement at all, which deltaMDL reports as unrelated.
+            Assert.Equal(double.PositiveInfinity, RearrangementParameters.GetMDL(new ScoreKeeper<RearrangementParameters>(), uniformPrior(ChainType.Kappa)));
         }
 
         [Fact]
@@ -263,12 +290,20 @@ namespace Tests
             cm.ReadClonotypeFile(first);
             Assert.Equal(new[] { 0 }, cm.clonotypes.Keys);
 
+            // Clone 0 of the second run (A) matches A of the first rather than B, which has the same
+            // genes and CDR3 length; clone 1 (C) has no clone of its genes and length to match.
+            // Genes match whatever allele a file names.
             var matcher = new CloneMatcher();
             matcher.ReadClonotypeFile(second, 1);
-            matcher.ReadClonotypeFile(first, 2);
+            string alleles = Path.Combine(dir, "alleles.txt");
+            File.WriteAllText(alleles, File.ReadAllText(first).Replace("\tIGHJ4\t", "\tIGHJ4*02\t"));
+            matcher.ReadClonotypeFile(alleles, 2);
             Dictionary<int, IntDoublePair> matches = matcher.SeekMatches();
+            Assert.Equal(new[] { 0, 1 }, matches.Keys);
             Assert.Equal(0, matches[0].Integer);
+            Assert.True(matches[0].Real > 0);
             Assert.Equal(-1, matches[1].Integer);
+            Assert.Equal(double.NegativeInfinity, matches[1].Real);
         }
 
         [Fact]
@@ -293,12 +328,6 @@ namespace Tests
             var d = clone("d", cloneD)[0];
             var inf = inferrer(ChainType.Heavy, uniformPrior(ChainType.Heavy));
             Assert.Throws<ArgumentException>(() => inf.Process(collection(new[] { a, d }), mu, false, true));
-        }
-
-        [Fact]
-        public void MDLWithoutAnyRearrangementIsInfiniteSoDeltaMDLReportsThePairUnrelated()
-        {
-            Assert.Equal(double.PositiveInfinity, RearrangementParameters.GetMDL(new ScoreKeeper<RearrangementParameters>(), uniformPrior(ChainType.Heavy)));
         }
 
         [Fact]

@@ -178,6 +178,9 @@ namespace Tests
             var read = PMFOnRearrangementParameters.Read(file("RearrangementParametersPosteriorPMFs.txt", PMFOnRearrangementParameters.Write(grand)));
             foreach (var made in heavy)
                 Assert.Equal(grand.Probability(made), read.Probability(made));
+            // With a D table, a D trim pair it lacks makes the event impossible.
+            Assert.True(read.Probability(heavy[0]) > 0);
+            Assert.Equal(0.0, read.Probability(rp("IGHV1-2*02", 2, "IGHD6-13*01", 2, 99, "IGHJ4*02", 4, "CCTAC", "GGCT")));
             Assert.All(PMFOnRearrangementParameters.WriteNs(grand).Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries),
                 line => Assert.Matches("^(VDN|DJN)\t[ACGT]*\t", line));
         }
@@ -193,6 +196,22 @@ namespace Tests
             foreach (var v in grand.VRVPMF)
                 foreach (var r in v.Value)
                     Assert.Equal(r.Value, f.VPMF[v.Key] * f.RVonVPMF[v.Key][r.Key], 12);
+            foreach (var j in grand.JRJPMF)
+                foreach (var r in j.Value)
+                    Assert.Equal(r.Value, f.JPMF[j.Key] * f.RJonJPMF[j.Key][r.Key], 12);
+            // The D conditional is normalised over (RD1, RD2) jointly.
+            foreach (var d in grand.DRDPMF)
+                foreach (var r1 in d.Value)
+                    foreach (var r2 in r1.Value)
+                        Assert.Equal(r2.Value, f.DPMF[d.Key] * f.RDonDPMF[d.Key][r1.Key][r2.Key], 12);
+            // A segment with no mass gets zero conditionals rather than a division by zero.
+            Assert.Equal(0.0, f.VPMF["IGHV4-34*01"]);
+            Assert.All(f.RVonVPMF["IGHV4-34*01"].Values, p => Assert.Equal(0.0, p));
+
+            Assert.Equal(4, text.Length);
+            Assert.Contains("IGHV1-2*02\t" + f.VPMF["IGHV1-2*02"], text[0].Split(Environment.NewLine));
+            Assert.Contains("IGHJ4*02\t4\t" + f.RJonJPMF["IGHJ4*02"][4], text[2].Split(Environment.NewLine));
+            Assert.Contains("IGHD6-13*01\t2\t3\t" + f.RDonDPMF["IGHD6-13*01"][2][3], text[3].Split(Environment.NewLine));
             // GeneSegmentPMF.txt holds the V, J and D marginals together, each summing to 1.
             var table = new Table(file("GeneSegmentPMF.txt", text[0]));
             var sums = Enumerable.Range(0, table.NRows).GroupBy(i => table.Data[i, 0][3]).ToDictionary(g => g.Key, g => g.Sum(i => double.Parse(table.Data[i, 1])));
@@ -210,10 +229,17 @@ namespace Tests
             var alleles = PMFOnRearrangementParameters.Factorize(PMFOnRearrangementParameters.MarginalizeOverAlleles(pmf));
             Assert.Equal(new[] { "IGHV1-2", "IGHV3-23", "IGHV4-34" }, alleles.VPMF.Keys.OrderBy(k => k));
             Assert.Equal(byAllele.VPMF["IGHV1-2*01"] + byAllele.VPMF["IGHV1-2*02"], alleles.VPMF["IGHV1-2"], 12);
+            Assert.Equal(byAllele.DPMF.Where(d => d.Key.StartsWith("IGHD6-13*")).Sum(d => d.Value), alleles.DPMF["IGHD6-13"], 12);
 
             // Over genes, each segment type keeps one entry whose trims mix those of all genes by
-            // their mass.
-            var genes = PMFOnRearrangementParameters.Factorize(PMFOnRearrangementParameters.MarginalizeOverGenes(pmf));
+            // their mass. The collapsed names keep the segment letter at index 3, so the result
+            // written out reads back into the same tables.
+            var overGenes = PMFOnRearrangementParameters.MarginalizeOverGenes(pmf);
+            var back = PMFOnRearrangementParameters.Read(file("genes.txt", PMFOnRearrangementParameters.Write(overGenes)));
+            Assert.Equal(overGenes.VRVPMF["IGHV"], back.VRVPMF["IGHV"]);
+            Assert.Equal(overGenes.JRJPMF["IGHJ"], back.JRJPMF["IGHJ"]);
+            Assert.Equal(overGenes.DRDPMF["IGHD"], back.DRDPMF["IGHD"]);
+            var genes = PMFOnRearrangementParameters.Factorize(overGenes);
             Assert.Equal(new[] { "IGHV" }, genes.VPMF.Keys);
             Assert.Equal(new[] { "IGHD" }, genes.DPMF.Keys);
             foreach (var r in genes.RVonVPMF["IGHV"])
@@ -299,7 +325,16 @@ namespace Tests
             var kappa = new[] { rp("IGKV1-39*01", 1, "NULL", 0, 0, "IGKJ2*01", 2, "", "AC"), rp("IGKV3-20*01", 2, "NULL", 0, 0, "IGKJ1*01", 1, "", "GTC") };
             string posteriorFile = file("posterior.txt", PMFOnRearrangementParameters.Write(posterior(ChainType.Kappa, kappa, null)));
 
-            Assert.Null(PMFOnRearrangementParameters.Read(posteriorFile).DRDPMF);
+            var read = PMFOnRearrangementParameters.Read(posteriorFile);
+            Assert.Null(read.DRDPMF);
+            // Without D an event's probability is its V and J entries'; a J trim the table lacks
+            // makes it impossible.
+            Assert.Equal(read.VRVPMF["IGKV1-39*01"][1] * read.JRJPMF["IGKJ2*01"][2], read.Probability(kappa[0]));
+            Assert.Equal(0.0, read.Probability(rp("IGKV1-39*01", 1, "NULL", 0, 0, "IGKJ2*01", 99, "", "AC")));
+            // Factorised as it is read (C2), it keeps no D tables and writes an empty RD file.
+            var unmarginalized = PMFOnRearrangementParameters.Factorize(read);
+            Assert.Null(unmarginalized.DPMF);
+            Assert.Equal(string.Empty, PMFOnRearrangementParameters.WriteFactors(unmarginalized)[3]);
             var factors = factorFiles(posteriorFile);
             Assert.Empty(factors.RDonDPMF);
             var gslc = new GeneSegmentLibraryCollection(ChainType.Kappa, Species.Homo_sapiens, false);

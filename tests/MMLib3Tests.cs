@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using MMLib3;
@@ -20,26 +19,6 @@ namespace Tests
         }
 
         const string Germline = "GAGGTGCAGCTGGTGGAGTCTGGGGGAGGCTTGGTACAGCCTGGG";
-
-        [Fact]
-        public void FastaWrittenIsReadBackCleaned()
-        {
-            var pc = new PolynucleotideCollection<char>();
-            pc.AddMember(new Polynucleotide<char>("s1", "ACGTN".ToCharArray()));
-            pc.AddMember(new Polynucleotide<char>("s2", "GGXA".ToCharArray()));
-            string file = tempFile(".fasta");
-            try
-            {
-                Writer.WriteFasta(pc, file);
-                var read = Reader.ReadFasta(file);
-
-                Assert.Equal(2, read.Count);
-                Assert.Equal("ACGTN", new string(read["s1"].Seq));
-                Assert.Equal("GGNA", new string(read["s2"].Seq)); // unknown symbols become N
-                Assert.Equal(Path.GetFileNameWithoutExtension(file), read.Name);
-            }
-            finally { File.Delete(file); }
-        }
 
         [Fact]
         public void FastaDuplicateNamesAreDroppedOrExtended()
@@ -165,49 +144,6 @@ namespace Tests
         }
 
         [Fact]
-        public void TranslationReadsWholeCodonsThroughAStop()
-        {
-            Assert.Equal("M*GX", Translator.Translate("ATGTAAGGCNNAGT"));
-            Assert.Equal("", Translator.Translate("AT"));
-        }
-
-        [Fact]
-        public void NewickIsParsedAndWrittenBack()
-        {
-            const string newick = "((A:0.1,B:0.25)I1:0.05,C:0.3)UCA;";
-            Tree<string> tree = new TreeBuilder<string>().BuildTree(newick);
-
-            Assert.Equal("UCA", tree.Name);
-            Assert.Null(tree.Parent);
-            Assert.Equal(new[] { "I1", "C" }, tree.Children.Select(c => c.Name));
-            Tree<string> b = tree.Children[0].Children[1];
-            Assert.Equal("B", b.Name);
-            Assert.Equal(0.25, b.BranchLength);
-            Assert.Same(tree.Children[0], b.Parent);
-            Assert.Equal(newick, tree.GetDescriptor());
-
-            var tips = new List<Tree<string>>();
-            Tree<string>.GetTips(tree, tips);
-            Assert.Equal(new[] { "A", "B", "C" }, tips.Select(t => t.Name));
-
-            Assert.Throws<FormatException>(() => new TreeBuilder<string>().BuildTree("((A:0.1,B:0.2);"));
-        }
-
-        [Fact]
-        public void MutationsBetweenAlignedSequencesGiveCodonsAndResidues()
-        {
-            var pair = PolynucleotidePair<byte, byte>.PrealignedPair(bytes("read", "ATGAAACCC"), bytes("germline", "ATGGAACCC"));
-
-            MutationList ml = MutationFinder.GetMutations(pair);
-
-            Mutation m = Assert.Single(ml.Mutations);
-            Assert.Equal(MutationType.Substitution, m.Type);
-            Assert.Equal(3, m.Position);
-            Assert.Equal("G\tA\t1\tE\tK", m.Detail);  // germline base, read base, codon, germline and read residues
-            Assert.Equal(9, ml.TotalBases);
-        }
-
-        [Fact]
         public void ClusteringJoinsTheClosestPairFirst()
         {
             var pc = new PolynucleotideCollection<double[]>();
@@ -220,15 +156,6 @@ namespace Tests
             Tree<bool> c1 = root.Children.Single(t => t.Name == "C1");
             Assert.Equal(new[] { "a", "b" }, c1.Children.Select(t => t.Name).OrderBy(n => n));
             Assert.All(c1.Children, t => Assert.Equal(0.5, t.BranchLength, 10));
-        }
-
-        [Fact]
-        public void HydropathyProfileFollowsKyteDoolittle()
-        {
-            double[] profile = PolypeptideProperties.ComputeHydrophobicityProfile("IRGa");
-
-            Assert.Equal(new[] { 4.5, -4.5, -0.4 }, profile.Take(3));
-            Assert.True(double.IsNaN(profile[3])); // lower case is not in the table
         }
     }
 }

@@ -202,6 +202,8 @@ namespace Tests
                 Assert.Equal(1.8, profile[0]); // every V here ends its FR3 with an alanine codon
                 Assert.Equal(lastResidue[sc[i].RearrangPars.JGeneSegmentName], profile.Last());
             }
+            // A residue the table lacks (lower case) has no value.
+            Assert.True(double.IsNaN(PolypeptideProperties.ComputeHydrophobicityProfile("a")[0]));
         }
 
         [Fact]

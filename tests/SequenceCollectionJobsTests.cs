@@ -47,7 +47,7 @@ namespace Tests
         [Fact]
         public void RemoveDuplicates_KeepsOneExemplarPerSequence()
         {
-            var pc = Reader.ReadFasta(file("dups.fasta", ">a\nACGT\n>b\nacgt\n>c\nACGA\n"));
+            var pc = Reader.ReadFasta(file("dups.fasta", ">a\nACGT\n>b\nacgt\n>c\nACGX\n"));
             var dict = new Dictionary<Polynucleotide<char>, List<Polynucleotide<char>>>();
             foreach (Polynucleotide<char> s in pc)
             {
@@ -64,18 +64,22 @@ namespace Tests
             Writer.WriteFasta(uniques, Path.Combine(dir, "dups-uniques.fasta"));
             var back = Reader.ReadFasta(Path.Combine(dir, "dups-uniques.fasta"));
             Assert.Equal(new[] { "a.2", "c.1" }, back.GetNames().OrderBy(n => n));
+            // Read upper case, unknown symbols as N; the collection is named after its file.
+            Assert.Equal("ACGN", new string(back["c.1"].Seq));
+            Assert.Equal("dups-uniques", back.Name);
         }
 
         // A2: translateCollection translates each member; StopsContent.txt flags a '*'.
         [Fact]
         public void TranslateCollection_FlagsTranslationsWithStops()
         {
-            var pc = Reader.ReadFasta(file("tr.fasta", ">s1\natgtggtaa\n>s2\nATGTGGTTAC\n"));
-            var stops = pc.Cast<Polynucleotide<char>>()
-                .Select(p => new TBKMath.Polymer { Name = p.Name, Sequence = Translator.Translate(new string(p.Seq)) })
-                .ToDictionary(p => p.Name, p => p.Sequence.Contains("*") ? "1" : "0");
-            Assert.Equal("1", stops["s1"]);
-            Assert.Equal("0", stops["s2"]);
+            var pc = Reader.ReadFasta(file("tr.fasta", ">s1\natgtaaggcnnagt\n>s2\nATGTGGTTAC\n>s3\nAT\n"));
+            var translations = pc.Cast<Polynucleotide<char>>()
+                .Select(p => new TBKMath.Polymer { Name = p.Name, Sequence = Translator.Translate(new string(p.Seq)) }).ToList();
+            var stops = translations.ToDictionary(p => p.Name, p => p.Sequence.Contains("*") ? "1" : "0");
+            Assert.Equal(new[] { "1", "0", "0" }, new[] { stops["s1"], stops["s2"], stops["s3"] });
+            // Whole codons from the first base on, through a stop; a codon with N is X.
+            Assert.Equal(new[] { "M*GX", "MWL", "" }, translations.Select(p => p.Sequence));
         }
 
         // A3: RenameSequences renames from the key over a snapshot of the collection.
@@ -187,19 +191,13 @@ namespace Tests
         {
             var seqs = Reader.ReadFastaOrdered(file("vdj.fasta",
                 ">q1\nTTACGTACGTCC\n>V\n--ACGTAC\n>D\n-----\n>J\n------ACGT\n" +
-                ">q2\nACGTAA\n>V\nACG\n>D\n--\n>J\nACGTA\n"));
+                ">q2\nACGTAA\n>V\nACG\n>D\n>J\nACGTA\n"));
+            // Every record is kept in order, repeated names and one without sequence too.
+            Assert.Equal(new[] { "q1", "V", "D", "J", "q2", "V", "D", "J" }, Enumerable.Range(0, seqs.Count).Select(i => seqs[i].Name));
+            Assert.Empty(seqs[6].Seq);
             var trimmed = VDJAlignmentTrimmer.TrimToVJ(seqs, ChainType.Heavy);
             Assert.Equal("ACGTACGT", new string(trimmed["q1"].Seq));
             Assert.Equal("ACGTA", new string(trimmed["q2"].Seq));
-        }
-
-        [Fact]
-        public void ReadFastaOrdered_KeepsEveryRecordAndNeedsAHeaderFirst()
-        {
-            var seqs = Reader.ReadFastaOrdered(file("ord.fasta", ">a\nAC\n>a\nGT\n>b\n"));
-            Assert.Equal(3, seqs.Count);
-            Assert.Equal("GT", new string(seqs[1].Seq));
-            Assert.Empty(seqs[2].Seq);
             Assert.Throws<FormatException>(() => Reader.ReadFastaOrdered(file("bad.fasta", "AC\n>a\nAC\n")));
         }
 

@@ -135,13 +135,21 @@ namespace Tests
             Assert.Equal(lineage.H.Germline, new string(hSeqs["UCA"].Seq));
             Assert.Equal(lineage.L.Germline, new string(lSeqs["UCA"].Seq));
 
-            // The tree names every node whose sequence the two files hold.
-            Tree<string> tree = new TreeBuilder<string>().BuildTree(File.ReadAllText(lineage.file("phylogram.outtree")));
+            // The tree names every node whose sequence the two files hold; it reads back to the
+            // descriptor it was written from, rooted at the UCA with the members as its tips.
+            string newick = File.ReadAllText(lineage.file("phylogram.outtree")).Trim();
+            Tree<string> tree = new TreeBuilder<string>().BuildTree(newick);
             var nodes = new List<string>();
             collect(tree, nodes);
             Assert.Equal("UCA", tree.Name);
+            Assert.Null(tree.Parent);
             Assert.Equal(hSeqs.GetNames().OrderBy(n => n), nodes.OrderBy(n => n));
             Assert.Equal(lSeqs.GetNames().OrderBy(n => n), nodes.OrderBy(n => n));
+            Assert.Equal(newick, tree.GetDescriptor());
+            var tips = new List<Tree<string>>();
+            Tree<string>.GetTips(tree, tips);
+            Assert.Equal(lineage.H.Members.GetNames().OrderBy(n => n), tips.Select(t => t.Name).OrderBy(n => n));
+            Assert.Throws<FormatException>(() => new TreeBuilder<string>().BuildTree("((A:0.1,B:0.2);"));
 
             // The parameters file holds the light chain's parses, best first.
             Table pars = new Table(lineage.file("RearrangementParameters.txt"));
@@ -153,7 +161,10 @@ namespace Tests
         {
             names.Add(tree.Name);
             foreach (Tree<string> child in tree.Children)
+            {
+                Assert.Same(tree, child.Parent);
                 collect(child, names);
+            }
         }
 
         [Fact]
@@ -219,12 +230,18 @@ namespace Tests
                     Assert.Equal(expected, kv.Value.Mutations.Select(m => m.Position).OrderBy(p => p));
                     // AllMutationsSummary.txt writes these totals as they come.
                     Assert.Equal(expected.Length, kv.Value.TotalSubstitutions);
+                    Assert.Equal(clone.Germline.Length, kv.Value.TotalBases);
                 }
 
                 // HMutations.txt / LMutations.txt, read back as the reversion job reads them.
                 string text = string.Concat(mutList.Select(kv => ARPPUtilities.ToString(kv.Key, kv.Value)));
                 Dictionary<string, MutationList> back = MutationList.FromStringToDictionary(text);
                 Mutation first = mutList["s0"].Mutations[0], again = back["s0"].Mutations[0];
+                // A substitution's detail: the parent's base, the member's, the codon and their residues.
+                int p = first.Position, codon = p / 3 * 3;
+                string s0 = new string(clone.Members["s0"].Seq);
+                Assert.Equal(string.Join("\t", clone.Germline[p], s0[p], p / 3, Translator.Translate(clone.Germline.Substring(codon, 3)),
+                    Translator.Translate(s0.Substring(codon, 3))), first.Detail);
                 Assert.Equal(new object[] { first.Type, first.Position, first.Detail }, new object[] { again.Type, again.Position, again.Detail });
             }
         }

@@ -294,12 +294,14 @@ namespace Tests
                 "READID\tVGene\tJGene\tCDR3\t#VHBases\t#VHSubstitutions",
                 "kin\tIGHV3-23*01\tIGHJ4*02\t" + kin + "\t290\t5",
                 "stranger\tIGHV3-23*01\tIGHJ4*02\t" + stranger + "\t290\t5",
-                "other genes\tIGHV1-2*02\tIGHJ4*02\t" + cdr3 + "\t290\t5"
+                "other genes\tIGHV1-2*02\tIGHJ4*02\t" + cdr3 + "\t290\t5",
+                "shorter\tIGHV3-23*01\tIGHJ4*02\t" + cdr3.Substring(1) + "\t290\t5"
             });
 
             PolynucleotideCollection<double[]> cdr3List = Reader.ReadNTPMF(Path.Combine(lineage.Root, "UCAsCDR3.txt"));
             Dictionary<string, ParsedARMarginals> marginals = ClanHelper<byte, byte>.ReadMarginalsFromString(File.ReadAllText(Path.Combine(lineage.Root, "GeneUsage.txt")));
             var found = new List<string>();
+            var p = new Dictionary<string, double[]>();
             foreach (CloneSequenceInfo csi in ClonotypeAssigner.ReadCloneSequenceInfo(summaries))
             {
                 int[] hint = Converter.ToChars(csi.CDR3.Seq).Select(c => Converter.ToInt(c)).ToArray();
@@ -307,74 +309,44 @@ namespace Tests
                 {
                     double joint = (marginals[item.Name].VMarginals.TryGetValue(csi.VGene, out double v) ? v : 0)
                         * (marginals[item.Name].JMarginals.TryGetValue(csi.JGene, out double j) ? j : 0);
-                    if (CDR3Tester.pStastistic(item.Seq, hint, csi.Mu).Last() < 0.2 && joint > .01)
+                    p[csi.CDR3.Name] = CDR3Tester.pStastistic(item.Seq, hint, csi.Mu);
+                    if (p[csi.CDR3.Name].Last() < 0.2 && joint > .01)
                         found.Add(csi.CDR3.Name);
                 }
             }
             Assert.Equal(new[] { "kin" }, found);
+            // The more a CDR3 differs from the UCA's the larger its p-value; its Hamming statistic
+            // is 0 when it is the UCA's, and a CDR3 of another length has none.
+            Assert.True(p["other genes"].Last() < p["kin"].Last() && p["kin"].Last() < p["stranger"].Last());
+            Assert.Equal(0, p["other genes"][0], 9);
+            Assert.True(double.IsNaN(Assert.Single(p["shorter"])));
         }
 
         [Fact]
         public void E5_TheLightUCAsProteinIsTheMostProbable()
         {
             var glc = new GeneSegmentLibraryCollection(ChainType.Kappa, Species.Homo_sapiens);
-            ScoreKeeper<RearrangementParameters> pars = RearrangementParameters.FromTable(new Table(lineage.file("RearrangementParameters.txt")));
-            var scorer = new AminoAcidScorer(glc, GeneSegmentLibraryBuilder.ComputeUniformPrior(glc.GeneSegmentLibraries));
+            var table = new Table(lineage.file("RearrangementParameters.txt"));
+            ScoreKeeper<RearrangementParameters> pars = RearrangementParameters.FromTable(table);
+            PMFOnRearrangementParameters prior = GeneSegmentLibraryBuilder.ComputeUniformPrior(glc.GeneSegmentLibraries);
+            var scorer = new AminoAcidScorer(glc, prior);
 
             Dictionary<string, double> scores = scorer.GetAminoAcidScores(pars);
 
             Assert.Equal(Translator.Translate(lineage.L.Germline), scores.OrderByDescending(kv => kv.Value).First().Key);
             Assert.Equal(1.0, scores.Values.Sum(), 9);
+            // The best parse reads back as it was written, without VDN, and remade without D it is
+            // the light chain's rearrangement.
+            Assert.Equal(double.Parse(table.Data[1, 0]), pars.TopScore);
+            Assert.Equal(string.Join("\t", table.Row(1).Skip(1)), RearrangementParameters.Write(pars.TopItem));
+            Assert.Equal(0, pars.TopItem.nVDN);
+            Assert.Equal(lineage.L.Germline, new string(new RecombinationMaker(glc, prior).MakeCharSequence(pars.TopItem)));
         }
     }
 
     /// <summary>The rules the UCA and tree jobs rest on.</summary>
     public class UCAJobRulesTests
     {
-        [Fact]
-        public void ParametersFileReadsBackToTheParsesItWasWrittenFrom()
-        {
-            var pars = new RearrangementParameters
-            {
-                VGeneSegmentName = "IGKV3-20*01", RV = 1, DGeneSegmentName = "No D", JGeneSegmentName = "IGKJ2*01", RJ = -2,
-                VDN = new double[0][], DJN = Converter.ToPMFs("ACT".ToCharArray())
-            };
-            string path = Path.Combine(Path.GetTempPath(), "ucajobs-" + Guid.NewGuid().ToString("N") + ".txt");
-            File.WriteAllLines(path, new[] { "Likelihood\tVGene\tDGene\tJGene\tRV\tRD1\tRD2\tRJ\tVDN\tDJN", "-105.25\t" + RearrangementParameters.Write(pars) });
-            ScoreKeeper<RearrangementParameters> read = RearrangementParameters.FromTable(new Table(path));
-            File.Delete(path);
-
-            Assert.Equal(-105.25, read.TopScore);
-            Assert.Equal(RearrangementParameters.Write(pars), RearrangementParameters.Write(read.TopItem));
-            Assert.Equal(0, read.TopItem.nVDN);
-        }
-
-        [Fact]
-        public void AParsedLightChainIsRemadeWithoutD()
-        {
-            MadeClone clone = MadeClone.Kappa(0);
-            RearrangementParameters parsed = clone.Pars;
-            parsed.DGeneSegmentName = "No D";
-            var maker = new RecombinationMaker(clone.Libraries, clone.Prior);
-
-            Assert.Equal(clone.Germline, new string(maker.MakeCharSequence(parsed)));
-            Assert.Equal(clone.Germline, new string(Converter.ToChars(Converter.ToBytes(maker.MakePMFSequence(parsed)))));
-        }
-
-        [Fact]
-        public void ACDR3IsTheLessLikelyToDescendTheMoreItDiffersFromTheUCAs()
-        {
-            string cdr3 = "TGTGCGAGAGATCGGTACTTT";
-            double[][] ancestor = Converter.ToPMFs(cdr3.ToCharArray());
-            Func<string, double[]> test = s => CDR3Tester.pStastistic(ancestor, s.Select(c => Converter.ToInt(c)).ToArray(), 0.05);
-
-            double[] same = test(cdr3), one = test("TGTACGAGAGATCGGTACTTT"), three = test("TGTACGAGAGTTCGGTACTAT");
-
-            Assert.Equal(0, same[0], 9);
-            Assert.True(same.Last() < one.Last() && one.Last() < three.Last());
-            Assert.True(double.IsNaN(test(cdr3.Substring(1))[0]));
-        }
-
         [Fact]
         public void GeneUsageFoldsAllelesAndReadsBack()
         {

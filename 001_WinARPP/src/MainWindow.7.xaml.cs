@@ -1,5 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
+using System.Diagnostics;
+using System.IO;
+using System.Text;
+using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Xml.Serialization;
@@ -46,7 +51,7 @@ namespace WinARPP
         private bool doTest = true;
         private readonly object lockObject = new object();
         private readonly object computePosteriorLock = new object();
-        private System.Text.StringBuilder geneUsage;
+        private StringBuilder geneUsage;
         private bool getGeneUsageComplete;
         private double preParThreshold = 0.001;
         private PropertyChangedEventHandler n;
@@ -113,8 +118,8 @@ namespace WinARPP
             d.Filter = "sequence files|*.fasta;*.fas;*.fastq|all files|*.*";
             if (d.ShowDialog() != true)
                 return null;
-            outputPath = System.IO.Path.GetDirectoryName(d.FileName);
-            if (System.IO.Path.GetExtension(d.FileName) == ".fastq")
+            outputPath = Path.GetDirectoryName(d.FileName);
+            if (Path.GetExtension(d.FileName) == ".fastq")
             {
                 format = SequenceFileFormat.FASTQ;
                 return Reader.ReadFastq(d.FileName);
@@ -133,7 +138,7 @@ namespace WinARPP
             d.Filter = "text files|*.txt|all files|*.*";
             if (d.ShowDialog() != true)
                 return string.Empty;
-            outputPath = System.IO.Path.GetDirectoryName(d.FileName);
+            outputPath = Path.GetDirectoryName(d.FileName);
             return d.FileName;
         }
 
@@ -150,10 +155,10 @@ namespace WinARPP
             riGlobal.FileName = pc.Name;
             riGlobal.NSequences = pc.Count;
             fileManager.SetOutputFiles(riGlobal.ID);
-            exception_writer = System.IO.File.CreateText(fileManager.ErrorLogFile);
-            summaryDict = new System.Collections.Generic.Dictionary<string, ARPPSummary>();
-            auxDict = new System.Collections.Generic.Dictionary<string, string>();
-            timer = System.Diagnostics.Stopwatch.StartNew();
+            exception_writer = File.CreateText(fileManager.ErrorLogFile);
+            summaryDict = new Dictionary<string, ARPPSummary>();
+            auxDict = new Dictionary<string, string>();
+            timer = Stopwatch.StartNew();
             progressBar1.Maximum = pc.Count;
             parsedCount = 0;
             var pcSplit = pc_split(pc, pc.Count / riGlobal.NThreads + 1);
@@ -161,7 +166,7 @@ namespace WinARPP
             textBox1.Text += "Parsing...";
             EnableUserInput = false;
             foreach (var s in pcSplit)
-                new System.Threading.Thread(parse_by_thread) { IsBackground = true }.Start(s);
+                new Thread(parse_by_thread) { IsBackground = true }.Start(s);
         }
 
         /// <summary>
@@ -171,25 +176,25 @@ namespace WinARPP
         private void ThreadParseAllCompleted(object sender, EventArgs e)
         {
             exception_writer.Close();
-            using (var sw = System.IO.File.CreateText(fileManager.SummaryFile))
+            using (var sw = File.CreateText(fileManager.SummaryFile))
             {
                 sw.WriteLine(ARPPSummary.SummaryHeader());
                 foreach (ARPPSummary summary in summaryDict.Values)
                     sw.WriteLine(ARPPSummary.ToString(summary));
             }
-            using (var sw = System.IO.File.CreateText(fileManager.AuxiliaryInformationFile))
+            using (var sw = File.CreateText(fileManager.AuxiliaryInformationFile))
             {
                 foreach (var aux in auxDict)
                     sw.WriteLine(aux.Key + "\t" + aux.Value);
             }
             riGlobal.ElapsedTime = timer.Elapsed;
-            System.IO.File.AppendAllText(fileManager.RunLogFile, riGlobal.ToString());
-            System.IO.File.AppendAllText(fileManager.TimingFile, riGlobal.ID + "\t" + riGlobal.ElapsedTime + "\r\n");
-            if (new System.IO.FileInfo(fileManager.ErrorLogFile).Length == 0)
-                System.IO.File.Delete(fileManager.ErrorLogFile);
+            File.AppendAllText(fileManager.RunLogFile, riGlobal.ToString());
+            File.AppendAllText(fileManager.TimingFile, riGlobal.ID + "\t" + riGlobal.ElapsedTime + "\r\n");
+            if (new FileInfo(fileManager.ErrorLogFile).Length == 0)
+                File.Delete(fileManager.ErrorLogFile);
             else
                 textBox1AppendText("Warning: Not all sequences were successfully parsed. Please see " + fileManager.ErrorLogFile + " for more information.\n");
-            textBox1AppendText("done.\nOutput written to " + System.IO.Path.GetDirectoryName(fileManager.SummaryFile) + "\n");
+            textBox1AppendText("done.\nOutput written to " + Path.GetDirectoryName(fileManager.SummaryFile) + "\n");
             EnableUserInput = true;
         }
 
@@ -198,7 +203,7 @@ namespace WinARPP
         /// </summary>
         private PolynucleotideCollection<char>[] pc_split(PolynucleotideCollection<char> pc, int chunkSize)
         {
-            var chunks = new System.Collections.Generic.List<PolynucleotideCollection<char>>();
+            var chunks = new List<PolynucleotideCollection<char>>();
             foreach (Polynucleotide<char> p in pc)
             {
                 if (chunks.Count == 0 || chunks[chunks.Count - 1].Count == chunkSize)

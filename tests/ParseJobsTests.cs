@@ -2,9 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using ARPPLib;
 using MMLib3;
+using WinARPP;
 using Xunit;
 
 namespace Tests
@@ -35,7 +37,7 @@ namespace Tests
 
         static readonly PolynucleotideCollection<char> collection = makeCollection();
 
-        /// <summary>B1's output for the collection, parsed once for all tests.</summary>
+        /// <summary>B1's output for the collection, parsed once for the B2-B4 tests.</summary>
         static readonly Lazy<string> summaryFile = new Lazy<string>(() => parseToSummaryFile(collection, 4));
 
         /// <summary>
@@ -75,10 +77,10 @@ namespace Tests
         }
 
         /// <summary>
-        /// B1 as the Parse button runs it: the collection split as pc_split splits it, each part
-        /// parsed on its own thread as parse_by_thread parses it, the parts merged as
-        /// ThreadParseCompleted merges them, and the file written as the OnParseAllcompleted
-        /// handler writes it.
+        /// B1 as the Parse button runs it with gene usage checked: the collection split as
+        /// pc_split splits it, each part parsed on its own thread as parse_by_thread parses it,
+        /// the parts merged as ThreadParseCompleted merges them, and the files written as the
+        /// OnParseAllcompleted handler writes them.
         /// </summary>
         static string parseToSummaryFile(PolynucleotideCollection<char> pc, int nThreads)
         {
@@ -91,6 +93,7 @@ namespace Tests
                 parts[parts.Count - 1].AddMember(p);
             }
             var summaryDict = new Dictionary<string, ARPPSummary>();
+            var geneUsage = new StringBuilder();
             var errors = new List<string>();
             var threads = parts.Select(part => new Thread(() =>
             {
@@ -102,7 +105,11 @@ namespace Tests
                         Polynucleotide<byte> charB = Converter.ToPolynucleotideByte(p);
                         ARPPSummary arppsum = ARPPSummary.GetSummary(pc1.Parse(charB, ChainType.Heavy), thresh, false);
                         arppsum.QueryName = charB.Name;
-                        lock (summaryDict) summaryDict.Add(charB.Name, arppsum);
+                        lock (summaryDict)
+                        {
+                            summaryDict.Add(charB.Name, arppsum);
+                            geneUsage.Append(charB.Name + "\t" + ClanHelper<byte, byte>.WriteGeneUseageInfo(arppsum.GeneSegmentMarginals) + "\n");
+                        }
                     }
                     catch (Exception e)
                     {
@@ -121,16 +128,31 @@ namespace Tests
                 foreach (ARPPSummary summary in summaryDict.Values)
                     sw.WriteLine(ARPPSummary.ToString(summary));
             }
+            using (var sw = File.CreateText(Path.Combine(Path.GetDirectoryName(file), "VDJAlignments.fasta")))
+                foreach (ARPPSummary summary in summaryDict.Values)
+                    sw.Write(summary.AlignmentFasta);
+            File.WriteAllText(Path.Combine(Path.GetDirectoryName(file), "GeneUsage.txt"), geneUsage.ToString());
             return file;
         }
 
         [Fact]
-        public void B1_ParsedCollectionReadsBackFromTheSummaryFile()
+        public void B1_ParsedCollectionReadsBackFromTheSummaryAlignmentAndGeneUsageFiles()
         {
-            ARPPSummaryCollection sc = ARPPSummaryCollection.Read(summaryFile.Value);
-            Dictionary<string, string> written = File.ReadAllLines(summaryFile.Value).Skip(1).ToDictionary(l => l.Split('\t')[0]);
+            // Among the made reads, a V-only read and a junk read: both give a V-only summary.
+            var pc = new PolynucleotideCollection<char>() { Name = "made" };
+            foreach (Polynucleotide<char> p in collection)
+                pc.AddMember(p);
+            string v = new string(Converter.ToChars(heavy.GeneSegmentLibraries[SegmentType.V].GetGeneSegment("IGHV3-23*01").Pn.Seq));
+            var random = new Random(3);
+            pc.AddMember(new Polynucleotide<char>("vOnly", v.Substring(0, v.Length - 10).ToCharArray()));
+            pc.AddMember(new Polynucleotide<char>("junk", Enumerable.Range(0, 300).Select(i => "ACGT"[random.Next(4)]).ToArray()));
+            string summaries = parseToSummaryFile(pc, 4);
+            string folder = Path.GetDirectoryName(summaries);
 
-            Assert.Equal(made.Length, sc.Count);
+            ARPPSummaryCollection sc = ARPPSummaryCollection.Read(summaries);
+            Dictionary<string, string> written = File.ReadAllLines(summaries).Skip(1).ToDictionary(l => l.Split('\t')[0]);
+
+            Assert.Equal(made.Length + 2, sc.Count);
             foreach (string[] m in made)
             {
                 ARPPSummary s = Enumerable.Range(0, sc.Count).Select(i => sc[i]).Single(x => x.QueryName == m[0]);
@@ -140,7 +162,25 @@ namespace Tests
                 Assert.Equal(written[m[0]].Split('\t').Take(29), ARPPSummary.ToString(s).Split('\t').Take(29));
             }
             // The D jobs find their columns in it by the header's names.
-            Assert.Equal(made.Length, ClonotypeAssigner.ReadCloneSequenceInfo(summaryFile.Value).Count);
+            Assert.Equal(made.Length + 2, ClonotypeAssigner.ReadCloneSequenceInfo(summaries).Count);
+
+            // A9 trims each aligned read to its V..J, here the whole made read; reads without a
+            // V(D)J alignment have no records.
+            var trimmed = VDJAlignmentTrimmer.TrimToVJ(Reader.ReadFastaOrdered(Path.Combine(folder, "VDJAlignments.fasta")), ChainType.Heavy);
+            Assert.Equal(made.Select(m => m[0]).OrderBy(n => n), trimmed.GetNames().OrderBy(n => n));
+            foreach (string[] m in made)
+                Assert.Equal(new string(collection[m[0]].Seq), new string(trimmed[m[0]].Seq));
+
+            // The F1 bundle (and F4) read the gene usage, passing over the reads written NULL.
+            Writer.WriteFasta(pc, Path.Combine(folder, "made.fasta"));
+            File.WriteAllLines(Path.Combine(folder, "bundle.txt"), new[] { Path.Combine(folder, "made.fasta"), "NULL", "NULL", "FLAT", "", "", Path.Combine(folder, "GeneUsage.txt"), "NULL", "NULL" });
+            var pb = new PartitionBundle(Species.Homo_sapiens);
+            pb.ReadPartitionBundle(Path.Combine(folder, "bundle.txt"));
+            Assert.Contains("vOnly\tNULL", File.ReadAllLines(Path.Combine(folder, "GeneUsage.txt")));
+            Assert.Equal(made.Select(m => m[0]).OrderBy(n => n), pb.RPPosterior.Keys.OrderBy(n => n));
+            foreach (string[] m in made)
+                Assert.Equal(1, pb.RPPosterior[m[0]].VMarginals[m[1].Split('*')[0]], 6);
+            Directory.Delete(folder, true);
         }
 
         [Fact]

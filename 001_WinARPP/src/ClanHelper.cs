@@ -21,8 +21,8 @@ namespace WinARPP
 
         /// <summary>
         /// Parses one record per line: name, a tab, then "V list|J list", where each list is
-        /// "gene,prob;" pairs. A line with no tab or no '|' throws, and a repeated name or gene
-        /// throws on Add.
+        /// "gene,prob;" pairs. A line with no tab throws, a record with no '|' (NULL, for a read
+        /// without marginals) is passed over, and a repeated name or gene throws on Add.
         /// </summary>
         public static Dictionary<string, ParsedARMarginals> ReadMarginalsFromString(string input)
         {
@@ -39,6 +39,10 @@ namespace WinARPP
                 }
                 string[] pieces = l2.Split('\t');
                 string[] subpieces = pieces[1].Split('|');
+                if (subpieces.Length < 2)
+                {
+                    continue;
+                }
                 Dictionary<string, double> V = new Dictionary<string, double>();
                 string[] vals = subpieces[0].Split(';');
                 foreach (string s in vals)

@@ -158,6 +158,8 @@ namespace WinARPP
             exception_writer = File.CreateText(fileManager.ErrorLogFile);
             summaryDict = new Dictionary<string, ARPPSummary>();
             auxDict = new Dictionary<string, string>();
+            getGeneUsageComplete = geneUsageCheckBox.IsChecked.Value;
+            geneUsage = new StringBuilder();
             timer = Stopwatch.StartNew();
             progressBar1.Maximum = pc.Count;
             parsedCount = 0;
@@ -170,8 +172,9 @@ namespace WinARPP
         }
 
         /// <summary>
-        /// Runs on the last parsing thread: writes the summaries, the auxiliary information, the
-        /// run log and the timing log; an empty error log is deleted.
+        /// Runs on the last parsing thread: writes the summaries, their VDJ alignments, the
+        /// auxiliary information, the gene usage when asked for, the run log and the timing log;
+        /// an empty error log is deleted.
         /// </summary>
         private void ThreadParseAllCompleted(object sender, EventArgs e)
         {
@@ -182,11 +185,18 @@ namespace WinARPP
                 foreach (ARPPSummary summary in summaryDict.Values)
                     sw.WriteLine(ARPPSummary.ToString(summary));
             }
+            using (var sw = File.CreateText(fileManager.AlignmentFile))
+            {
+                foreach (ARPPSummary summary in summaryDict.Values)
+                    sw.Write(summary.AlignmentFasta);
+            }
             using (var sw = File.CreateText(fileManager.AuxiliaryInformationFile))
             {
                 foreach (var aux in auxDict)
                     sw.WriteLine(aux.Key + "\t" + aux.Value);
             }
+            if (getGeneUsageComplete)
+                File.WriteAllText(Path.GetDirectoryName(fileManager.SummaryFile) + @"\GeneUsage.txt", geneUsage.ToString());
             riGlobal.ElapsedTime = timer.Elapsed;
             File.AppendAllText(fileManager.RunLogFile, riGlobal.ToString());
             File.AppendAllText(fileManager.TimingFile, riGlobal.ID + "\t" + riGlobal.ElapsedTime + "\r\n");

@@ -541,6 +541,12 @@ namespace WinARPP
 
         private void RenameSequences(object sender, RoutedEventArgs e)
         {
+            if (pc == null)
+            {
+                PC = readPolynucCollection(false);
+                if (pc == null)
+                    return;
+            }
             var dialog = new Microsoft.Win32.OpenFileDialog();
             dialog.Title = "Open file containing ID key.";
             dialog.Filter = "txt files|*.txt|all files|*.*";

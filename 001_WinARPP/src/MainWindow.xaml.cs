@@ -23,6 +23,12 @@ namespace WinARPP
     {
         private void button1_Click(object sender, RoutedEventArgs e)
         {
+            if (pc == null)
+            {
+                PC = readPolynucCollection(false);
+                if (pc == null)
+                    return;
+            }
             Microsoft.Win32.SaveFileDialog SFD = new Microsoft.Win32.SaveFileDialog();
             SFD.Title = "Save duplicate removal log.";
             SFD.Filter = "text files|*.txt|all files|*.*";

@@ -198,6 +198,8 @@ namespace Tests
             var trimmed = VDJAlignmentTrimmer.TrimToVJ(seqs, ChainType.Heavy);
             Assert.Equal("ACGTACGT", new string(trimmed["q1"].Seq));
             Assert.Equal("ACGTA", new string(trimmed["q2"].Seq));
+            // Named after its input, so trimToVJ_Click writes vdj.trimmed.fasta.
+            Assert.Equal("vdj", trimmed.Name);
             Assert.Throws<FormatException>(() => Reader.ReadFastaOrdered(file("bad.fasta", "AC\n>a\nAC\n")));
         }
 

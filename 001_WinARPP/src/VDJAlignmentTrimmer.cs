@@ -15,7 +15,7 @@ namespace WinARPP
         /// </summary>
         public static PolynucleotideCollection<char> TrimToVJ(PolynucleotideCollectionOrdered<char> pc, ChainType chain)
         {
-            var ntpc = new PolynucleotideCollection<char>();
+            var ntpc = new PolynucleotideCollection<char>() { Name = pc.Name };
             for (int i = 0; i < pc.Count; i += 4)
             {
                 // Skips leading gap characters; a second member made only of gaps runs past its

@@ -56,12 +56,13 @@ namespace WinARPP
                 jgenes[jgene] += 1;
             }
 
-            // This is keyed by the string length of CDR3 and counts one entry per summary record.
+            // This is keyed by the string length of CDR3 ("No CDR3" counts as 0, as in the
+            // CDR3Length column) and counts one entry per summary record.
             Dictionary<int, int> cdr3lengths = new Dictionary<int, int>();
             // Count CDR3Lengths
             for (int i = 0; i < sc.Count; i++)
             {
-                int len = sc[i].CDR3.Length;
+                int len = sc[i].CDR3 == "No CDR3" ? 0 : sc[i].CDR3.Length;
                 if (!cdr3lengths.ContainsKey(len))
                 {
                     cdr3lengths.Add(len, 0);

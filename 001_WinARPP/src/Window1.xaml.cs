@@ -80,14 +80,16 @@ namespace WinARPP
 			get
 			{
                 // Built lazily on first use and cached, and built again when the run's chain or
-                // species has changed. Its maximum sequence length comes from pc at that moment,
-                // and it is 0 if pc is still null.
-                if (_parse_controller == null || _parse_controller.Chain != riGlobal.Chain || _parse_controller.SourceSpecies != riGlobal.Species)
+                // species has changed or pc is longer than it was built for. Its maximum sequence
+                // length comes from pc at that moment, and it is 0 if pc is still null.
+                if (_parse_controller == null || _parse_controller.Chain != riGlobal.Chain || _parse_controller.SourceSpecies != riGlobal.Species
+                    || (pc != null && pc.MaxLength > _parse_controller_max_seq))
                 {
                     GapScores gs = new GapScores(riGlobal.GapProbabilities);
                     int max_seq = 0;
                     if (pc != null)
                         max_seq = pc.MaxLength;
+                    _parse_controller_max_seq = max_seq;
                     double d = JCEvolutionModel.ProbabilityToDistance(riGlobal.ProbMutation);
                     kModel = new KimuraEvolutionModel(d, new double[] { 2 });
                     // kModel and comparer are assigned only here, so code that uses comparer must
@@ -110,6 +112,7 @@ namespace WinARPP
 			}
 		}
 		private ParseController<byte> _parse_controller;
+		private int _parse_controller_max_seq;
 		private KimuraEvolutionModel kModel;
 		private ByteComparerGeneric comparer;
 
@@ -203,6 +206,10 @@ namespace WinARPP
                     double[] normFactors = LikelihoodByteComparer.ScoreArray(forIC);
                     Utilities.Normalize(forIC);
                     recomb.ComputeLogLikelihood(ar, normFactors, forIC);
+                    // A read with no candidate rearrangement has no posterior: like a failing
+                    // sequence it is left out of processedCount and grandPMF.
+                    if (recomb.LogLikelihoods.Count == 0)
+                        continue;
                     pmf = RearrangementParameters.ComputePosteriorsOnRearragementParameters(recomb.LogLikelihoods, priorPMF);
 
                     bool lockTaken = false;

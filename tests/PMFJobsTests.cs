@@ -317,6 +317,16 @@ namespace Tests
             }
             Assert.True(RM.Parameters.Values.Select(q => q.JGeneSegmentName).Distinct().Count() > 1);
             Assert.True(RM.Parameters.Values.Select(q => q.DGeneSegmentName).Distinct().Count() > 1);
+
+            // A D trimmed to one base keeps that base: both ends of the D are inclusive.
+            var d = glc.GeneSegmentLibraries[SegmentType.D].GetGeneSegment("IGHD3-22*01");
+            var oneBase = new RearrangementParameters { VGeneSegmentName = "IGHV3-23*01", DGeneSegmentName = "IGHD3-22*01", RD2 = d.Pn.Seq.Length - 2 * d.PRegionLength - 1,
+                JGeneSegmentName = "IGHJ4*02", VDN = Converter.ToPMFs(new char[0]), DJN = Converter.ToPMFs(new char[0]) };
+            var noD = new RearrangementParameters(oneBase) { DGeneSegmentName = "NULL" };
+            var vGene = glc.GeneSegmentLibraries[SegmentType.V].GetGeneSegment("IGHV3-23*01");
+            string withD = new string(RM.MakeCharSequence(oneBase));
+            Assert.Equal(new string(RM.MakeCharSequence(noD)).Insert(vGene.Pn.Seq.Length - vGene.PRegionLength, Converter.ToChars(d.Pn.Seq)[d.PRegionLength].ToString()), withD);
+            Assert.Equal(withD.Length, RM.MakePMFSequence(oneBase).Length);
         }
 
         [Fact]

@@ -316,7 +316,7 @@ namespace ARPPLib
                 end = sequences[pars.DGeneSegmentName].Pn.Seq.Length - pars.RD2 - sequences[pars.DGeneSegmentName].PRegionLength - 1;
                 // When RD1, RD2 and the P regions together cover the whole D, nothing from D is
                 // added.
-                if (end > start)
+                if (end >= start)
                 {
                     seq.AddRange(sequences[pars.DGeneSegmentName].Pn.Subsequence(start, end));
                 }
@@ -391,7 +391,7 @@ namespace ARPPLib
             {
                 start = pars.RD1 + sequences[pars.DGeneSegmentName].PRegionLength;
                 end = sequences[pars.DGeneSegmentName].Pn.Seq.Length - pars.RD2 - sequences[pars.DGeneSegmentName].PRegionLength - 1;
-                if (end > start)
+                if (end >= start)
                 {
                     seq.AddRange(Converter.ToPMFs(sequences[pars.DGeneSegmentName].Pn.Subsequence(start, end)));
                 }

@@ -111,6 +111,11 @@ namespace Tests
             Assert.Equal(new[] { "A1,A2", "B", "C" }, blocks(sp));
             Assert.Equal(0, sp.Decompose().Item1.NumberOfBlocks);
             Assert.Equal("", File.ReadAllText(dir + "\\failed.txt"));
+
+            // Without Clustal (the window's default) a block of unequal lengths has no
+            // description length, so B, two bases shorter than A1 and A2, is not joined to them.
+            ki = new KinshipInferrer(runInfo(ChainType.Heavy), false, true);
+            Assert.Equal(new[] { "A1,A2", "B", "C" }, blocks(ki.PartitionSemipartition(prepartition, pb.Polynucleotides, pb.RPPrior, Path.Combine(dir, "FinalPartition.txt"))));
         }
 
         [Fact]

@@ -22,18 +22,19 @@ namespace TBKMath
 
         /// <summary>
         /// Puts the item into the block, or a new block of its own, where it raises the total
-        /// objective most. Returns false, leaving the item out, when no choice gives a finite objective.
+        /// objective most. Returns false, leaving the item out, when no choice gives a finite objective
+        /// (an objective that throws gives none).
         /// </summary>
         public bool Step(T item)
         {
             HashSet<T> best = new HashSet<T>() { item };
-            double bestScore = objective(best);
+            double bestScore = evaluate(best);
             double bestGain = double.IsFinite(bestScore) ? bestScore : double.NegativeInfinity;
             int bestIndex = -1;
             for (int i = 0; i < Blocks.Count; i++)
             {
                 HashSet<T> grown = new HashSet<T>(Blocks[i]) { item };
-                double score = objective(grown);
+                double score = evaluate(grown);
                 if (double.IsFinite(score) && score - scores[i] > bestGain)
                 {
                     best = grown;
@@ -56,6 +57,18 @@ namespace TBKMath
                 scores[bestIndex] = bestScore;
             }
             return true;
+        }
+
+        private double evaluate(HashSet<T> block)
+        {
+            try
+            {
+                return objective(block);
+            }
+            catch (Exception)
+            {
+                return double.NaN;
+            }
         }
 
         /// <summary>

@@ -139,9 +139,18 @@ namespace Tests
         public void B1_ParsedCollectionReadsBackFromTheSummaryAlignmentAndGeneUsageFiles()
         {
             // Among the made reads, a V-only read and a junk read: both give a V-only summary.
+            // In s1Cys, s1's bases from four before the V's cysteine codon to its end are
+            // substituted: its V alignment stops short of the cysteine, whose place is carried
+            // past the alignment's end.
             var pc = new PolynucleotideCollection<char>() { Name = "made" };
             foreach (Polynucleotide<char> p in collection)
                 pc.AddMember(p);
+            int cys = heavy.GeneSegmentLibraries[SegmentType.V].GetGeneSegment("IGHV1-2*01").Features[GeneFeatures.Cys2Start];
+            char[] s1Cys = (char[])collection["s1"].Seq.Clone();
+            for (int i = cys - 4; i < cys + 3; i++)
+                s1Cys[i] = "ACGT"["ACGT".IndexOf(s1Cys[i]) + 2 & 3];
+            pc.AddMember(new Polynucleotide<char>("s1Cys", s1Cys));
+            string[] aligned = made.Select(m => m[0]).Append("s1Cys").OrderBy(n => n).ToArray();
             string v = new string(Converter.ToChars(heavy.GeneSegmentLibraries[SegmentType.V].GetGeneSegment("IGHV3-23*01").Pn.Seq));
             var random = new Random(3);
             pc.AddMember(new Polynucleotide<char>("vOnly", v.Substring(0, v.Length - 10).ToCharArray()));
@@ -152,7 +161,7 @@ namespace Tests
             ARPPSummaryCollection sc = ARPPSummaryCollection.Read(summaries);
             Dictionary<string, string> written = File.ReadAllLines(summaries).Skip(1).ToDictionary(l => l.Split('\t')[0]);
 
-            Assert.Equal(made.Length + 2, sc.Count);
+            Assert.Equal(made.Length + 3, sc.Count);
             foreach (string[] m in made)
             {
                 ARPPSummary s = Enumerable.Range(0, sc.Count).Select(i => sc[i]).Single(x => x.QueryName == m[0]);
@@ -161,13 +170,15 @@ namespace Tests
                 // Read gives back every column but the last (MDL).
                 Assert.Equal(written[m[0]].Split('\t').Take(29), ARPPSummary.ToString(s).Split('\t').Take(29));
             }
+            ARPPSummary cysRow = Enumerable.Range(0, sc.Count).Select(i => sc[i]).Single(x => x.QueryName == "s1Cys");
+            Assert.Equal(("IGHJ4*02", cdr3s["s1"]), (cysRow.RearrangPars.JGeneSegmentName, cysRow.CDR3));
             // The D jobs find their columns in it by the header's names.
-            Assert.Equal(made.Length + 2, ClonotypeAssigner.ReadCloneSequenceInfo(summaries).Count);
+            Assert.Equal(made.Length + 3, ClonotypeAssigner.ReadCloneSequenceInfo(summaries).Count);
 
             // A9 trims each aligned read to its V..J, here the whole made read; reads without a
             // V(D)J alignment have no records.
             var trimmed = VDJAlignmentTrimmer.TrimToVJ(Reader.ReadFastaOrdered(Path.Combine(folder, "VDJAlignments.fasta")), ChainType.Heavy);
-            Assert.Equal(made.Select(m => m[0]).OrderBy(n => n), trimmed.GetNames().OrderBy(n => n));
+            Assert.Equal(aligned, trimmed.GetNames().OrderBy(n => n));
             foreach (string[] m in made)
                 Assert.Equal(new string(collection[m[0]].Seq), new string(trimmed[m[0]].Seq));
 
@@ -177,7 +188,7 @@ namespace Tests
             var pb = new PartitionBundle(Species.Homo_sapiens);
             pb.ReadPartitionBundle(Path.Combine(folder, "bundle.txt"));
             Assert.Contains("vOnly\tNULL", File.ReadAllLines(Path.Combine(folder, "GeneUsage.txt")));
-            Assert.Equal(made.Select(m => m[0]).OrderBy(n => n), pb.RPPosterior.Keys.OrderBy(n => n));
+            Assert.Equal(aligned, pb.RPPosterior.Keys.OrderBy(n => n));
             foreach (string[] m in made)
                 Assert.Equal(1, pb.RPPosterior[m[0]].VMarginals[m[1].Split('*')[0]], 6);
             Directory.Delete(folder, true);

@@ -635,6 +635,14 @@ namespace ARPPLib
                 pair.Features.Add(GeneFeatures.Last, gs.Features[GeneFeatures.Last] + 
                     pair.Index.Length - 1 - pair.Index[pair.Index.Length - 1][1]);
             }
+            // Cys2Start uses the same end-based extrapolation, so it may exceed the index length. The
+            // GetSummary checks compare against the length for this reason.
+            if (gs.Features.ContainsKey(GeneFeatures.Cys2Start) && 
+                !pair.Features.ContainsKey(GeneFeatures.Cys2Start))
+            {
+                pair.Features.Add(GeneFeatures.Cys2Start, gs.Features[GeneFeatures.Cys2Start] + 
+                    pair.Index.Length - 1 - pair.Index[pair.Index.Length - 1][1]);
+            }
             if (gs.Features.ContainsKey(GeneFeatures.JInvStart) &&
                 !pair.Features.ContainsKey(GeneFeatures.JInvStart))
             {

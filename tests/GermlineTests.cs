@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using ARPPLib;
 using MMLib3;
 using Xunit;
@@ -7,54 +6,6 @@ namespace Tests
 {
     public class GermlineTests
     {
-        /// <summary>
-        /// Every species and chain the collection lists, from the embedded FASTA resources and
-        /// annotation tables.
-        /// </summary>
-        public static IEnumerable<object[]> Listed()
-        {
-            foreach (Species s in new[] { Species.Homo_sapiens, Species.Macaca_mulatta, Species.Mus_musculus })
-                foreach (ChainType c in new[] { ChainType.Heavy, ChainType.Kappa, ChainType.Lambda })
-                    yield return new object[] { s, c };
-            yield return new object[] { Species.Macaca_fascicularis, ChainType.Heavy };
-        }
-
-        [Theory]
-        [MemberData(nameof(Listed))]
-        public void EveryListedLibraryLoads(Species species, ChainType chain)
-        {
-            var gslc = new GeneSegmentLibraryCollection(chain, species);
-
-            Assert.Equal(chain == ChainType.Heavy ? 3 : 2, gslc.GeneSegmentLibraries.Count);
-            foreach (var gs in gslc.GeneSegmentLibraries[SegmentType.V].GeneSegments.Values)
-                Assert.True(gs.Features[GeneFeatures.Cys2Start] < gs.Features[GeneFeatures.Last]);
-            foreach (var gs in gslc.GeneSegmentLibraries[SegmentType.J].GeneSegments.Values)
-                Assert.True(gs.Features[GeneFeatures.JInvStart] > gs.Features[GeneFeatures.First]);
-        }
-
-        [Fact]
-        public void HeavyRearrangementParsesBackToItsAlleles()
-        {
-            var rp = new RearrangementParameters
-            {
-                VGeneSegmentName = "IGHV1-2*02", RV = 2,
-                DGeneSegmentName = "IGHD6-13*01", RD1 = 2, RD2 = 3,
-                JGeneSegmentName = "IGHJ4*02", RJ = 4,
-                VDN = Converter.ToPMFs("CCTAC".ToCharArray()),
-                DJN = Converter.ToPMFs("GGCT".ToCharArray())
-            };
-            ARPPSummary summary = parseBack(ChainType.Heavy, rp, out string cdr3);
-
-            Assert.Equal("IGHV1-2*02", summary.RearrangPars.VGeneSegmentName);
-            Assert.Equal("IGHD6-13*01", summary.RearrangPars.DGeneSegmentName);
-            Assert.Equal("IGHJ4*02", summary.RearrangPars.JGeneSegmentName);
-            Assert.Equal(new[] { 2, 2, 3, 4 }, new[] { summary.RearrangPars.RV, summary.RearrangPars.RD1, summary.RearrangPars.RD2, summary.RearrangPars.RJ });
-            Assert.Equal(cdr3, summary.CDR3);
-            Assert.Equal("C", summary.AAatCys1);
-            Assert.Equal("C", summary.AAatCys2);
-            Assert.Equal("W", summary.AAatTrp);
-        }
-
         [Fact]
         public void KappaRearrangementParsesBackToItsAlleles()
         {

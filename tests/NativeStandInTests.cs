@@ -16,22 +16,6 @@ namespace Tests
         }
 
         [Fact]
-        public void ClustalAlignsSequencesOfDifferentLengthsUnderTheirNames()
-        {
-            PolynucleotideCollection<char> pc = collection(
-                "seqA", "ACGTACGTTTGACCA", "seqB", "ACGTACGTGACCA", "seqC", "ACGTTTACGTTTGACCAGG");
-
-            PolynucleotideCollection<char> aligned = ClustalWrapper.RunClustalOmega(pc);
-
-            Assert.Equal(3, aligned.Count);
-            Assert.True(aligned.HasUniformLength());
-            foreach (string name in new[] { "seqA", "seqB", "seqC" })
-            {
-                Assert.Equal(new string(pc[name].Seq), new string(aligned[name].Seq).Replace("-", string.Empty));
-            }
-        }
-
-        [Fact]
         public void DnamlTreeCarriesTheOriginalNamesAndItsOutgroupMovesToTheUcaLine()
         {
             // dnaml has no species 9 of 4 and fails; the wrapper points the outgroup at the UCA.

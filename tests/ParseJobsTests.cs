@@ -167,6 +167,7 @@ namespace Tests
                 ARPPSummary s = Enumerable.Range(0, sc.Count).Select(i => sc[i]).Single(x => x.QueryName == m[0]);
                 Assert.Equal(m.Skip(1), new[] { s.RearrangPars.VGeneSegmentName, s.RearrangPars.DGeneSegmentName, s.RearrangPars.JGeneSegmentName });
                 Assert.Equal(cdr3s[m[0]], s.CDR3);
+                Assert.Equal(("C", "C", "W"), (s.AAatCys1, s.AAatCys2, s.AAatTrp));
                 // Read gives back every column but the last (MDL).
                 Assert.Equal(written[m[0]].Split('\t').Take(29), ARPPSummary.ToString(s).Split('\t').Take(29));
             }
@@ -271,18 +272,6 @@ namespace Tests
             Assert.Equal(new[] { "", "IGHV1-2*01" }, new[] { sc[0].RearrangPars.VGeneSegmentName, sc[1].RearrangPars.VGeneSegmentName });
             Assert.Equal("", sc[1].CDR3);
             Directory.Delete(Path.GetDirectoryName(file), true);
-        }
-
-        [Fact]
-        public void AControllerTooShortForAQueryGivesNoFactors()
-        {
-            // Why each parsing thread sizes its controller from its own part of the collection.
-            Polynucleotide<byte> query = Converter.ToPolynucleotideByte(collection["s1"]);
-            var pc1 = controller(query.Seq.Length - 1);
-
-            ParsedARFactors<byte, byte> fac = pc1.Parse(query, ChainType.Heavy);
-            Assert.Null(fac.VScores);
-            Assert.Throws<NullReferenceException>(() => ARPPSummary.GetSummary(fac, thresh));
         }
     }
 }

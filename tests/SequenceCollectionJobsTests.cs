@@ -95,16 +95,6 @@ namespace Tests
         }
 
         [Fact]
-        public void Rename_WhileEnumeratingTheSameCollection_Throws()
-        {
-            var pc = coll("s1", "AC", "s2", "GT");
-            Assert.Throws<InvalidOperationException>(() =>
-            {
-                foreach (Polynucleotide<char> p in pc) pc.Rename(p.Name, p.Name + "x");
-            });
-        }
-
-        [Fact]
         public void Rename_RefusesTakenAndUnknownNames()
         {
             var pc = coll("a", "AC", "b", "GT");

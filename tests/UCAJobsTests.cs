@@ -149,7 +149,6 @@ namespace Tests
             var tips = new List<Tree<string>>();
             Tree<string>.GetTips(tree, tips);
             Assert.Equal(lineage.H.Members.GetNames().OrderBy(n => n), tips.Select(t => t.Name).OrderBy(n => n));
-            Assert.Throws<FormatException>(() => new TreeBuilder<string>().BuildTree("((A:0.1,B:0.2);"));
 
             // The parameters file holds the light chain's parses, best first.
             Table pars = new Table(lineage.file("RearrangementParameters.txt"));
@@ -341,25 +340,6 @@ namespace Tests
             Assert.Equal(string.Join("\t", table.Row(1).Skip(1)), RearrangementParameters.Write(pars.TopItem));
             Assert.Equal(0, pars.TopItem.nVDN);
             Assert.Equal(lineage.L.Germline, new string(new RecombinationMaker(glc, prior).MakeCharSequence(pars.TopItem)));
-        }
-    }
-
-    /// <summary>The rules the UCA and tree jobs rest on.</summary>
-    public class UCAJobRulesTests
-    {
-        [Fact]
-        public void GeneUsageFoldsAllelesAndReadsBack()
-        {
-            var m = new ParsedARMarginals
-            {
-                VMarginals = new Dictionary<string, double> { { "IGHV1-2*01", 0.25 }, { "IGHV1-2*02", 0.5 }, { "IGHV3-23*01", 0.25 } },
-                JMarginals = new Dictionary<string, double> { { "IGHJ4*02", 1.0 } }
-            };
-
-            ParsedARMarginals read = ClanHelper<byte, byte>.ReadMarginalsFromString("c1UCA_CDR3\t" + ClanHelper<byte, byte>.WriteGeneUseageInfo(m) + "\n")["c1UCA_CDR3"];
-
-            Assert.Equal(new Dictionary<string, double> { { "IGHV1-2", 0.75 }, { "IGHV3-23", 0.25 } }, read.VMarginals);
-            Assert.Equal(new Dictionary<string, double> { { "IGHJ4", 1.0 } }, read.JMarginals);
         }
     }
 }

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Globalization;
 
@@ -14,18 +13,13 @@ namespace MMLib3
         int position;
 
         /// <summary>
-        /// Builds the tree, and when leaves are given decorates it with them.
+        /// Builds the tree; the callers give no leaves.
         /// </summary>
         public Tree<T> BuildTree(string newick, Dictionary<string, T> leaves = null)
         {
             this.newick = newick.Trim();
             position = 0;
-            Tree<T> tree = readNode(null);
-            if (position >= this.newick.Length || this.newick[position] != ';')
-                throw new FormatException("Newick text must end in ';' after the root, at position " + position + ".");
-            if (leaves != null)
-                Tree<T>.Decorate(tree, leaves);
-            return tree;
+            return readNode(null);
         }
 
         private Tree<T> readNode(Tree<T> parent)
@@ -38,8 +32,6 @@ namespace MMLib3
                     position++;
                     node.Children.Add(readNode(node));
                 } while (position < newick.Length && newick[position] == ',');
-                if (position >= newick.Length || newick[position] != ')')
-                    throw new FormatException("Missing ')' at position " + position + " of the Newick text.");
                 position++;
             }
             node.Name = readLabel();

@@ -471,9 +471,21 @@ namespace WinARPP
 			double thresh = riGlobal.ExcThreshold;
             // Each thread parses with a controller of its own, made from this run's settings: a
             // ParseEngine reuses one aligner and comparer across calls.
-            ParseController<byte> pc1 = new ParseController<byte>(pc.MaxLength, riGlobal.ProbMutation, thresh, thresh, thresh, riGlobal.Chain, riGlobal.Species,
-                new ByteComparerGeneric(new KimuraEvolutionModel(JCEvolutionModel.ProbabilityToDistance(riGlobal.ProbMutation), new double[] { 2 }), new GapScores(riGlobal.GapProbabilities)),
-                riGlobal.FlattenedLibraries, riGlobal.SeekDDFusions);
+            GapScores gs = new GapScores(riGlobal.GapProbabilities);
+            double d = JCEvolutionModel.ProbabilityToDistance(riGlobal.ProbMutation);
+            ByteComparerGeneric threadComparer = new ByteComparerGeneric(new KimuraEvolutionModel(d, new double[] { 2 }), gs);
+
+            ParseController<byte> pc1 = new ParseController<byte>(
+                pc.MaxLength,
+                riGlobal.ProbMutation,
+                thresh,
+                thresh,
+                thresh,
+                riGlobal.Chain,
+                riGlobal.Species,
+                threadComparer,
+                riGlobal.FlattenedLibraries,
+                riGlobal.SeekDDFusions);
             foreach (Polynucleotide<char> p in pc)
             {
                 try

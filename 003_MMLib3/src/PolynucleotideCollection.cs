@@ -198,7 +198,10 @@ namespace MMLib3
             // enumeration makes the next MoveNext throw InvalidOperationException.
             return new PolynucEnum<T>(members);
         }
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
 
         /// <summary>
         /// Finds the length of the longest polynucleotide in the collection

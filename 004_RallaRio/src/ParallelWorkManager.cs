@@ -276,17 +276,19 @@ namespace RallaRio
             // Starts at most maxNumberThreads threads; the rest of the packets are started from
             // threadWorkCompleted as threads finish, which waits on the lock until all are counted.
             lock (AggregatedResults)
-            for (int i = 0; i < Math.Min(numPackets, maxNumberThreads); i++)
             {
-                Thread t = new Thread(worker.Task);
-                t.IsBackground = true;
-                // The bar index equals the loop index here, so thread i reports on bar i.
-                Tuple<IEnumerable<T>, int> Target = new Tuple<IEnumerable<T>, int>(data[i],n_bars_required);
+                for (int i = 0; i < Math.Min(numPackets, maxNumberThreads); i++)
+                {
+                    Thread t = new Thread(worker.Task);
+                    t.IsBackground = true;
+                    // The bar index equals the loop index here, so thread i reports on bar i.
+                    Tuple<IEnumerable<T>, int> Target = new Tuple<IEnumerable<T>, int>(data[i],n_bars_required);
                 
-                t.Start(Target);
-                nActiveWorkers += 1;  // iterate counter after thread starts
-                nextPacketNumber += 1;
-                n_bars_required += 1;
+                    t.Start(Target);
+                    nActiveWorkers += 1;  // iterate counter after thread starts
+                    nextPacketNumber += 1;
+                    n_bars_required += 1;
+                }
             }
         }
 

@@ -253,6 +253,9 @@ namespace Tests
             };
             Assert.Equal(new[] { "a0,a1,b0", "c0", "d0" }, groups(false));
             Assert.Equal(new[] { "a0,a1,b0,d0", "c0" }, groups(true));
+
+            // A mixed clone of the same file knows no chain ids yet, so it claims no semiclone.
+            Assert.False(new MixedClone().ShouldContain(new SemiClone(0, 1)));
         }
 
         [Fact]

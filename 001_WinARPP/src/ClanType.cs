@@ -69,10 +69,9 @@ namespace WinARPP
     /// </summary>
     public class MixedClone
     {
-        private List<int> HeavyChainIDs, LightChainIDs;
+        private List<int> HeavyChainIDs = new List<int>(), LightChainIDs = new List<int>();
         /// <summary>
-        /// True when either chain id matches one known to this clone; the lists are never
-        /// initialised here, so they are null until set.
+        /// True when either chain id matches one known to this clone; a new clone knows none.
         /// </summary>
         public bool ShouldContain(SemiClone p)
         {

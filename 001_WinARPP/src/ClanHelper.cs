@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Globalization;
 using ARPPLib;
 using TBKMath;
 using MathNet.Numerics.Distributions;
@@ -54,7 +55,7 @@ namespace WinARPP
                         break;
                     }
                     string[] thispair = s.Split(',');
-                    V.Add(thispair[0], double.Parse(thispair[1]));
+                    V.Add(thispair[0], double.Parse(thispair[1], CultureInfo.InvariantCulture));
                 }
                 Dictionary<string, double> J = new Dictionary<string, double>();
                 vals = subpieces[1].Split(';');
@@ -65,7 +66,7 @@ namespace WinARPP
                         break;
                     }
                     string[] thispair = s.Split(',');
-                    J.Add(thispair[0], double.Parse(thispair[1]));
+                    J.Add(thispair[0], double.Parse(thispair[1], CultureInfo.InvariantCulture));
                 }
                 marginals.Add(pieces[0], new ParsedARMarginals() { VMarginals = V, JMarginals = J});
             }
@@ -107,14 +108,14 @@ namespace WinARPP
             }
             foreach (KeyValuePair<string, double> kvp in marg)
             {
-                // Values use the current culture's number format, so reading them back with
-                // double.Parse depends on the same culture.
-                sb.Append(kvp.Key + "," + kvp.Value + ";");
+                // Values use the invariant number format, so a decimal comma never meets the ','
+                // between name and value, and ReadMarginalsFromString reads them back alike.
+                sb.Append(kvp.Key + "," + kvp.Value.ToString(CultureInfo.InvariantCulture) + ";");
             }
             sb.Append("|");
             foreach (KeyValuePair<string, double> kvp in margJ)
             {
-                sb.Append(kvp.Key + "," + kvp.Value + ";");
+                sb.Append(kvp.Key + "," + kvp.Value.ToString(CultureInfo.InvariantCulture) + ";");
             }
             return sb.ToString();
         }
@@ -418,9 +419,10 @@ namespace WinARPP
         }
 
         /// <summary>
-        /// Each row holds the cutoff, TP, FP, TN, FN, the count above the cutoff, TN/(TN+FP) and
-        /// TP/(TP+FN). A score above the cutoff counts as "negative" for label 0 and "positive" for
-        /// any other label.
+        /// Each row holds the columns of the ROC file's header: the cutoff, TP, TN, FP, FN, the
+        /// errors FP+FN, the false positive rate and the true positive rate. A score above the
+        /// cutoff is called positive, so label 0 there is a false positive (kept in trueNeg) and
+        /// label 0 at or below it a true negative (kept in falsePos).
         /// </summary>
         public static List<double[]> ComputeROCCurve(List<Tuple<double, int>> data,
             int numsteps)

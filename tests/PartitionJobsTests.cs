@@ -187,6 +187,12 @@ namespace Tests
                 l.AddMember(new Polynucleotide<char>(name, "ACGT".ToCharArray()));
             }
             Assert.Equal(new[] { "X", "Z" }, blocks(ki.PartitionSemipartition(prepartition, h, null, l, null, null, null, Path.Combine(dir, "FinalPartition.txt"))));
+
+            // A block none of whose reads has a light chain is left out, and the blocks after it are still partitioned.
+            var noLight = new Semipartition<string>();
+            noLight.AddBlock(new HashSet<string>() { "X", "Z" });
+            noLight.AddBlock(new HashSet<string>() { "Y" });
+            Assert.Equal(new[] { "Y" }, blocks(ki.PartitionSemipartition(noLight, h, null, new PolynucleotideCollection<char>(), null, null, null, Path.Combine(dir, "FinalPartition.txt"))));
         }
 
         [Fact]

@@ -155,9 +155,9 @@ namespace WinARPP
                 }
 
                 CloneBundleTwoChains cb = new CloneBundleTwoChains(runInfo, cloneBundlesHK[pivotLocations[block]][0], cloneBundlesHK[pivotLocations[block]][1], heavyPrior, kappaPrior, lambdaPrior);                
-                // Every block with at least two members must have a light chain entry here, or the
-                // dictionary lookup throws; a block whose reads all lack light chains has none.
-                cb.LightChainType = lightchainTypes[pivotLocations[block]];
+                // A block whose reads all lack light chains has no entry here; its bundle is then
+                // empty, so its reads are left out like any read without a light chain.
+                cb.LightChainType = lightchainTypes.GetValueOrDefault(pivotLocations[block]);
                 cb.UseMultipleSequenceAlignment = UseMultipleSequenceAlignment;
                 cb.OutputPath = Directory.GetParent(outputfilename);
                 cb.QuickTree = Quicktree;

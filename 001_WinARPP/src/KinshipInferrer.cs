@@ -151,6 +151,7 @@ namespace WinARPP
                     // is written as 1.50.
                     sw2.WriteLine("\t" + (watch.ElapsedMilliseconds / 60000d).ToString("f2"));
                     sw2.Close();
+                    watch.Reset();
                     continue;
                 }
 
@@ -183,8 +184,6 @@ namespace WinARPP
                 sw2.WriteLine("\t" + (watch.ElapsedMilliseconds / 60000d).ToString("f2"));
                 sw2.Close();
                 }
-                // The stopwatch is reset only after a merged block; a singleton block leaves it
-                // running, so its time is added to the next block's reading.
                 watch.Reset();
             }
 
@@ -256,16 +255,14 @@ namespace WinARPP
 
             for (int i = 0; i < prepartition.Blocks.Count; i++)
             {
-                // A block whose heavy or light sequences differ in length keeps only its
-                // last-listed member; the others are dropped from the block itself and from both
-                // chain collections, so that block reaches the workers as a singleton.
+                // A block whose heavy or light sequences differ in length keeps only the first
+                // name of its heavy collection; the other names are dropped from the block itself
+                // and from both chain collections. Members without both chains are in neither
+                // collection and stay in the block, where no worker scores them.
                 if (!cloneBundlesHK[i][0].HasUniformLength() || !cloneBundlesHK[i][1].HasUniformLength())
                 {
                     List<string> names = cloneBundlesHK[i][0].GetNames();
-                    // The index is bounded by the block's size, not by the heavy collection, so
-                    // names must hold at least that many entries; a member without a heavy or
-                    // light read would leave the list shorter and make names[j] go out of range.
-                    for (int j = prepartition.Blocks.ElementAt(i).Count - 1; j > 0; j--)
+                    for (int j = names.Count - 1; j > 0; j--)
                     {
                         prepartition.Blocks.ElementAt(i).Remove(names[j]);
                         cloneBundlesHK[i][0].RemoveMember(names[j]);
@@ -293,10 +290,8 @@ namespace WinARPP
             pw = new ProgressWindow();            
             
             // The parallel path always runs without multiple sequence alignment, whatever the
-            // constructor was given, and this overwrites the field for any later call on the same
-            // instance.
-            UseMultipleSequenceAlignment = false;
-            KinshipInferenceWorker w = new KinshipInferenceWorker(cloneBundlesHK, pivotLocations, heavyPrior, kappaPrior, lambdaPrior, runInfo, UseMultipleSequenceAlignment, Quicktree, lightchainTypes);
+            // constructor was given; the field is left as it is for later calls.
+            KinshipInferenceWorker w = new KinshipInferenceWorker(cloneBundlesHK, pivotLocations, heavyPrior, kappaPrior, lambdaPrior, runInfo, false, Quicktree, lightchainTypes);
             manager = new ParallelWorkManager<string, HashSet<string>>(prepartition.Blocks, w, 4);
             manager.AllWorkCompletedEvent+=new AllWorkCompletedEventHandler<HashSet<string>>(AllWorkCompleted);
 
@@ -306,13 +301,19 @@ namespace WinARPP
             pw.Show();
 
             // AllWorkCompleted ends the nested frame, which keeps the window's dispatcher running the
-            // progress bars until every block is done; failed is never filled here.
+            // progress bars until every block is done.
             frame = new DispatcherFrame();
             manager.Go();
             if (prepartition.Blocks.Count > 0)
                 Dispatcher.PushFrame(frame);
             foreach (HashSet<string> b in manager.AggregatedResults)
                 sp.AddBlock(b);
+            // The workers do not report the names they could not place; a name of the chain
+            // collections that is in no returned block is one of them.
+            foreach (PolynucleotideCollection<char>[] bundle in cloneBundlesHK)
+                foreach (var p in bundle[0])
+                    if (!failed.Contains(p.Name) && !sp.Blocks.Any(b => b.Contains(p.Name)))
+                        failed.Add(p.Name);
             
             if (failed.Count > 0)
             {
@@ -413,6 +414,7 @@ namespace WinARPP
                     StreamWriter sw2 = File.AppendText(outputpath + "\\Progress.txt");
                     sw2.WriteLine("\t" + (watch.ElapsedMilliseconds / 60000d).ToString("f2"));
                     sw2.Close();
+                    watch.Reset();
                     continue;
                 }
                 CloneBundleOneChain cb = new CloneBundleOneChain(runInfo, cloneBundles[pivotLocations[block]], RPPrior);

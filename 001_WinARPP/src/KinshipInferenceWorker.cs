@@ -164,11 +164,11 @@ namespace WinARPP
             CloneBundleTwoChains cb;
             List<string> polynucleotideNames = new List<string>();
 
-            // Throws KeyNotFoundException if the set was not registered in blockNumbers or
-            // lightChainType.
+            // Throws KeyNotFoundException if the set was not registered in blockNumbers. A block
+            // whose reads all lack light chains has no lightChainType entry and an empty bundle.
             cb = new CloneBundleTwoChains(runInfo, pcs[blockNumbers[elements]][0], pcs[blockNumbers[elements]][1],
                 heavyPrior, kappaPrior, lambdaPrior);
-            cb.LightChainType = this.lightChainType[blockNumbers[elements]];
+            cb.LightChainType = this.lightChainType.GetValueOrDefault(blockNumbers[elements]);
             cb.UseMultipleSequenceAlignment = useMultipleSequenceAlignment;
             cb.QuickTree = quicktree;
             lock (pcs)

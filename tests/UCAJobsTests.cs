@@ -245,6 +245,21 @@ namespace Tests
             }
         }
 
+        /// <summary>
+        /// Clustal gaps: a run beside a column gapped in both sequences, or one at the end, is one
+        /// mutation of its own length.
+        /// </summary>
+        [Fact]
+        public void E2_GapRunsBesideDoubleGapsAndAtTheEndAreFoundWhole()
+        {
+            string fasta = Path.Combine(lineage.Root, "gapped.fasta");
+            File.WriteAllText(fasta, ">UCA\nACGT--ACGTAC\n>s0\nACGTA-ACGT--\n>s1\nAC----ACGTAC\n");
+            Dictionary<string, MutationList> mutList = treeMutations("(s0:0.1,s1:0.1)UCA;", Reader.ReadFasta(fasta));
+            Assert.Equal(new[] { "Insertion\t4\t1\tA", "Deletion\t10\t2" }, mutList["s0"].Mutations.Select(m => m.ToString()));
+            Assert.Equal(new[] { "Deletion\t2\t2" }, mutList["s1"].Mutations.Select(m => m.ToString()));
+            Assert.Equal(new[] { 1, 2 }, new[] { mutList["s0"].NucleotidesInserted, mutList["s0"].NucleotidesDeleted });
+        }
+
         /// <summary>testCDR3Method for the clone folders under root: UCAsCDR3.txt and GeneUsage.txt.</summary>
         private static void cdr3OfUCAs(string root)
         {

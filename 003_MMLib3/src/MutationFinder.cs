@@ -16,7 +16,7 @@ namespace MMLib3
 
         /// <summary>
         /// Writes only Type, Position and Detail. FromString expects a read ID in front of these,
-        /// as the dictionary form of MutationList.ToString writes.
+        /// as both forms of MutationList.ToString write.
         /// </summary>
         public static string ToString(Mutation mutation, char delimiter = '\t')
         {
@@ -141,13 +141,15 @@ namespace MMLib3
                         ins = Converter.ToChar(pair.PolyNuc0.Seq[pair.Index[i][0]]).ToString();
                     }
 
-                    // Scans forward until the run ends, leaving j as the run length. Insertion and
-                    // deletion positions are alignment columns (i), not sequence coordinates.
-                    for (int j = 1; i + j < pair.Index.Length; j++)
+                    // Scans forward until the run ends, at the last column at the latest, leaving j
+                    // as the run length. Insertion and deletion positions are alignment columns
+                    // (i), not sequence coordinates.
+                    for (int j = 1; i + j <= pair.Index.Length; j++)
                     {
                         if (inDel)
                         {
-                            if (pair.Index[i + j][0] > -1 && pair.PolyNuc0.Seq[pair.Index[i + j][0]] != GapByte)
+                            if (i + j == pair.Index.Length || (pair.Index[i + j][0] > -1 && pair.PolyNuc0.Seq[pair.Index[i + j][0]] != GapByte) ||
+                                pair.Index[i + j][1] < 0 || pair.PolyNuc1.Seq[pair.Index[i + j][1]] == GapByte)
                             {
                                 inDel = false;
                                 ml.Mutations.Add(new Mutation()
@@ -164,8 +166,8 @@ namespace MMLib3
                         }
                         else if (inIns)
                         {
-                            if ((pair.Index[i + j][1] < 0 || pair.PolyNuc1.Seq[pair.Index[i + j][1]] == GapByte) &&
-                                pair.Index[i][0] > -1 && pair.PolyNuc0.Seq[pair.Index[i][0]] != GapByte)
+                            if (i + j < pair.Index.Length && (pair.Index[i + j][1] < 0 || pair.PolyNuc1.Seq[pair.Index[i + j][1]] == GapByte) &&
+                                pair.Index[i + j][0] > -1 && pair.PolyNuc0.Seq[pair.Index[i + j][0]] != GapByte)
                             {
                                 ins = ins + Converter.ToChar(pair.PolyNuc0.Seq[pair.Index[i + j][0]]);
                             }

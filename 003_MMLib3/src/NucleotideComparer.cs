@@ -105,13 +105,14 @@ namespace MMLib3 {
         /// </summary>
         public double Distance {
             get { return distance; }
-            // Setting the distance also updates the model and the mutation cost, log(1 - e^-d).
-            // This is negative for d > 0; for example, d = 1 gives log(0.632), about -0.459. The
-            // comparison table is not recomputed here.
+            // Setting the distance also updates the model, the mutation cost, log(1 - e^-d), and
+            // the comparison table. The cost is negative for d > 0; for example, d = 1 gives
+            // log(0.632), about -0.459.
             set {
                 distance = value;
                 model.Distance = distance;
                 mutationCost = Math.Log(1 - Math.Exp(-distance));
+                this.computeComparisonScoreArray();
             }
         }
 
@@ -154,12 +155,13 @@ namespace MMLib3 {
         /// <param name="pair"></param>
         /// <param name="gapScores"></param>
         public ByteComparerGeneric(NucleotideEvolutionModel model, PolynucleotidePair<byte,byte> pair, GapScores gapScores) {
-            // This constructor leaves model, mutationCost and comparisonScore unset, and it
-            // dereferences model, so a null model throws here.
+            this.model = model;
             this.query = pair.PolyNuc0;
             this.reference = pair.PolyNuc1;
             this.gapScores = gapScores;
             distance=model.Distance;
+            mutationCost = Math.Log(1 - Math.Exp(-distance));
+            this.computeComparisonScoreArray();
         }
         /// <summary>
         /// Since the model assumes a stationary distribution for generating

@@ -23,9 +23,10 @@ namespace MMLib3
 
             StringBuilder strbld = new StringBuilder(lengthOfOutput);
 
-            // The return code is ignored; if the native call fails, the buffer content decides
-            // what ParseFasta sees.
-            run_clustalo(null, fastaRepresentation, strbld, strbld.Capacity);
+            // Only a return of 0 counts as success; anything else means there is no alignment.
+            int code = run_clustalo(null, fastaRepresentation, strbld, strbld.Capacity);
+            if (code != 0)
+                throw new Exception("Clustal Omega failed with code " + code + ".");
 
             try
             {

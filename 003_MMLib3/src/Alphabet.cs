@@ -259,9 +259,8 @@ namespace MMLib3
             for (int iIndex = 0; iIndex < Dim; iIndex++)
                 if (n[iIndex] < 0)
                     return false;
-            // The sum must equal exactly 1, so rounding error can fail an otherwise valid
-            // distribution.
-            if (n.Sum() != 1)
+            // The sum must equal 1 up to rounding error.
+            if (Math.Abs(n.Sum() - 1) > 1e-9)
                 return false;
             return true;
         }
@@ -270,7 +269,7 @@ namespace MMLib3
         {
             double[] ret = new double[Dim];
             for (int iIndex = 0; iIndex < Dim; iIndex++)
-                ret[iIndex] = n[(iIndex + 2) % 4];
+                ret[iIndex] = iIndex < Dim - 1 ? n[(iIndex + 2) % 4] : n[iIndex];
             return ret;
         }
 

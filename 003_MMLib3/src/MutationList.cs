@@ -27,7 +27,8 @@ namespace MMLib3
             StringBuilder sb = new StringBuilder(Header + "\n");
             foreach (Mutation m in mutationList.Mutations)
             {
-                sb.Append(Mutation.ToString(m, delimiter) + "\n");
+                // A single list has no read ID, so the ReadID column is left empty.
+                sb.Append(delimiter + Mutation.ToString(m, delimiter) + "\n");
             }
             return sb.ToString();
         }
@@ -50,9 +51,9 @@ namespace MMLib3
         }
 
         /// <summary>
-        /// Each row must start with a read ID, because Mutation.FromString reads one; the ID is
-        /// discarded here. Only Mutations is filled, and the totals stay zero until Summarize is
-        /// called.
+        /// Each row must start with a read ID column, empty in the single-list form, because
+        /// Mutation.FromString reads one; the ID is discarded here. Only Mutations is filled, and
+        /// the totals stay zero until Summarize is called.
         /// </summary>
         public static MutationList FromString(string mutationListString)
         {
@@ -61,10 +62,10 @@ namespace MMLib3
             Tuple<string, Mutation> mutation;
             foreach (string row in rows)
             {
-                // Empty rows and exact header rows are skipped. Other rows are trimmed of
-                // surrounding whitespace before parsing.
-                if (row == MutationList.Header || row.Length == 0) { continue; }
-                mutation = Mutation.FromString(row.Trim());
+                // Blank rows and header rows are skipped. Other rows are trimmed of trailing
+                // whitespace before parsing, which keeps an empty read ID in front.
+                if (row.Trim() == MutationList.Header || row.Trim().Length == 0) { continue; }
+                mutation = Mutation.FromString(row.TrimEnd());
                 dest.Mutations.Add(mutation.Item2);
             }
             return dest;
@@ -80,7 +81,7 @@ namespace MMLib3
             Tuple<string, Mutation> mutation;
             foreach (string row in rows)
             {
-                if (row == MutationList.Header || row.Length == 0) { continue; }
+                if (row.Trim() == MutationList.Header || row.Trim().Length == 0) { continue; }
                 mutation = Mutation.FromString(row.Trim());
 
                 if (dest.ContainsKey(mutation.Item1) == false)

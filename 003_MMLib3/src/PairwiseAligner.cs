@@ -235,7 +235,7 @@ namespace MMLib3
                 {
                     if (comparer.IsGap(_pair.PolyNuc1.Seq[local1]))
                         scores[localSub] = 0;
-                    if (_pair.Index[iIndex2 - 1][0] < 0)
+                    else if (_pair.Index[iIndex2 - 1][0] < 0)
                     {
                         // A deletion following another deletion is charged at the continue rate,
                         // otherwise at the open rate.
@@ -406,7 +406,7 @@ namespace MMLib3
             // so that traceback can proceed. 
             // 
             int maxX = -1, maxY = -1;
-            decay = cumulativeScore0[dim0m1] + cumulativeScore1[dim1m1] + scoreMatrix[0, 0, 1];
+            decay = cumulativeScore0[dim0m1] + cumulativeScore1[dim1m1];
             double maxVal2 = decay;
             for (i = 0; i < dimQuery; i++)
                 for (j = 0; j < dimReference; j++)

@@ -185,6 +185,7 @@ namespace Tests
             // Every record is kept in order, repeated names and one without sequence too.
             Assert.Equal(new[] { "q1", "V", "D", "J", "q2", "V", "D", "J" }, Enumerable.Range(0, seqs.Count).Select(i => seqs[i].Name));
             Assert.Empty(seqs[6].Seq);
+            Assert.Equal(12, seqs.MaxLength);
             var trimmed = VDJAlignmentTrimmer.TrimToVJ(seqs, ChainType.Heavy);
             Assert.Equal("ACGTACGT", new string(trimmed["q1"].Seq));
             Assert.Equal("ACGTA", new string(trimmed["q2"].Seq));

@@ -110,12 +110,14 @@ namespace MMLib3
         {
             // All entries are checked before any rename, so an invalid entry throws with the
             // collection unchanged. A new name already in use is refused even if its holder is
-            // renamed in the same batch, so a swap such as A to B and B to A throws.
+            // renamed in the same batch, so a swap such as A to B and B to A throws, and so is a
+            // new name given to two members.
             foreach (var kvp in renameKey)
             {
                 if (!members.ContainsKey(kvp.Key)) throw new ArgumentException("The name " + kvp.Key + " does not exist.");
                 if (members.ContainsKey(kvp.Value) && kvp.Key != kvp.Value) throw new ArgumentException("The name " + kvp.Value + " already exists.");
             }
+            if (renameKey.Values.Distinct().Count() < renameKey.Count) throw new ArgumentException("Two names are renamed to the same new name.");
             // Only members changes here, not renameKey, so enumerating its keys stays valid.
             // Entries mapping a name to itself are skipped.
             foreach (string s in renameKey.Keys)
@@ -394,6 +396,7 @@ namespace MMLib3
         public void AddMember(Polynucleotide<T> p)
         {
             members.Add(p);
+            if (p.Seq.Length > maxLength) maxLength = p.Seq.Length;
         }
 
         /// <summary>

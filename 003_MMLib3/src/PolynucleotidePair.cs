@@ -107,6 +107,14 @@ namespace MMLib3
                         first0 = false;
                         locations.Add(length);
                     }
+                    else
+                    {
+                        // A gap in PolyNuc1 right after this one closes it and opens its own.
+                        first0 = false;
+                        first1 = true;
+                        locations.Add(length);
+                        length = 1;
+                    }
                 }
                 else if (first1)
                 {
@@ -115,6 +123,13 @@ namespace MMLib3
                     {
                         first1 = false;
                         locations.Add(length);
+                    }
+                    else
+                    {
+                        first1 = false;
+                        first0 = true;
+                        locations.Add(length);
+                        length = -1;
                     }
                 }
             }

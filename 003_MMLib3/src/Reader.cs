@@ -179,8 +179,8 @@ namespace MMLib3 {
             return (oSB.ToString());
         }
         /// <summary>
-        /// Parses FASTA from a string split on '\n'. A trailing '\r' stays at the end of each
-        /// header name and sequence line, and sequences are not cleaned.
+        /// Parses FASTA from a string split on '\n'. The '\r' that CRLF text, such as getFASTA's,
+        /// leaves at the end of each line is dropped, and sequences are not cleaned.
         /// </summary>
         public static PolynucleotideCollection<char> ParseFasta(string buffer) { 
             StringBuilder nb= new StringBuilder();
@@ -194,7 +194,7 @@ namespace MMLib3 {
                         nb= new StringBuilder();
                         cname= line.Substring(1).Trim();
                     } else {
-                        nb.Append(line.ToUpper());
+                        nb.Append(line.TrimEnd('\r').ToUpper());
                     }
                 }
             }

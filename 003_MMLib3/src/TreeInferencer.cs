@@ -77,6 +77,7 @@ namespace MMLib3
         /// </summary>
         public void ComputeLikelihood(Tree<Polynucleotide<byte>> tree, ref Dictionary<Tree<Polynucleotide<byte>>, double[][]> likelihood, int cdr3S)
         {
+            this.cdr3S = cdr3S;
             int length = sequenceLength(tree);
             if (tree.Children.Count == 0)
             {
@@ -139,7 +140,8 @@ namespace MMLib3
         }
         /// <summary>
         /// Top-down pass: the root's posterior must be seeded in posteriors beforehand, because
-        /// every other node reads its parent's entry.
+        /// every other node reads its parent's entry. Branch lengths are doubled from the cdr3S of
+        /// the last likelihood pass onward, as they were there.
         /// </summary>
         public void ComputePosteriors(Tree<Polynucleotide<byte>> tree, Dictionary<Tree<Polynucleotide<byte>>, double[][]> likelihood, Dictionary<Tree<Polynucleotide<byte>>, Polynucleotide<double[]>> posteriors)
         {
@@ -159,19 +161,20 @@ namespace MMLib3
                     Polynucleotide<double[]> posterior = new Polynucleotide<double[]>(tree.Contents.Name, length);
                     for (int iPos = 0; iPos < length; iPos++)
                     {
+                        double multiplier = iPos >= cdr3S ? 2 : 1;
                         double[,] p_i1i = new double[NucleotidePMFs.Dim, NucleotidePMFs.Dim];
                         for (int i = 0; i < NucleotidePMFs.Dim; i++)
                         {
                             double localSum = 0;
                             for (int j = 0; j < NucleotidePMFs.Dim; j++)
                             {
-                                localSum += likelihood[tree][iPos][j] * this.model.TransitionProbability(j, i, tree.BranchLength * branchLengthMultiplier);
+                                localSum += likelihood[tree][iPos][j] * this.model.TransitionProbability(j, i, tree.BranchLength * multiplier);
                             }
                             for (int j = 0; j < NucleotidePMFs.Dim; j++)
                             {
                                 // Conditional probability of the child state j given parent state
                                 // i, normalised over j; a zero localSum yields NaN.
-                                p_i1i[j, i] = (likelihood[tree][iPos][j] * this.model.TransitionProbability(j, i, tree.BranchLength * branchLengthMultiplier)) / localSum;
+                                p_i1i[j, i] = (likelihood[tree][iPos][j] * this.model.TransitionProbability(j, i, tree.BranchLength * multiplier)) / localSum;
                             }
                         }
                         double[] tPosterior = new double[NucleotidePMFs.Dim];
@@ -231,5 +234,9 @@ namespace MMLib3
         /// interferes through it.
         /// </summary>
         static private double branchLengthMultiplier = 1.0;
+        /// <summary>
+        /// First position of the CDR3 in the last likelihood pass.
+        /// </summary>
+        private int cdr3S = int.MaxValue;
     }
 }

@@ -74,9 +74,8 @@ namespace MMLib3 {
                 else
                     sb.Append('-');
             }
-            // The suffix is only appended when at least two residues follow the last aligned
-            // position.
-            if(pp.PolyNuc0.Seq.Length>pp.Index[alignLength-1][0]+2) sb.Append(Converter.ToChars(pp.PolyNuc0.Subsequence(pp.Index[alignLength-1][0]+1, pp.PolyNuc0.Seq.Length-1)));
+            // The suffix is appended when any residue follows the last aligned position.
+            if(pp.PolyNuc0.Seq.Length>pp.Index[alignLength-1][0]+1) sb.Append(Converter.ToChars(pp.PolyNuc0.Subsequence(pp.Index[alignLength-1][0]+1, pp.PolyNuc0.Seq.Length-1)));
             if (pp.PolyNuc0.Seq.Length - pp.Index[alignLength - 1][0] < pp.PolyNuc1.Seq.Length - pp.Index[alignLength - 1][1]) {
                 sb.Append('-',(pp.PolyNuc1.Seq.Length-pp.Index[alignLength-1][1])-(pp.PolyNuc0.Seq.Length-pp.Index[alignLength-1][0]));
             }
@@ -92,7 +91,7 @@ namespace MMLib3 {
                 else
                     sb.Append('-');
             }
-              if(pp.PolyNuc1.Seq.Length>pp.Index[alignLength-1][1]+2) sb.Append(Converter.ToChars(pp.PolyNuc1.Subsequence(pp.Index[alignLength-1][1]+1, pp.PolyNuc1.Seq.Length-1)));
+              if(pp.PolyNuc1.Seq.Length>pp.Index[alignLength-1][1]+1) sb.Append(Converter.ToChars(pp.PolyNuc1.Subsequence(pp.Index[alignLength-1][1]+1, pp.PolyNuc1.Seq.Length-1)));
             if (pp.PolyNuc1.Seq.Length - pp.Index[alignLength - 1][1] < pp.PolyNuc0.Seq.Length - pp.Index[alignLength - 1][0]) {
                 sb.Append('-',(pp.PolyNuc0.Seq.Length-pp.Index[alignLength-1][0])-(pp.PolyNuc1.Seq.Length-pp.Index[alignLength-1][1]));
             }

@@ -256,6 +256,21 @@ namespace Tests
             }
             // A residue the table lacks (lower case) has no value.
             Assert.True(double.IsNaN(PolypeptideProperties.ComputeHydrophobicityProfile("a")[0]));
+
+            // The table reads the same where the decimal separator is a comma: loaded afresh there.
+            var context = new System.Runtime.Loader.AssemblyLoadContext("comma", true);
+            Type properties = context.LoadFromAssemblyPath(typeof(PolypeptideProperties).Assembly.Location).GetType(typeof(PolypeptideProperties).FullName);
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(new[] { 1.8, -4.5 }, (double[])properties.GetMethod("ComputeHydrophobicityProfile").Invoke(null, new object[] { "AR" }));
+            }
+            finally
+            {
+                System.Globalization.CultureInfo.CurrentCulture = culture;
+                context.Unload();
+            }
         }
 
         [Fact]

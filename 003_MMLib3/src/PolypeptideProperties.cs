@@ -19,7 +19,7 @@ namespace MMLib3 {
                 tt = new Table(data);
             }
             for (int i = 1; i < tt.NRows; i++) {
-                kyteDoolittle.Add(tt.Data[i, 0].ToCharArray()[0], Double.Parse(tt.Data[i, 1]));
+                kyteDoolittle.Add(tt.Data[i, 0].ToCharArray()[0], Double.Parse(tt.Data[i, 1], System.Globalization.CultureInfo.InvariantCulture));
             }
         }
         /// <summary>

@@ -40,8 +40,7 @@ namespace MMLib3
             bool hasGap;
             // With the default width 5 the middle offset is 2.
             int iMiddleOfMotif = this.motifWidth / 2;
-            // The strict bound means the final full window is never examined.
-            for (int motifStart = 0; motifStart < pair.Index.Length - this.motifWidth; motifStart++)
+            for (int motifStart = 0; motifStart <= pair.Index.Length - this.motifWidth; motifStart++)
             {
                 hasGap = false;
                 byte[] tMotif = new byte[motifWidth];

@@ -286,11 +286,9 @@ namespace WinARPP
             for (int i = 0; i < d.NRows; i++)
             {
                 int blockIndex = Int32.Parse(d.Data[i, 1]);
-                // A new block is only created when the index runs past the current count, so block
-                // indices must appear in the file in nondecreasing order starting at 0 with no
-                // gaps. Otherwise ElementAt receives a position that does not match the file's
-                // block number, or one that is out of range.
-                if (blockIndex > decomposition.Count - 1)
+                // Blocks are created up to the row's index, so block indices may appear in the
+                // file in any order; an index that no row uses leaves an empty block.
+                while (blockIndex > decomposition.Count - 1)
                 {
                     decomposition.Add(new HashSet<string>());
                 }
@@ -406,11 +404,12 @@ namespace WinARPP
                             List<string> failed = new List<string>();
                             for (int i = 0; i < names.Count; i++)
                             {
-                                // Names the aggregator refuses are collected here but are not
-                                // written anywhere, so they are absent from the results file.
+                                // Names the aggregator refuses are absent from the results file;
+                                // they are listed in failed.txt.
                                 if (!aggie.Step(names[i]))
                                 {
                                     failed.Add(names[i]);
+                                    failed_writer.WriteLine(names[i]);
                                 }
                             }
                             List<string>[] table = aggie.ToTable();
@@ -506,9 +505,7 @@ namespace WinARPP
                 {
                     Semipartition<string> mergedPrepartition = t.Item1.MergeOverlappingBlocks();
                     disjointSemipartition = ki.PartitionSemipartition(mergedPrepartition, pb.HeavyChains, pb.KappaChains, pb.LambdaChains, pb.HeavyRPPrior, pb.KappaRPPrior, pb.LambdaRPPrior, resultsPath);
-                    // Only mergedPrepartition is decomposed here. The semipartition returned by
-                    // the second pass is assigned but not used in the joined result.
-                    t = mergedPrepartition.Decompose();
+                    t = disjointSemipartition.Decompose();
                     disjointPartition = Partition<string>.Join(disjointPartition, t.Item2);
                 }
                 using (StreamWriter y = File.CreateText(resultsPath))
@@ -699,6 +696,8 @@ namespace WinARPP
         private void evaluateKinshipInPairs()
         {
             PC = readPolynucCollection(false);
+            if (pc == null)
+                return;
             // The run settings are read before the uniform prior is built from their chain.
             riGlobal = readRunInfo();
 

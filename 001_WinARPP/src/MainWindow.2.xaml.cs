@@ -409,16 +409,16 @@ namespace WinARPP
                         }
                         log_term += Math.Log(overlap) + NucleotideEncoding<char>.LogPi - holders1[entry.Key].DJNScore[k] - holders2[entry.Key].DJNScore[k];
                     }
-                    joint += Math.Exp(log_term) * prior.Probability(entry.Key);
+                    joint += Math.Exp(log_term - rp1.TopScore - rp2.TopScore) * prior.Probability(entry.Key);
                 }
             }
 
             // The result is the log of the summed per-set marginals over the shared joint:
-            // log(marginal1) + log(marginal2) - log(joint), with each TopScore added back because
-            // both marginals were computed relative to their own top score. If no rearrangement is
+            // log(marginal1) + log(marginal2) - log(joint). The TopScores cancel, because the joint
+            // was computed relative to the sum of both top scores. If no rearrangement is
             // shared, joint stays 0, -Math.Log(0) is positive infinity, and the result is positive
             // infinity.
-            return -Math.Log(joint) + Math.Log(marginal1) + rp1.TopScore + Math.Log(marginal2) + rp2.TopScore;
+            return -Math.Log(joint) + Math.Log(marginal1) + Math.Log(marginal2);
         }
 
         private void getUCAButton_Click(object sender, RoutedEventArgs e)
@@ -441,14 +441,16 @@ namespace WinARPP
                 {
                     if (clustalCheckBox.IsChecked == true && pp.Query.Count > 1)
                     {
-                        // If alignment fails, the input is used as read and the failure is
-                        // swallowed.
+                        // If alignment fails, the failure is reported and no UCA is inferred.
                         try
                         {
                             pp.Query = ClustalWrapper.RunClustalOmega(pp.Query);
                         }
                         catch (Exception)
-                        { }
+                        {
+                            textBox1.Text += "Clustal Omega failed; no UCA was inferred.\n";
+                            return;
+                        }
                     }
 
 
@@ -465,14 +467,20 @@ namespace WinARPP
                             pp.HeavyChains = ClustalWrapper.RunClustalOmega(pp.HeavyChains);
                         }
                         catch (Exception)
-                        { }
+                        {
+                            textBox1.Text += "Clustal Omega failed on the heavy chains; no UCA was inferred.\n";
+                            return;
+                        }
 
                         try
                         {
                             pp.LightChains = ClustalWrapper.RunClustalOmega(pp.LightChains);
                         }
                         catch (Exception)
-                        { }
+                        {
+                            textBox1.Text += "Clustal Omega failed on the light chains; no UCA was inferred.\n";
+                            return;
+                        }
 
                     }
                     PC = pp.LightChains;
@@ -680,7 +688,8 @@ namespace WinARPP
             {
                 var pc = Reader.ReadFasta(filename);
                 // Collections with fewer than two reads are logged as a singleton with subgroup 0
-                // and are not aligned. An empty file makes names[0] throw.
+                // and are not aligned. An empty file holds no reads and is passed over.
+                if (pc.Count == 0) continue;
                 if (pc.Count < 2)
                 {
                     var names = pc.GetNames();
@@ -738,6 +747,7 @@ namespace WinARPP
             MakeSafeForNodeName(all_sequences);
 
             var cssfilename = getArppSummaryFileName("Open TEXT file with rearrangement summaries.");
+            if (cssfilename.Length == 0) return;
 
             var seq_info = ClonotypeAssigner.ReadCloneSequenceInfo(cssfilename);
             var lengthDictionary = new Dictionary<string, int>();

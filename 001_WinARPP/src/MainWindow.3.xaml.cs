@@ -272,10 +272,11 @@ namespace WinARPP
             var d = getArppSummaryFileName("Open TEXT file with rearrangement summaries.");
             if (d.Length == 0) return;
             var sinfo1 = ARPPLib.ClonotypeAssigner.ReadCloneSequenceInfo(d);
-            // The pc field and the PC property are both set to the collection that was read. This
-            // call is not checked for null, so cancelling the sequence dialog leaves pc null and
-            // ZPairsOneCollection receives it.
+            // The pc field and the PC property are both set to the collection that was read.
+            // Cancelling the sequence dialog stops the action when kinship is tested, since the
+            // test reads the sequences; otherwise pc stays null and is not used.
             pc = readPolynucCollection(false);
+            if (pc == null && doTest) return;
             PC = pc;
             var p = new ARPPLib.PMFOnRearrangementParameters();
             var dp = new Microsoft.Win32.OpenFileDialog();

@@ -149,12 +149,15 @@ namespace WinARPP
                     {
                         try
                         {
-                            // If alignment fails the unaligned collection is passed on, so one
+                            // If alignment fails the group is reported and skipped, so one
                             // failing group does not stop the whole run.
                             cloneK = ClustalWrapper.RunClustalOmega(cloneK);
                         }
                         catch
-                        { }
+                        {
+                            textBox1.Text += "Clustal Omega failed on the kappa reads of group " + kvp.Key + "; the group is skipped.\n";
+                            continue;
+                        }
 
                         clones2 = this.GetClones(cloneK, kPrior);
                     }
@@ -187,7 +190,10 @@ namespace WinARPP
                             cloneL = ClustalWrapper.RunClustalOmega(cloneL);
                         }
                         catch
-                        { }
+                        {
+                            textBox1.Text += "Clustal Omega failed on the lambda reads of group " + kvp.Key + "; the group is skipped.\n";
+                            continue;
+                        }
 
                         clones2.AddRange(this.GetClones(cloneL, lPrior));
                     }

@@ -350,7 +350,11 @@ namespace WinARPP
                     {
                         kappaSeqs = ClustalWrapper.RunClustalOmega(kappaSeqs);
                     }
-                    catch { }
+                    catch
+                    {
+                        textBox1.Text += "Clustal Omega failed on the kappa chains of clone " + kvp.Key + "; the clone is skipped.\n";
+                        continue;
+                    }
 
                     PP.RI.Chain=ChainType.Kappa;
                     List<string> kappaClones = GetClones(kappaSeqs, prior);
@@ -373,7 +377,11 @@ namespace WinARPP
                     {
                         lambdaSeqs = ClustalWrapper.RunClustalOmega(lambdaSeqs);
                     }
-                    catch { }
+                    catch
+                    {
+                        textBox1.Text += "Clustal Omega failed on the lambda chains of clone " + kvp.Key + "; the clone is skipped.\n";
+                        continue;
+                    }
 
                     PP.RI.Chain=ChainType.Lambda;
                     List<string> lambdaClones = GetClones(lambdaSeqs, prior);

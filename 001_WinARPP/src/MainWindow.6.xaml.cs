@@ -251,7 +251,7 @@ namespace WinARPP
             string newickFileName = openFileDialog.FileName;
             string treeOutputPath = Path.GetDirectoryName(newickFileName);
             // Surrounding whitespace is trimmed before the Newick string is parsed.
-            string newick = File.OpenText(newickFileName).ReadToEnd().Trim();
+            string newick = File.ReadAllText(newickFileName).Trim();
 
             openFileDialog.Title = "Open intermediate sequences file. Must contain a sequence for each node.";
             openFileDialog.Filter = "fasta files|*.fasta|all files|*.*";
@@ -283,7 +283,7 @@ namespace WinARPP
                 }
             string newickFileName = openFileDialog.FileName;
             string outputPathCasted = Path.GetDirectoryName(newickFileName);
-            string newick = File.OpenText(newickFileName).ReadToEnd().Trim();
+            string newick = File.ReadAllText(newickFileName).Trim();
 
             TreeBuilder<String> tb = new TreeBuilder<String>();
             Tree<String> tree = tb.BuildTree(newick);
@@ -621,6 +621,8 @@ namespace WinARPP
 
             //Read Clone Sequence Info
             string fileName = getArppSummaryFileName("Navigate to rearrangement summaries file for queries.");
+            if (fileName == string.Empty)
+                return;
             List<CloneSequenceInfo> cslist = ClonotypeAssigner.ReadCloneSequenceInfo(fileName);
 
             //initialize new variables
@@ -725,9 +727,10 @@ namespace WinARPP
                 {
                     String next_line = stream_reader.ReadLine();
                     // The title is taken from five characters after "item", which skips the word
-                    // and one separator. A line without "item" gives IndexOf -1, so the title then
-                    // starts at index 4.
+                    // and one separator. A line without "item", such as a second blank line, holds
+                    // no title and is passed over.
                     int hitit = next_line.IndexOf("item") + 5;
+                    if (hitit < 5) continue;
                     titles.Add(next_line.Substring(hitit));
                     // After the title line, lines are skipped up to and including the next empty
                     // one, so each blank-line-separated block gives one title.

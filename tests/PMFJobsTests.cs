@@ -341,6 +341,11 @@ namespace Tests
             // makes it impossible.
             Assert.Equal(read.VRVPMF["IGKV1-39*01"][1] * read.JRJPMF["IGKJ2*01"][2], read.Probability(kappa[0]));
             Assert.Equal(0.0, read.Probability(rp("IGKV1-39*01", 1, "NULL", 0, 0, "IGKJ2*01", 99, "", "AC")));
+            // Copied or marginalised (C3), it still has no D table, and its events keep their probability.
+            Assert.Equal(read.Probability(kappa[0]), new PMFOnRearrangementParameters(read).Probability(kappa[0]));
+            Assert.Equal(read.VRVPMF["IGKV1-39*01"][1] * read.JRJPMF["IGKJ2*01"][2],
+                PMFOnRearrangementParameters.MarginalizeOverAlleles(read).Probability(rp("IGKV1-39", 1, "NULL", 0, 0, "IGKJ2", 2, "", "AC")), 12);
+            Assert.Null(PMFOnRearrangementParameters.MarginalizeOverGenes(read).DRDPMF);
             // Factorised as it is read (C2), it keeps no D tables and writes an empty RD file.
             var unmarginalized = PMFOnRearrangementParameters.Factorize(read);
             Assert.Null(unmarginalized.DPMF);

@@ -66,12 +66,12 @@ namespace ARPPLib
             // conditional and N tables are not carried over and stay null.
             this.VRVPMF = new Dictionary<string, Dictionary<int, double>>(pmf.VRVPMF);
             this.JRJPMF = new Dictionary<string, Dictionary<int, double>>(pmf.JRJPMF);
-            // A null D table in the source becomes an empty one here, which changes how
-            // Probability treats events (see the null check there).
+            // A null D table in the source stays null here, so Probability treats events as the
+            // source does (see the null check there).
             if( pmf.DRDPMF != null )
                 this.DRDPMF = new Dictionary<string, Dictionary<int, Dictionary<int, double>>>(pmf.DRDPMF);
             else
-                this.DRDPMF = new Dictionary<string, Dictionary<int, Dictionary<int, double>>>();
+                this.DRDPMF = null;
         }
 
         /// <summary>
@@ -653,6 +653,11 @@ namespace ARPPLib
                     }
                 }
             }
+            else
+            {
+                // A model without D keeps a null D table, as Read gives it.
+                m.DRDPMF = null;
+            }
             return m;
         }
 
@@ -710,6 +715,10 @@ namespace ARPPLib
                         }
                     }
                 }
+            }
+            else
+            {
+                m.DRDPMF = null;
             }
             return m;
         }

@@ -159,6 +159,8 @@ namespace Tests
             Assert.Equal(assigned.Values.Where(r => r[1] == "0").Average(r => double.Parse(r[5])), double.Parse(types[0][7]), 12);
             // The one-base difference of x shows in its expected mismatch count against the consensus.
             Assert.True(double.Parse(assigned["x"][4]) > double.Parse(assigned["a1"][4]) + 0.5);
+            // A clone's consensus, its founder's CDR3 after mutation, keeps each position's mass at 1.
+            Assert.All(Bayeserizer.Posterior(Converter.ToPMFs("ACGT-".ToCharArray()), 0.2), p => Assert.Equal(1.0, p.Sum(), 12));
         }
 
         [Fact]

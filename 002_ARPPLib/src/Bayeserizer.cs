@@ -16,10 +16,10 @@ namespace ARPPLib
         public static double[] Posterior(double[] p, double mu)
         {
             
-            // The diagonal keeps 1 - mu and every off-diagonal entry gets mu / Dim. With Dim = 4
-            // and mu = 0.2, the weights are 0.8 and 0.05 each.
+            // The diagonal keeps 1 - mu and every off-diagonal entry gets mu / (Dim - 1), so each
+            // column sums to 1. With Dim = 5 and mu = 0.2, the weights are 0.8 and 0.05 each.
             double pMatch = 1 - mu;
-            double pMismatch = mu / NucleotidePMFs.Dim;
+            double pMismatch = mu / (NucleotidePMFs.Dim - 1);
             double[] post = new double[p.Length];
             for (int i = 0; i < NucleotidePMFs.Dim; i++)
             {
@@ -41,7 +41,7 @@ namespace ARPPLib
         public static double[] Posterior(double[] p, double[] prior, double mu)
         {
             double pMatch = 1 - mu;
-            double pMismatch = mu / NucleotidePMFs.Dim;
+            double pMismatch = mu / (NucleotidePMFs.Dim - 1);
             double[] post = new double[p.Length];
             for (int i = 0; i < NucleotidePMFs.Dim; i++)
             {
@@ -68,7 +68,7 @@ namespace ARPPLib
         public static double LogProb(double[] p, double[] prior, double mu)
         {
             double pMatch = 1 - mu;
-            double pMismatch = mu / NucleotidePMFs.Dim;
+            double pMismatch = mu / (NucleotidePMFs.Dim - 1);
             double[] post = new double[p.Length];
             for (int i = 0; i < NucleotidePMFs.Dim; i++)
             {

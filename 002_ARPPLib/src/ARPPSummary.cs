@@ -237,8 +237,8 @@ namespace ARPPLib
                 return result;
             }
 
-            // IntegratedLikelihood, Mutations and the amino-acid fields are not filled by this
-            // overload, so they stay at their defaults.
+            // IntegratedLikelihood and the amino-acid fields are not filled by this overload, so
+            // they stay at their defaults.
             result.RearrangPars = logLikelihoods.TopItem;
             RearrangementMap<double[], byte> rm = new RearrangementMap<double[], byte>();
             for (int i = 0; i < parf.VScores.Count; i++)
@@ -283,14 +283,19 @@ namespace ARPPLib
             result.JProbs = dict[SegmentType.J];
             result.DProbs = dict[SegmentType.D];
 
+            int lastvpos = 0;
             if (parf.VScores.TopItem.PolynucleotidePair.Features.ContainsKey(GeneFeatures.Cys2Start) &&
                 parf.VScores.TopItem.PolynucleotidePair.Features[GeneFeatures.Cys2Start] + 3 <
                 parf.VScores.TopItem.PolynucleotidePair.Index.Length)
             {
-                int lastvpos = parf.VScores.TopItem.PolynucleotidePair.Index.Length;
+                lastvpos = parf.VScores.TopItem.PolynucleotidePair.Index.Length;
                 int vALDEnds = parf.VScores.TopItem.PolynucleotidePair.Features[GeneFeatures.Cys2Start]; 
-
+                lastvpos -= vALDEnds + 3;
             }
+            // As in the byte overload; the query's distributions are taken as their byte codes.
+            PolynucleotidePair<double[], byte> vPair = parf.VScores.TopItem.PolynucleotidePair;
+            result.Mutations = MutationFinder.GetMutations(new PolynucleotidePair<byte, byte>(
+                Converter.ToPolynucleotideByte(vPair.PolyNuc0), vPair.PolyNuc1) { Index = vPair.Index }, 0, 0, lastvpos);
             
             if (verbose)
             {
@@ -470,13 +475,14 @@ namespace ARPPLib
         /// Convert collection of summaries to big string
         /// </summary>
         /// <param name="asc"></param>
-        public static void ToString(ARPPSummaryCollection asc)
+        public static string ToString(ARPPSummaryCollection asc)
         {
             StringBuilder sb = new StringBuilder();
             for (int i = 0; i < asc.Count; i++)
             {
                 sb.AppendLine(asc[i].ToString());
             }
+            return sb.ToString();
         }
 
         /// <summary>

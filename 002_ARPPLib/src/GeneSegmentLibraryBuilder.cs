@@ -103,10 +103,9 @@ namespace ARPPLib
                 {
                     if (segment == SegmentType.V)
                     {
-                        // This break ends the whole loop, not just this sequence, so later
-                        // sequences are skipped without any error.
+                        // A V without Cys2Start is left out; later sequences are still read.
                         if (!gs.Features.ContainsKey(GeneFeatures.Cys2Start))
-                            break;
+                            continue;
                         // Reassigns the same completeness dictionary already set above.
                         gs.Complete = gsInfo.CompletenessList[sequence.Name];
                         if (gs.Complete[NucleicAcidEnd.ThreePrimed])
@@ -124,8 +123,8 @@ namespace ARPPLib
                     else if (segment == SegmentType.J) // segment = SegmentType.J
                     {
                         if (!gs.Features.ContainsKey(GeneFeatures.JInvStart))
-                            break;
-                        if (gs.Complete[NucleicAcidEnd.ThreePrimed])
+                            continue;
+                        if (gs.Complete[NucleicAcidEnd.FivePrimed])
                         {
                             // J segments get their P-region on the 5' end, which pushes every
                             // feature right by maxPRegionLength. For example JInvStart 30 becomes

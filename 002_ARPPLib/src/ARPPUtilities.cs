@@ -329,7 +329,8 @@ namespace ARPPLib
                 cys1Position = rm.VPair.Features[GeneFeatures.Cys2Start] + 2;
             }
 
-            int vStart = rm.VPair.Index[cys1Position - 1][0] + 1;
+            // Without Cys2Start there is no cut after the cysteine, and vStart stays 0.
+            int vStart = cys1Position > 0 ? rm.VPair.Index[cys1Position - 1][0] + 1 : 0;
             // vEnd is the larger of the first aligned query and germline positions. vOffset and
             // vOffsetAligned pad the shorter leading overhang with '-' so both rows start in the
             // same column.
@@ -537,7 +538,7 @@ namespace ARPPLib
 
             // vStart uses the same Cys2Start position as the byte overload, so the D and J padding
             // below matches that layout.
-            int vStart = rm.VPair.Index[cys1Position - 1][0] + 1;
+            int vStart = cys1Position > 0 ? rm.VPair.Index[cys1Position - 1][0] + 1 : 0;
             // D gene
             if (rm.DPair != null && rm.DPair.Index.Length > 1)
             {

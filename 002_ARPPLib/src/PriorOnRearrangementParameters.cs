@@ -17,8 +17,8 @@ namespace ARPPLib
         public Dictionary<string, Dictionary<int, Dictionary<int, double>>> RDLogPrior;
         public Dictionary<string, Dictionary<int, double>> RJLogPrior;
         /// <summary>
-        /// filenames[0] holds the V prior and filenames[1] holds the J prior. Which priors are read
-        /// depends on which segments the collection loaded.
+        /// filenames[0] holds the V prior, filenames[1] the J prior and filenames[2] the D prior.
+        /// Which priors are read depends on which segments the collection loaded.
         /// </summary>
         public void ReadPMFs(string[] filenames, GeneSegmentLibraryCollection gslc)
         {
@@ -32,7 +32,7 @@ namespace ARPPLib
             }
             if (gslc.GeneSegmentLibraries.ContainsKey(SegmentType.D))
             {
-                VGeneLogPrior = readGeneSegmentPrior(filenames[0]);
+                DGeneLogPrior = readGeneSegmentPrior(filenames[2]);
             }
         }
 

@@ -65,7 +65,7 @@ namespace ARPPLib
                     cType.VGene = tbl.Data[i, 1];
                     cType.JGene = tbl.Data[i, 2];
                     string s = tbl.Data[i, 3];
-                    Polynucleotide<double[]> refCDR3 = new Polynucleotide<double[]>(tbl.Data[i, 0], s.Length);
+                    cType.CDR3 = new Polynucleotide<double[]>(tbl.Data[i, 0], Converter.ToPMFs(s.ToCharArray()));
                     break;
                 }
             }

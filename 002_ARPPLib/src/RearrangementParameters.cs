@@ -73,7 +73,7 @@ namespace ARPPLib
             if (obj == null)
                 return false;
 
-            return Equals((RearrangementParameters)obj);
+            return obj is RearrangementParameters rp && Equals(rp);
         }
 
         public bool Equals(RearrangementParameters rp)

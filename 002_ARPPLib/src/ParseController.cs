@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using TBKMath;
 using MMLib3;
 using System.Diagnostics;
+using System.Threading;
 
 
 namespace ARPPLib
@@ -116,7 +117,7 @@ namespace ARPPLib
             SeekDDFusions = seekDDFusions;
             pEngine.SeekDDFusions = seekDDFusions;
 
-            ParseController<T>.nThreads++;
+            Interlocked.Increment(ref ParseController<T>.nThreads);
         }
         public ParseController(int _maxSeqLength, double _epsilon, double vthreshold, double dthreshold, double jthreshold, ChainType chain, Species _species,
             NucleotideComparer<T, byte> _comparer, bool flattenLibraries = false, bool seekDDFusions = false)
@@ -145,7 +146,7 @@ namespace ARPPLib
             SeekDDFusions = seekDDFusions;
             pEngine.SeekDDFusions = seekDDFusions;
 
-            ParseController<T>.nThreads++;
+            Interlocked.Increment(ref ParseController<T>.nThreads);
         }
 
         protected void OnParseCompletedEvent(ParseCompletedArgs e)
@@ -194,14 +195,15 @@ namespace ARPPLib
                     maxQueryLength = q.Seq.Length;
                 }
             }
-            // The engine is rebuilt for the longest query, and SeekDDFusions is reapplied because
-            // the new engine starts with its own default.
+            // The engine is rebuilt for the longest query, and SeekDDFusions and OutputPath are
+            // reapplied because the new engine starts with its own defaults.
             if (maxQueryLength > maxSeqLength)
             {
                 maxSeqLength = maxQueryLength;
 
                 pEngine = new ParseEngine<T>(maxSeqLength, GeneSegmentLibraries, Chain, vDeltaThresholdScore, jDeltaThresholdScore, dDeltaThresholdScore, comparer);
                 pEngine.SeekDDFusions = SeekDDFusions;
+                if (outputPath != null) pEngine.OutputPath = outputPath;
 
             }
 
@@ -211,9 +213,9 @@ namespace ARPPLib
                 ParsedResults.Add(pEngine.ProcessVDJ(pn, Chain));
             }
 
-            ParseController<T>.nThreads--;
+            int stillRunning = Interlocked.Decrement(ref ParseController<T>.nThreads);
             stopper.Stop();
-            var e = new ParseCompletedArgs(stopper.ElapsedTicks, ParseController<T>.nThreads);
+            var e = new ParseCompletedArgs(stopper.ElapsedTicks, stillRunning);
             OnParseCompletedEvent(e);
         }
     }

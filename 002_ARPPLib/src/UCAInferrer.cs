@@ -422,11 +422,11 @@ namespace ARPPLib
             try
             {
                 uca = this.alignClone(inputTree, out plquery, flattenLibraries, priorPMF);
-                if (uca.Seq.Length == 0) { return; }
+                if (uca.Seq.Length == 0) { chain = savedChain; return; }
                 this.alignAndTrim(plquery, uca, members);
                 members.AddMember(Converter.ToPolynucleotideByte(uca));
             }
-            catch (Exception e) { throw new Exception("Exception aligning clone", e); }
+            catch (Exception e) { chain = savedChain; throw new Exception("Exception aligning clone", e); }
 
 			chain = savedChain;
             PolynucleotideCollection<byte> lMembers = Converter.ToPolynucleotideByteCollection(lightChains);
@@ -511,7 +511,7 @@ namespace ARPPLib
                     this.HNodePosteriors = new Dictionary<Tree<Polynucleotide<byte>>, Polynucleotide<double[]>>();
                     this.HNodePosteriors.Add(inputTree, newHeavyInputUCA);
                 }
-                catch (Exception e) { throw new Exception("Exception aligning clone", e); }
+                catch (Exception e) { this.chain = savedChain; throw new Exception("Exception aligning clone", e); }
                 totalMDL = this.MDL; // both normal heavy and pseudo-chain processing score into this
                 // light
                 lInputTree = this.placeSequencesOnTree(this.newick, lMembers);
@@ -556,7 +556,7 @@ namespace ARPPLib
                     this.HNodePosteriors = new Dictionary<Tree<Polynucleotide<byte>>, Polynucleotide<double[]>>();
                     this.HNodePosteriors.Add(inputTree, newHeavyInputUCA);
                 }
-                catch (Exception e) { throw new Exception("Exception aligning clone", e); }
+                catch (Exception e) { this.chain = savedChain; throw new Exception("Exception aligning clone", e); }
                 totalMDL = this.MDL; // both normal heavy and pseudo-chain processing score into this
                 // light
                 this.muFreq = 0;

@@ -360,6 +360,48 @@ namespace Tests
         }
 
         [Fact]
+        public void LayoutsOfAParseWithoutItsJAndOfReadsStartingAfterTheVsCysteine()
+        {
+            var gslc = new GeneSegmentLibraryCollection(ChainType.Heavy, Species.Homo_sapiens);
+            var maker = new RecombinationMaker(gslc, GeneSegmentLibraryBuilder.ComputeUniformPrior(gslc.GeneSegmentLibraries));
+            var comparer = new ByteComparerGeneric(new KimuraEvolutionModel(JCEvolutionModel.ProbabilityToDistance(0.05), new double[] { 2 }), new GapScores(new GapProbabilities()));
+            var pc1 = new ParseController<byte>(400, 0.05, 4.6, 4.6, 4.6, ChainType.Heavy, Species.Homo_sapiens, comparer, false, false);
+            var recomb = new Recombinator<byte, byte>(4.6);
+            string read = new string(maker.MakeCharSequence(heavy[0]));
+            // Parses as C1 parses, then scores with the per-position insertion scores.
+            Func<string, ParsedARFactors<byte, byte>> parse = s => pc1.Parse(Converter.ToPolynucleotideByte(new Polynucleotide<char>("s", s.ToCharArray())), ChainType.Heavy);
+            Action<string, ParsedARFactors<byte, byte>> score = (s, ar) =>
+            {
+                Polynucleotide<double[]> forIC = Converter.ToPolynucleotidePMF(Converter.ToPolynucleotideByte(new Polynucleotide<char>("s", s.ToCharArray())));
+                double[] normFactors = LikelihoodByteComparer.ScoreArray(forIC);
+                Utilities.Normalize(forIC);
+                recomb.ComputeLogLikelihood(ar, normFactors, forIC);
+            };
+
+            // The read's V and D scored without its J: every base after the D, to the read's end,
+            // is a D-J insertion.
+            ParsedARFactors<byte, byte> parsed = parse(read);
+            var noJ = new ParsedARFactors<byte, byte> { VScores = parsed.VScores, DScores = parsed.DScores, JScores = new ScoreKeeper<QueryGermlineGenePair<byte, byte>>(), CDR3 = parsed.CDR3 };
+            GeneSegment<byte> j = gslc.GeneSegmentLibraries[SegmentType.J].GetGeneSegment("IGHJ4*02");
+            string afterD = "GGCT" + new string(Converter.ToChars(j.Pn.Seq)).Substring(j.PRegionLength + 4);
+            recomb.ComputeLogLikelihood(noJ, NucleotideEncoding<byte>.LogPi);
+            Assert.Equal(("IGHD6-13*01", afterD.Length), (recomb.LogLikelihoods.TopItem.DGeneSegmentName, recomb.LogLikelihoods.TopItem.nDJN));
+            score(read, noJ);
+            Assert.Equal(afterD, new string(Converter.ToChars(recomb.LogLikelihoods.TopItem.DJN)));
+
+            // Reads that start one and two bases into the V's cysteine codon: IGHV1-2's alignments
+            // then carry its CDR3 start before their first column.
+            read = new string(maker.MakeCharSequence(rp("IGHV1-2*01", 1, "IGHD2-2*01", 1, 2, "IGHJ4*02", 2, "CCTA", "GGC")));
+            int cys = gslc.GeneSegmentLibraries[SegmentType.V].GetGeneSegment("IGHV1-2*01").Features[GeneFeatures.Cys2Start];
+            foreach (int start in new[] { cys + 1, cys + 2 })
+            {
+                parsed = parse(read.Substring(start));
+                score(read.Substring(start), parsed);
+                Assert.Contains(Enumerable.Range(0, parsed.VScores.Count), i => parsed.VScores[i].Item.PolynucleotidePair.Features[GeneFeatures.Cys2Start] == cys - start);
+            }
+        }
+
+        [Fact]
         public void DemarginalizingRefusesGeneFilesThatLackALibraryGene()
         {
             var factors = factorFiles(file("posterior.txt", PMFOnRearrangementParameters.Write(heavyPosterior.Value)));

@@ -144,9 +144,9 @@ namespace ARPPLib
                         // This is the length of an unmutated J segment.
                         int jLength = jPair.PolynucleotidePair.Index.Length;
 
-                        // If J carries a JInvStart feature, J start points are searched only before
-                        // that marker, so J is never trimmed past it.
-                        if (jPair.PolynucleotidePair.Features.ContainsKey(GeneFeatures.JInvStart))
+                        // If J carries a JInvStart feature inside its alignment, J start points are
+                        // searched only before that marker, so J is never trimmed past it.
+                        if (jPair.PolynucleotidePair.Features.ContainsKey(GeneFeatures.JInvStart) && jPair.PolynucleotidePair.Features[GeneFeatures.JInvStart] < jLength)
                             jLength = jPair.PolynucleotidePair.Features[GeneFeatures.JInvStart];
 
                         // jj starts at 1 because jScore reads Score[jj-1]. That read needs an
@@ -307,10 +307,7 @@ namespace ARPPLib
                                         {
                                             // Absolute position of next D
                                             double dScore = dPair.PolynucleotidePair.Score[dEndii] - dPair.PolynucleotidePair.Score[dScoreii - 1];
-                                            // Here the D end is taken from the germline coordinate
-                                            // [1] of the alignment entry, not the query coordinate
-                                            // [0] used in the VDJ branch.
-                                            int dEndIndex = dPair.PolynucleotidePair.Index[dEndii][1] + vCDR3Length;
+                                            int dEndIndex = dPair.PolynucleotidePair.Index[dEndii][0] + vCDR3Length;
 
                                             // R1 is nibbled
                                             rearangementParameters.RD1 = dScoreii - (dPair.GermlineGene.PRegionLength - 1);
@@ -320,7 +317,7 @@ namespace ARPPLib
 
                                             // With no J, the bases after the D end, up to the
                                             // query's end, count as DJ insertions.
-                                            rearangementParameters.nDJN = vPair.Query.Seq.Length - 1 - dEndIndex - 1;
+                                            rearangementParameters.nDJN = vPair.Query.Seq.Length - 1 - dEndIndex;
                                             if (rearangementParameters.nDJN >= 0)
                                             {
                                                 double logLikelihood =
@@ -465,16 +462,19 @@ namespace ARPPLib
                 rearangementParameters.JGeneSegmentName = "No J";
 
             // Unlike the flat-charge overload, this one returns only after the segment names have
-            // been set. It does not check for an empty Index or a CDR3 start below 1.
+            // been set. It does not check for an empty Index.
             if (!vPair.PolynucleotidePair.Features.ContainsKey(GeneFeatures.Cys2Start)) { return; }
 
             // NDN lengths
             // Coded feature = x  represents index x-2
             int nLength_stopcodon = vPair.PolynucleotidePair.Features[GeneFeatures.Cys2Start] + 2;
+            if (nLength_stopcodon < 1)
+                return;
 
             // This gives characteristic length for unmutated V segments based on CDR3-start codon (in J)
             int vCDR3Length;
-            if (vPair.PolynucleotidePair.Features[GeneFeatures.Cys2Start] < vPair.PolynucleotidePair.Index.Length)
+            if (vPair.PolynucleotidePair.Features[GeneFeatures.Cys2Start] < vPair.PolynucleotidePair.Index.Length &&
+                vPair.PolynucleotidePair.Features[GeneFeatures.Cys2Start] > -1)
             {
                 vCDR3Length = vPair.PolynucleotidePair.Index[vPair.PolynucleotidePair.Features[GeneFeatures.Cys2Start]][0] + 2;
             }
@@ -513,7 +513,7 @@ namespace ARPPLib
                         // This is the length of an unmutated J segment.
                         int jLength = jPair.PolynucleotidePair.Index.Length;
 
-                        if (jPair.PolynucleotidePair.Features.ContainsKey(GeneFeatures.JInvStart))
+                        if (jPair.PolynucleotidePair.Features.ContainsKey(GeneFeatures.JInvStart) && jPair.PolynucleotidePair.Features[GeneFeatures.JInvStart] < jLength)
                             jLength = jPair.PolynucleotidePair.Features[GeneFeatures.JInvStart];
 
                         for (int jj = 1; jj < jLength; jj++)
@@ -665,7 +665,7 @@ namespace ARPPLib
                                         {
                                             // Absolute position of next D
                                             double dScore = dPair.PolynucleotidePair.Score[dEndii] - dPair.PolynucleotidePair.Score[dScoreii - 1];
-                                            int dEndIndex = dPair.PolynucleotidePair.Index[dEndii][1] + vCDR3Length;
+                                            int dEndIndex = dPair.PolynucleotidePair.Index[dEndii][0] + vCDR3Length;
 
                                             // R1 is nibbled
                                             rearangementParameters.RD1 = dScoreii - (dPair.GermlineGene.PRegionLength - 1);
@@ -673,7 +673,7 @@ namespace ARPPLib
                                             // R2 is nibbled according to current index
                                             rearangementParameters.RD2 = dPair.PolynucleotidePair.Features[GeneFeatures.Last] - dEndii;
 
-                                            rearangementParameters.nDJN = vPair.Query.Seq.Length - 1 - dEndIndex - 1;
+                                            rearangementParameters.nDJN = vPair.Query.Seq.Length - 1 - dEndIndex;
                                             if (rearangementParameters.nDJN >= 0)
                                             {
                                                 // With no J, insertions extend to the last scored
@@ -754,10 +754,13 @@ namespace ARPPLib
             // NDN lengths
             // Coded feature = x  represents index x-2
             int nLength_stopcodon = vPair.PolynucleotidePair.Features[GeneFeatures.Cys2Start] + 2;
+            if (nLength_stopcodon < 1)
+                return;
 
             // This gives characteristic length for unmutated V segments based on CDR3-start codon (in J)
             int vCDR3Length;
-            if (vPair.PolynucleotidePair.Features[GeneFeatures.Cys2Start] < vPair.PolynucleotidePair.Index.Length)
+            if (vPair.PolynucleotidePair.Features[GeneFeatures.Cys2Start] < vPair.PolynucleotidePair.Index.Length &&
+                vPair.PolynucleotidePair.Features[GeneFeatures.Cys2Start] > -1)
             {
                 vCDR3Length = vPair.PolynucleotidePair.Index[vPair.PolynucleotidePair.Features[GeneFeatures.Cys2Start]][0] + 2;
             }
@@ -796,7 +799,7 @@ namespace ARPPLib
                         // This is the length of an unmutated J segment.
                         int jLength = jPair.PolynucleotidePair.Index.Length;
 
-                        if (jPair.PolynucleotidePair.Features.ContainsKey(GeneFeatures.JInvStart))
+                        if (jPair.PolynucleotidePair.Features.ContainsKey(GeneFeatures.JInvStart) && jPair.PolynucleotidePair.Features[GeneFeatures.JInvStart] < jLength)
                             jLength = jPair.PolynucleotidePair.Features[GeneFeatures.JInvStart];
 
                         for (int jj = 1; jj < jLength; jj++)
@@ -930,7 +933,7 @@ namespace ARPPLib
                                         {
                                             // Absolute position of next D
                                             double dScore = dPair.PolynucleotidePair.Score[dEndii] - dPair.PolynucleotidePair.Score[dScoreii - 1];
-                                            int dEndIndex = dPair.PolynucleotidePair.Index[dEndii][1] + vCDR3Length;
+                                            int dEndIndex = dPair.PolynucleotidePair.Index[dEndii][0] + vCDR3Length;
 
                                             // R1 is nibbled
                                             rearangementParameters.RD1 = dScoreii - (dPair.GermlineGene.PRegionLength - 1);
@@ -938,7 +941,7 @@ namespace ARPPLib
                                             // R2 is nibbled according to current index
                                             rearangementParameters.RD2 = dPair.PolynucleotidePair.Features[GeneFeatures.Last] - dEndii;
 
-                                            rearangementParameters.nDJN = vPair.Query.Seq.Length - 1 - dEndIndex - 1;
+                                            rearangementParameters.nDJN = vPair.Query.Seq.Length - 1 - dEndIndex;
                                             if (rearangementParameters.nDJN >= 0)
                                             {
                                                 double djnLogScore = NScores[NScores.Length - 1] - NScores[dEndIndex];

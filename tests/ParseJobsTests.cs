@@ -259,6 +259,21 @@ namespace Tests
         }
 
         [Fact]
+        public void ReadsEndingBeforeTheJsTryptophanParseToSummariesWithoutACDR3()
+        {
+            // s1 cut twelve bases after its V's cysteine codon, and s1's V followed by twenty As:
+            // the J alignments stop short of the J's tryptophan codon.
+            var pc1 = controller(collection.MaxLength);
+            int cys = heavy.GeneSegmentLibraries[SegmentType.V].GetGeneSegment("IGHV1-2*01").Features[GeneFeatures.Cys2Start];
+            string s1 = new string(collection["s1"].Seq);
+            foreach (string read in new[] { s1.Substring(0, cys + 15), s1.Substring(0, cys + 3) + new string('A', 20) })
+            {
+                ARPPSummary s = ARPPSummary.GetSummary(pc1.Parse(Converter.ToPolynucleotideByte(new Polynucleotide<char>("cut", read.ToCharArray())), ChainType.Heavy), thresh, false);
+                Assert.Equal(("IGHV1-2*01", ""), (s.RearrangPars.VGeneSegmentName, s.CDR3));
+            }
+        }
+
+        [Fact]
         public void SummaryRowsWithoutARearrangementKeepTheHeadersColumns()
         {
             var none = new ARPPSummary { QueryName = "none" };

@@ -338,11 +338,11 @@ namespace ARPPLib
 
             }
 
-            // No V coverage beyond the cut: the first slot still needs a value for the running sum
-            // below.
+            // No V coverage beyond the cut: the first slot gets the background score of the first
+            // base after the cut, as the running sum below gives each later one.
             if (counter == 0)
             {
-                _defaultScores0[0] = Q1;
+                _defaultScores0[0] = comparer.DefaultQueryScore(cys1Pos + 2);
                 counter++;
             }
 
@@ -370,15 +370,24 @@ namespace ARPPLib
             jScores.Purge(jDeltaThreshold);
 
             ans.JScores = jScores;
+            // No J candidate: D and the CDR3 are returned empty, as when no V is found.
+            if (jScores.TopItem == null)
+            {
+                ans.DScores = new ScoreKeeper<QueryGermlineGenePair<T, byte>>();
+                ans.CDR3 = new T[0];
+                return ans;
+            }
               
 
 
             ScoreKeeper<QueryGermlineGenePair<T, byte>>_dScores = new ScoreKeeper<QueryGermlineGenePair<T, byte>>();
             int jStartPosition;
             bool IndexWasFeatureDerived = true;
-            // If the J top hit has no JInvStart feature, the last aligned column is used
-            // instead, and no CDR3 is reported.
-            if (jScores.TopItem.PolynucleotidePair.Features.ContainsKey(GeneFeatures.JInvStart))
+            // If the J top hit has no JInvStart feature inside its alignment, the last aligned
+            // column is used instead, and no CDR3 is reported.
+            if (jScores.TopItem.PolynucleotidePair.Features.ContainsKey(GeneFeatures.JInvStart)
+                && jScores.TopItem.PolynucleotidePair.Features[GeneFeatures.JInvStart] > -1
+                && jScores.TopItem.PolynucleotidePair.Features[GeneFeatures.JInvStart] < jScores.TopItem.PolynucleotidePair.Index.Length)
                 jStartPosition = jScores.TopItem.PolynucleotidePair.Features[GeneFeatures.JInvStart];
             else
             {

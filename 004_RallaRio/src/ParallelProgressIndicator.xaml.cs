@@ -29,7 +29,7 @@ namespace RallaRio
 
             double line1 = 25.0;
             // The overall bar sits 25 pixels down, below the header labels.
-            this.mainProgressIndicator = new ProgressBarWithTextBox(this.canvas, (double)line1);
+            this.mainProgressIndicator = new ProgressBarWithTextBox(this.canvas, line1);
 
             double increment = 20.0;
 

@@ -173,10 +173,10 @@ namespace MMLib3 {
             // Entry [c0,c1] is the sum over i of P(c0 = i) * log(sum over j of P(c1 = j) *
             // T(i,j)). This is the expected log probability of the query symbol given the
             // reference symbol, over 17 codes and 4 bases.
-            comparisonScore= new double[17, 17];
-            for(byte c0=0; c0<(byte)17; c0++) {
+            comparisonScore= new double[NucleotideBytes.NSymbols, NucleotideBytes.NSymbols];
+            for(byte c0=0; c0<NucleotideBytes.NSymbols; c0++) {
                 double[] probs0= Converter.ToPMF(c0);
-                for(byte c1=0;c1<(byte)17;c1++) {
+                for(byte c1=0;c1<NucleotideBytes.NSymbols;c1++) {
                     double[] probs1= Converter.ToPMF(c1);
                     for(int i=0; i<4; i++) {
                         double cc= 0;
@@ -190,7 +190,7 @@ namespace MMLib3 {
         }
 
         public override bool IsGap(byte n) {
-            return (n == (byte)16);
+            return (n == 16);
         }
 
         public override double ComparisonScore(int posInQuery, int posInReference) {

@@ -141,7 +141,7 @@ namespace MMLib3
 
         public override bool IsGap(byte n)
         {
-            return n == (byte)16;
+            return n == 16;
         }
 
         public override double ComparisonScore(int posInQuery, int posInReference)
@@ -161,7 +161,7 @@ namespace MMLib3
 
         public override bool IsGap(byte n)
         {
-            return n == (byte)16;
+            return n == 16;
         }
 
         public override double ComparisonScore(int posInQuery, int posInReference)
@@ -197,7 +197,7 @@ namespace MMLib3
 
         public override bool IsGap(byte n)
         {
-            return n == (byte)16;
+            return n == 16;
         }
 
         public override double ComparisonScore(int posInQuery, int posInReference)

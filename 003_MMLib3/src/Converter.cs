@@ -128,7 +128,7 @@ namespace MMLib3
         public static byte GetModalByte(double[] p)
         {
             ScoreManager<byte> sm = new ScoreManager<byte>(0.0, double.MinValue);
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < NucleotidePMFs.Dim; i++)
             {
                 sm.Process((byte)Math.Pow(2, i), p[i]);
             }

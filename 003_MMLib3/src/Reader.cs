@@ -216,8 +216,8 @@ namespace MMLib3 {
                 string name= tt.Data[i][0]; 
                 for (int j = 2; j < tt.Data[i].Count; j++) {
                     int k= j-2;
-                    ppmf[k]= new double[5];
-                    for (int l = 0; l < 5; l++) {
+                    ppmf[k]= new double[NucleotidePMFs.Dim];
+                    for (int l = 0; l < NucleotidePMFs.Dim; l++) {
                         // Value l of position k comes from row i+l, one row per nucleotide, so
                         // each record's rows must stay contiguous and in order.
                         ppmf[k][l]= Double.Parse(tt.Data[i+l][k+2]); 

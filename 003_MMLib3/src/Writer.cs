@@ -275,7 +275,7 @@ namespace MMLib3 {
                 for(int i=0; i<pc.MaxLength; i++) sw.Write("\t"+i);
                 sw.WriteLine();
                 foreach(Polynucleotide<double[]> p in pc) {
-                    for(int j=0;j<5;j++) {
+                    for(int j=0;j<NucleotidePMFs.Dim;j++) {
                         sw.Write(p.Name+"\t"+NucleotideChars.Symbols[(int)Math.Pow(2,j)]);
                         for(int i=0;i<p.Seq.Length;i++) {
                             sw.Write("\t"+p.Seq[i][j].ToString("E3"));

@@ -44,11 +44,11 @@ namespace MMLib3
             else
             {
                 Dictionary<Tree<Polynucleotide<byte>>, double[]> branchLikelyhoods = new Dictionary<Tree<Polynucleotide<byte>>, double[]>();
-                double[] temp;
+                double[] childLikelihood;
                 foreach (var branch in tree.Children)
                 {
-                    temp = new double[NucleotidePMFs.Dim];
-                    ComputeLikelihood(branch, iPos, ref temp);
+                    childLikelihood = new double[NucleotidePMFs.Dim];
+                    ComputeLikelihood(branch, iPos, ref childLikelihood);
                     branchLikelyhoods.Add(branch, new double[NucleotidePMFs.Dim]);
                     for (int destinationNucleotide = 0; destinationNucleotide < NucleotidePMFs.Dim; destinationNucleotide++)
                     {
@@ -56,7 +56,7 @@ namespace MMLib3
                         for (int originNucleotide = 0; originNucleotide < NucleotidePMFs.Dim; originNucleotide++)
                         {
                             branchLikelyhoods[branch][destinationNucleotide] +=
-                                temp[originNucleotide] * this.model.TransitionProbability(destinationNucleotide, originNucleotide, branch.BranchLength * branchLengthMultiplier);
+                                childLikelihood[originNucleotide] * this.model.TransitionProbability(destinationNucleotide, originNucleotide, branch.BranchLength * branchLengthMultiplier);
                         }
                     }
                 }
@@ -89,11 +89,11 @@ namespace MMLib3
             {
                 double[][] logLL = new double[length][];
                 Dictionary<Tree<Polynucleotide<byte>>, double[,]> branchLikelyhoods = new Dictionary<Tree<Polynucleotide<byte>>, double[,]>();
-                double[,] temp;
+                double[,] branchLikelihood;
                 foreach (var branch in tree.Children)
                 {
                     this.ComputeLikelihood(branch, ref likelihood, cdr3S);
-                    temp = new double[length, NucleotidePMFs.Dim];
+                    branchLikelihood = new double[length, NucleotidePMFs.Dim];
                     for (int iPos = 0; iPos < length; iPos++)
                     {
                         // Positions from cdr3S onward get doubled branch lengths, which makes them
@@ -110,11 +110,11 @@ namespace MMLib3
                         {
                             for (int originNucleotide = 0; originNucleotide < NucleotidePMFs.Dim; originNucleotide++)
                             {
-                                temp[iPos, destinationNucleotide] += likelihood[branch][iPos][originNucleotide] * this.model.TransitionProbability(destinationNucleotide, originNucleotide, branch.BranchLength * branchLengthMultiplier);
+                                branchLikelihood[iPos, destinationNucleotide] += likelihood[branch][iPos][originNucleotide] * this.model.TransitionProbability(destinationNucleotide, originNucleotide, branch.BranchLength * branchLengthMultiplier);
                             }
                         }
                     }
-                    branchLikelyhoods.Add(branch, temp);
+                    branchLikelyhoods.Add(branch, branchLikelihood);
                     // Restores the default so later calls that read the shared multiplier start
                     // from 1.
                     branchLengthMultiplier = 1;
@@ -122,16 +122,16 @@ namespace MMLib3
                 {
                     for (int iPos = 0; iPos < length; iPos++)
                     {
-                        double[] temp2 = new double[NucleotidePMFs.Dim];
+                        double[] nodeLikelihood = new double[NucleotidePMFs.Dim];
                         for (int destinationNucleotide = 0; destinationNucleotide < NucleotidePMFs.Dim; destinationNucleotide++)
                         {
-                            temp2[destinationNucleotide] = 1;
+                            nodeLikelihood[destinationNucleotide] = 1;
                             foreach (var branch in tree.Children)
                             {
-                                temp2[destinationNucleotide] *= branchLikelyhoods[branch][iPos, destinationNucleotide];
+                                nodeLikelihood[destinationNucleotide] *= branchLikelyhoods[branch][iPos, destinationNucleotide];
                             }
                         }
-                        logLL[iPos] = temp2;
+                        logLL[iPos] = nodeLikelihood;
                     }
                 }
                 likelihood.Add(tree, logLL);
@@ -214,7 +214,6 @@ namespace MMLib3
 
         private static void decorateLeavesWithGaps(Tree<Polynucleotide<byte>> tree)
         {
-            NucleotideChars temp = new NucleotideChars();
             if (tree.Children.Count == 0)
             {
                 tree.Contents = new Polynucleotide<byte>("", new byte[] { 16 });

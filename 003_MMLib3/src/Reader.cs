@@ -128,8 +128,7 @@ namespace MMLib3 {
             StringBuilder buffer = new StringBuilder();
             string name = string.Empty;
             PolynucleotideCollection<char> data = new PolynucleotideCollection<char>();
-            NucleotideChars nc = new NucleotideChars();
-            Polynucleotide<char> temp = null;
+            Polynucleotide<char> read = null;
             uint processedCount= 0;
             using (StreamReader readr = File.OpenText(filename)) {
                 while (!readr.EndOfStream) {
@@ -138,14 +137,14 @@ namespace MMLib3 {
                         case FastqReaderState.Start:
                             // Lines before the first '@' header are ignored.
                             if(line[0]=='@') {
-                                temp= new Polynucleotide<char>(line.Substring(1).Trim(),0);
+                                read= new Polynucleotide<char>(line.Substring(1).Trim(),0);
                                 state= FastqReaderState.ReadingSeq;
                             }
                             break;
                         case FastqReaderState.ReadingSeq:
                             // The sequence is stored as read: it is neither upper-cased nor passed
                             // through Clean.
-                            temp.Seq= line.ToCharArray(); 
+                            read.Seq= line.ToCharArray(); 
                             state= FastqReaderState.Waiting;
                             break;
                         case FastqReaderState.Waiting:
@@ -153,12 +152,12 @@ namespace MMLib3 {
                             state= FastqReaderState.ReadingQScore;
                             break;
                         case FastqReaderState.ReadingQScore:
-                            temp.Qual= new byte[line.Length];
+                            read.Qual= new byte[line.Length];
                             // Each character is shifted by qbase, which is -33. For example, '5'
                             // (53) becomes 20.
-                            for (int i = 0; i < line.Length; i++) temp.Qual[i]= (byte)(line[i]+qbase);
+                            for (int i = 0; i < line.Length; i++) read.Qual[i]= (byte)(line[i]+qbase);
                             state= FastqReaderState.Waiting;
-                            if (!data.Contains(temp.Name)) data.AddMember(temp);
+                            if (!data.Contains(read.Name)) data.AddMember(read);
                             processedCount++;
                             state= FastqReaderState.Start;
                             break;

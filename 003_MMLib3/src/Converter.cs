@@ -35,11 +35,11 @@ namespace MMLib3
         static Converter()
         {
             charToByte = new Dictionary<char, byte>();
-            byte temp = 0;
+            byte code = 0;
             foreach (var symbol in NucleotideChars.Symbols)
             {
-                charToByte.Add(symbol, temp);
-                temp++;
+                charToByte.Add(symbol, code);
+                code++;
             }
             byteToChar = new char[charToByte.Count];
             foreach (var symbol in NucleotideChars.Symbols)
@@ -316,7 +316,7 @@ namespace MMLib3
             {
                 // Spreads probability evenly over the set bits: 5 has bits 0 and 2, giving 0.5 at
                 // each.
-                output[i] = bits[i] ? (1.0 / NucleotideBytes.Degeneracy(b)) : (double)0;
+                output[i] = bits[i] ? (1.0 / NucleotideBytes.Degeneracy(b)) : 0;
             }
             return output;
         }
@@ -324,8 +324,7 @@ namespace MMLib3
         {
             try
             {
-                byte b = Converter.ToByte(c);
-                return ToPMF(b);
+                return ToPMF(Converter.ToByte(c));
             }
             catch (Exception ex)
             {

@@ -14,12 +14,12 @@ namespace MMLib3 {
         /// </summary>
         static PolypeptideProperties() {
             kyteDoolittle = new Dictionary<char, double>();
-            Table tt;
+            Table table;
             using (Stream data = Assembly.GetExecutingAssembly().GetManifestResourceStream("MMLib3.data.KyteDoolittle.txt")) {
-                tt = new Table(data);
+                table = new Table(data);
             }
-            for (int i = 1; i < tt.NRows; i++) {
-                kyteDoolittle.Add(tt.Data[i, 0].ToCharArray()[0], Double.Parse(tt.Data[i, 1], System.Globalization.CultureInfo.InvariantCulture));
+            for (int i = 1; i < table.NRows; i++) {
+                kyteDoolittle.Add(table.Data[i, 0].ToCharArray()[0], Double.Parse(table.Data[i, 1], System.Globalization.CultureInfo.InvariantCulture));
             }
         }
         /// <summary>
@@ -27,15 +27,15 @@ namespace MMLib3 {
         /// averaging the profile must handle NaN.
         /// </summary>
         public static double[] ComputeHydrophobicityProfile(string polypeptide) {
-            double[] oA= new double[polypeptide.Length];
+            double[] profile= new double[polypeptide.Length];
             for (int i = 0; i < polypeptide.Length; i++) {
                 if (kyteDoolittle.ContainsKey(polypeptide[i])) {
-                    oA[i]= kyteDoolittle[polypeptide[i]];
+                    profile[i]= kyteDoolittle[polypeptide[i]];
                 } else {
-                    oA[i]=double.NaN;
+                    profile[i]=double.NaN;
                 }
             }
-            return(oA);
+            return(profile);
         }
     }
 }

@@ -254,9 +254,9 @@ namespace MMLib3 {
             int length= pc.MaxLength;
             sb.Append(pc.Count+" "+length+"\r\n");
             foreach (Polynucleotide<char> p in pc) {
-                int tnl= p.Name.Length;
-                sb.Append(p.Name.Substring(0,Math.Min(10,tnl)));
-                for (int i = 0; i < 10-tnl; i++) { 
+                int nameLength= p.Name.Length;
+                sb.Append(p.Name.Substring(0,Math.Min(10,nameLength)));
+                for (int i = 0; i < 10-nameLength; i++) { 
                     sb.Append(' ');
                 }
                 sb.Append((new string(p.Seq))+"\r\n");

@@ -30,9 +30,7 @@ namespace MMLib3
 
             try
             {
-                PolynucleotideCollection<char> result = Reader.ParseFasta(strbld.ToString());
-
-                return result;
+                return Reader.ParseFasta(strbld.ToString());
             }
             catch (Exception ex)
             {

@@ -89,12 +89,12 @@ namespace MMLib3
             {
                 if (!members.ContainsKey(newName))
                 {
-                    Polynucleotide<T> temp = members[name];
+                    Polynucleotide<T> member = members[name];
                     // The member's own Name changes too, keeping it equal to its key.
-                    temp.Name = newName;
+                    member.Name = newName;
                     // Adding under the new key before removing the old means a failing Add leaves
                     // the member reachable under its old name.
-                    members.Add(newName, temp);
+                    members.Add(newName, member);
                     members.Remove(name);
                 }
                 else throw new ArgumentException("The new name duplicates an existing name.");
@@ -124,9 +124,9 @@ namespace MMLib3
             {
                 if (renameKey[s] != s)
                 {
-                    Polynucleotide<T> temp = members[s];
-                    temp.Name = renameKey[s];
-                    members.Add(temp.Name, temp);
+                    Polynucleotide<T> member = members[s];
+                    member.Name = renameKey[s];
+                    members.Add(member.Name, member);
                     members.Remove(s);
                 }
             }
@@ -283,15 +283,13 @@ namespace MMLib3
         {
             get
             {
-                Polynucleotide<T> returns;
                 // A bad position is reported as InvalidOperationException, the exception
                 // IEnumerator callers expect.
                 try
                 {
-                    returns = enumerator.Current.Value;
+                    return enumerator.Current.Value;
                 }
                 catch (IndexOutOfRangeException) { throw new InvalidOperationException(); }
-                return returns;
             }
         }
     }

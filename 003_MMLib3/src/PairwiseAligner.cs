@@ -350,29 +350,29 @@ namespace MMLib3
                 for (j = 1; j < dimReference; j++)
                 {
                     maxVal = double.MinValue;
-                    for (int i2 = 0; i2 < 3; i2++)
+                    for (int layer = 0; layer < 3; layer++)
                     {
-                        if (i2 == 0)
-                            upScore = scoreMatrix[i - 1, j, i2] + comparer.ContinueInsertionScore(i, j);
+                        if (layer == 0)
+                            upScore = scoreMatrix[i - 1, j, layer] + comparer.ContinueInsertionScore(i, j);
                         else
-                            upScore = scoreMatrix[i - 1, j, i2] + comparer.OpenInsertionScore(i, j);
+                            upScore = scoreMatrix[i - 1, j, layer] + comparer.OpenInsertionScore(i, j);
                         if (upScore > maxVal)
                         {
                             maxVal = upScore;
-                            traceBackMatrix[i, j, 0] = i2;
+                            traceBackMatrix[i, j, 0] = layer;
                         }
                         scoreMatrix[i, j, 0] = maxVal;
                     }
                     maxVal = double.MinValue;
                     innerDP = 0;
                     innerDP = comparer.ComparisonScore(i, j);
-                    for (int i2 = 0; i2 < 3; i2++)
+                    for (int layer = 0; layer < 3; layer++)
                     {
-                        upScore = scoreMatrix[i - 1, j - 1, i2] + innerDP;
+                        upScore = scoreMatrix[i - 1, j - 1, layer] + innerDP;
                         if (upScore > maxVal)
                         {
                             maxVal = upScore;
-                            traceBackMatrix[i, j, 1] = i2;
+                            traceBackMatrix[i, j, 1] = layer;
                         }
                     }
                     // Starting fresh here, after skipping everything before i and j, competes with
@@ -387,16 +387,16 @@ namespace MMLib3
                     }
                     scoreMatrix[i, j, 1] = maxVal;
                     maxVal = double.MinValue;
-                    for (int i2 = 0; i2 < 3; i2++)
+                    for (int layer = 0; layer < 3; layer++)
                     {
-                        if (i2 == 2)
-                            leftScore = scoreMatrix[i, j - 1, i2] + comparer.ContinueDeletionScore(i, j);
+                        if (layer == 2)
+                            leftScore = scoreMatrix[i, j - 1, layer] + comparer.ContinueDeletionScore(i, j);
                         else
-                            leftScore = scoreMatrix[i, j - 1, i2] + comparer.OpenDeletionScore(i, j);
+                            leftScore = scoreMatrix[i, j - 1, layer] + comparer.OpenDeletionScore(i, j);
                         if (leftScore > maxVal)
                         {
                             maxVal = leftScore;
-                            traceBackMatrix[i, j, 2] = i2;
+                            traceBackMatrix[i, j, 2] = layer;
                         }
                         scoreMatrix[i, j, 2] = maxVal;
                     }
@@ -407,21 +407,21 @@ namespace MMLib3
             // 
             int maxX = -1, maxY = -1;
             decay = cumulativeScore0[dim0m1] + cumulativeScore1[dim1m1];
-            double maxVal2 = decay;
+            double bestEndScore = decay;
             for (i = 0; i < dimQuery; i++)
                 for (j = 0; j < dimReference; j++)
                 {
                     // Charges the unaligned tails of both sequences after (i, j) so every end cell
                     // can be compared.
                     decay = cumulativeScore0[dim0m1] - cumulativeScore0[i] + cumulativeScore1[dim1m1] - cumulativeScore1[j] + scoreMatrix[i, j, 1];
-                    if (decay > maxVal2)
+                    if (decay > bestEndScore)
                     {
-                        maxVal2 = decay;
+                        bestEndScore = decay;
                         maxX = j;
                         maxY = i;
                     }
                 }
-            AlignmentScore = maxVal2;
+            AlignmentScore = bestEndScore;
             if (verbose)
             {
                 Utilities.WriteMatrixToDisk("ScoreMatrix.txt", scoreMatrix);
@@ -447,8 +447,8 @@ namespace MMLib3
             int i = start[0];
             int j = start[1];
             int backTrack = 1;
-            Stack<int> indexStack = new Stack<int>();
-            Stack<int> indexStack2 = new Stack<int>();
+            Stack<int> queryIndexStack = new Stack<int>();
+            Stack<int> referenceIndexStack = new Stack<int>();
             Stack<double> scoreStack = new Stack<double>();
             int nstack = 0;
             bool stopped = false;
@@ -462,30 +462,30 @@ namespace MMLib3
                 switch (backTrack)
                 {
                     case -1:
-                        indexStack.Push(i);
-                        indexStack2.Push(j);
+                        queryIndexStack.Push(i);
+                        referenceIndexStack.Push(j);
                         // If the traceback is -1 then this is the first cell of the alignment. 
                         i = 0;
                         j = 0;
                         break;
                     case 0:
-                        indexStack.Push(i);
+                        queryIndexStack.Push(i);
                         // -1 in the reference column marks a query base aligned to a gap, and -1
                         // in the query column marks the reverse.
-                        indexStack2.Push(-1);
+                        referenceIndexStack.Push(-1);
                         i--;
                         break;
                     case 1:
                         if (!stopped)
                             stopped = true;
-                        indexStack.Push(i);
-                        indexStack2.Push(j);
+                        queryIndexStack.Push(i);
+                        referenceIndexStack.Push(j);
                         i--;
                         j = Math.Max(0, j - 1);
                         break;
                     case 2:
-                        indexStack.Push(-1);
-                        indexStack2.Push(j);
+                        queryIndexStack.Push(-1);
+                        referenceIndexStack.Push(j);
                         j--;
                         break;
                     default:
@@ -498,7 +498,7 @@ namespace MMLib3
             ret.Score = new double[nstack];
             for (int index = 0; index < nstack; index++)
             {
-                ret.Index[index] = new int[] { indexStack.Pop(), indexStack2.Pop() };
+                ret.Index[index] = new int[] { queryIndexStack.Pop(), referenceIndexStack.Pop() };
                 ret.Score[index] = scoreStack.Pop();
             }
             return ret;

@@ -182,22 +182,22 @@ namespace MMLib3 {
         /// leaves at the end of each line is dropped, and sequences are not cleaned.
         /// </summary>
         public static PolynucleotideCollection<char> ParseFasta(string buffer) { 
-            StringBuilder nb= new StringBuilder();
+            StringBuilder sequence= new StringBuilder();
             string cname= string.Empty;
             PolynucleotideCollection<char> pnc= new PolynucleotideCollection<char>();
             string[] lines= buffer.Split('\n');
             foreach(string line in lines) {
                 if (line != string.Empty) {
                     if (line[0] == '>') {
-                        if(nb.Length>0) pnc.AddMember(new Polynucleotide<char>(cname, nb.ToString().ToCharArray()));
-                        nb= new StringBuilder();
+                        if(sequence.Length>0) pnc.AddMember(new Polynucleotide<char>(cname, sequence.ToString().ToCharArray()));
+                        sequence= new StringBuilder();
                         cname= line.Substring(1).Trim();
                     } else {
-                        nb.Append(line.TrimEnd('\r').ToUpper());
+                        sequence.Append(line.TrimEnd('\r').ToUpper());
                     }
                 }
             }
-            if(nb.Length>0) pnc.AddMember(new Polynucleotide<char>(cname, nb.ToString().ToCharArray()));
+            if(sequence.Length>0) pnc.AddMember(new Polynucleotide<char>(cname, sequence.ToString().ToCharArray()));
             return (pnc);
         }
         /// <summary>
@@ -207,19 +207,19 @@ namespace MMLib3 {
         /// column 2.
         /// </summary>
         public static PolynucleotideCollection<double[]> ReadNTPMF(string filename) {
-            TBKMath.RaggedTable tt= new TBKMath.RaggedTable(filename);
+            TBKMath.RaggedTable table= new TBKMath.RaggedTable(filename);
             PolynucleotideCollection<double[]> oPNC= new PolynucleotideCollection<double[]>();
             oPNC.Name= Path.GetFileNameWithoutExtension(filename);
-            for (int i = 1; i < tt.NRows; i+=6) {
-                double[][] ppmf= new double[tt.Data[i].Count-2][];
-                string name= tt.Data[i][0]; 
-                for (int j = 2; j < tt.Data[i].Count; j++) {
+            for (int i = 1; i < table.NRows; i+=6) {
+                double[][] ppmf= new double[table.Data[i].Count-2][];
+                string name= table.Data[i][0]; 
+                for (int j = 2; j < table.Data[i].Count; j++) {
                     int k= j-2;
                     ppmf[k]= new double[NucleotidePMFs.Dim];
                     for (int l = 0; l < NucleotidePMFs.Dim; l++) {
                         // Value l of position k comes from row i+l, one row per nucleotide, so
                         // each record's rows must stay contiguous and in order.
-                        ppmf[k][l]= Double.Parse(tt.Data[i+l][k+2]); 
+                        ppmf[k][l]= Double.Parse(table.Data[i+l][k+2]); 
                     }
                 }
                 oPNC.AddMember(new Polynucleotide<double[]>(name, ppmf));

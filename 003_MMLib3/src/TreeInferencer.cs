@@ -81,13 +81,13 @@ namespace MMLib3
             int length = sequenceLength(tree);
             if (tree.Children.Count == 0)
             {
-                double[][] logLL = Converter.ToPMFs(tree.Contents.Seq);
-                likelihood.Add(tree, logLL);
+                double[][] nodeLikelihoods = Converter.ToPMFs(tree.Contents.Seq);
+                likelihood.Add(tree, nodeLikelihoods);
                 return;
             }
             else
             {
-                double[][] logLL = new double[length][];
+                double[][] nodeLikelihoods = new double[length][];
                 Dictionary<Tree<Polynucleotide<byte>>, double[,]> branchLikelyhoods = new Dictionary<Tree<Polynucleotide<byte>>, double[,]>();
                 double[,] branchLikelihood;
                 foreach (var branch in tree.Children)
@@ -131,10 +131,10 @@ namespace MMLib3
                                 nodeLikelihood[destinationNucleotide] *= branchLikelyhoods[branch][iPos, destinationNucleotide];
                             }
                         }
-                        logLL[iPos] = nodeLikelihood;
+                        nodeLikelihoods[iPos] = nodeLikelihood;
                     }
                 }
-                likelihood.Add(tree, logLL);
+                likelihood.Add(tree, nodeLikelihoods);
                 return;
             }
         }

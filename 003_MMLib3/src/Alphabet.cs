@@ -174,10 +174,10 @@ namespace MMLib3
             for (int iIndex = 0; iIndex < NSymbols; iIndex++)
                 for (int iIndex2 = 0; iIndex2 < NSymbols; iIndex2++)
                 {
-                    ByteBits val = new ByteBits((byte)(iIndex & iIndex2));
+                    ByteBits sharedBits = new ByteBits((byte)(iIndex & iIndex2));
                     // Shared bits over the product of both degeneracies; 3 against 1 gives 1 /
                     // (2*1) = 0.5. Pairs with 0 divide by zero and give NaN or infinity.
-                    innerProduct[iIndex, iIndex2] = val.NSet() / ((double)degeneracy[iIndex] * (double)degeneracy[iIndex2]);
+                    innerProduct[iIndex, iIndex2] = sharedBits.NSet() / ((double)degeneracy[iIndex] * (double)degeneracy[iIndex2]);
                 }
         }
 

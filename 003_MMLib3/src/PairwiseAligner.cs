@@ -204,18 +204,18 @@ namespace MMLib3
                 }
                 indices[iIndex] = new int[] { c0, c1 };
             }
-            for (int iIndex = _pair.Index.Length + Math.Min(0, lowerEnd), iIndex2 = 1; iIndex2 < iIndex; iIndex2++)
+            for (int columnEnd = _pair.Index.Length + Math.Min(0, lowerEnd), column = 1; column < columnEnd; column++)
             {
-                int local1 = _pair.Index[iIndex2][1];
+                int local1 = _pair.Index[column][1];
                 // Reaching the reference end stops the path, and the unused nodes are dropped from
                 // the count.
                 if (local1 == _pair.PolyNuc1.Seq.Length)
                 {
-                    nnodes -= iIndex - iIndex2;
+                    nnodes -= columnEnd - column;
                     break;
                 }
-                int localSub = lowerStart + iIndex2;
-                int local0 = _pair.Index[iIndex2][0];
+                int localSub = lowerStart + column;
+                int local0 = _pair.Index[column][0];
                 if (local0 > -1 && local1 > -1)
                 {
                     scores[localSub] = comparer.ComparisonScore(local0, local1);
@@ -231,11 +231,11 @@ namespace MMLib3
                     }
                 }
                 else
-                    if (_pair.Index[iIndex2][0] < 0)
+                    if (_pair.Index[column][0] < 0)
                 {
                     if (comparer.IsGap(_pair.PolyNuc1.Seq[local1]))
                         scores[localSub] = 0;
-                    else if (_pair.Index[iIndex2 - 1][0] < 0)
+                    else if (_pair.Index[column - 1][0] < 0)
                     {
                         // A deletion following another deletion is charged at the continue rate,
                         // otherwise at the open rate.
@@ -248,7 +248,7 @@ namespace MMLib3
                 }
                 else
                 {
-                    if (_pair.Index[iIndex2 - 1][1] < 0)
+                    if (_pair.Index[column - 1][1] < 0)
                     {
                         scores[localSub] = comparer.ContinueInsertionScore(local0, local1);
                     }
@@ -257,7 +257,7 @@ namespace MMLib3
                     scores[localSub] += scores[localSub - 1];
                     trackback[localSub] = 0;
                 }
-                indices[localSub] = _pair.Index[iIndex2];
+                indices[localSub] = _pair.Index[column];
             }
             for (int iIndex = 0; iIndex < lowerEnd; iIndex++)
             {

@@ -128,8 +128,7 @@ namespace MMLib3 {
             StringBuilder buffer = new StringBuilder();
             string name = string.Empty;
             PolynucleotideCollection<char> data = new PolynucleotideCollection<char>();
-            NucleotideChars nc = new NucleotideChars();
-            Polynucleotide<char> temp = null;
+            Polynucleotide<char> read = null;
             uint processedCount= 0;
             using (StreamReader readr = File.OpenText(filename)) {
                 while (!readr.EndOfStream) {
@@ -138,14 +137,14 @@ namespace MMLib3 {
                         case FastqReaderState.Start:
                             // Lines before the first '@' header are ignored.
                             if(line[0]=='@') {
-                                temp= new Polynucleotide<char>(line.Substring(1).Trim(),0);
+                                read= new Polynucleotide<char>(line.Substring(1).Trim(),0);
                                 state= FastqReaderState.ReadingSeq;
                             }
                             break;
                         case FastqReaderState.ReadingSeq:
                             // The sequence is stored as read: it is neither upper-cased nor passed
                             // through Clean.
-                            temp.Seq= line.ToCharArray(); 
+                            read.Seq= line.ToCharArray(); 
                             state= FastqReaderState.Waiting;
                             break;
                         case FastqReaderState.Waiting:
@@ -153,12 +152,12 @@ namespace MMLib3 {
                             state= FastqReaderState.ReadingQScore;
                             break;
                         case FastqReaderState.ReadingQScore:
-                            temp.Qual= new byte[line.Length];
+                            read.Qual= new byte[line.Length];
                             // Each character is shifted by qbase, which is -33. For example, '5'
                             // (53) becomes 20.
-                            for (int i = 0; i < line.Length; i++) temp.Qual[i]= (byte)(line[i]+qbase);
+                            for (int i = 0; i < line.Length; i++) read.Qual[i]= (byte)(line[i]+qbase);
                             state= FastqReaderState.Waiting;
-                            if (!data.Contains(temp.Name)) data.AddMember(temp);
+                            if (!data.Contains(read.Name)) data.AddMember(read);
                             processedCount++;
                             state= FastqReaderState.Start;
                             break;
@@ -183,22 +182,22 @@ namespace MMLib3 {
         /// leaves at the end of each line is dropped, and sequences are not cleaned.
         /// </summary>
         public static PolynucleotideCollection<char> ParseFasta(string buffer) { 
-            StringBuilder nb= new StringBuilder();
+            StringBuilder sequence= new StringBuilder();
             string cname= string.Empty;
             PolynucleotideCollection<char> pnc= new PolynucleotideCollection<char>();
             string[] lines= buffer.Split('\n');
             foreach(string line in lines) {
                 if (line != string.Empty) {
                     if (line[0] == '>') {
-                        if(nb.Length>0) pnc.AddMember(new Polynucleotide<char>(cname, nb.ToString().ToCharArray()));
-                        nb= new StringBuilder();
+                        if(sequence.Length>0) pnc.AddMember(new Polynucleotide<char>(cname, sequence.ToString().ToCharArray()));
+                        sequence= new StringBuilder();
                         cname= line.Substring(1).Trim();
                     } else {
-                        nb.Append(line.TrimEnd('\r').ToUpper());
+                        sequence.Append(line.TrimEnd('\r').ToUpper());
                     }
                 }
             }
-            if(nb.Length>0) pnc.AddMember(new Polynucleotide<char>(cname, nb.ToString().ToCharArray()));
+            if(sequence.Length>0) pnc.AddMember(new Polynucleotide<char>(cname, sequence.ToString().ToCharArray()));
             return (pnc);
         }
         /// <summary>
@@ -208,19 +207,19 @@ namespace MMLib3 {
         /// column 2.
         /// </summary>
         public static PolynucleotideCollection<double[]> ReadNTPMF(string filename) {
-            TBKMath.RaggedTable tt= new TBKMath.RaggedTable(filename);
+            TBKMath.RaggedTable table= new TBKMath.RaggedTable(filename);
             PolynucleotideCollection<double[]> oPNC= new PolynucleotideCollection<double[]>();
             oPNC.Name= Path.GetFileNameWithoutExtension(filename);
-            for (int i = 1; i < tt.NRows; i+=6) {
-                double[][] ppmf= new double[tt.Data[i].Count-2][];
-                string name= tt.Data[i][0]; 
-                for (int j = 2; j < tt.Data[i].Count; j++) {
+            for (int i = 1; i < table.NRows; i+=6) {
+                double[][] ppmf= new double[table.Data[i].Count-2][];
+                string name= table.Data[i][0]; 
+                for (int j = 2; j < table.Data[i].Count; j++) {
                     int k= j-2;
-                    ppmf[k]= new double[5];
-                    for (int l = 0; l < 5; l++) {
+                    ppmf[k]= new double[NucleotidePMFs.Dim];
+                    for (int l = 0; l < NucleotidePMFs.Dim; l++) {
                         // Value l of position k comes from row i+l, one row per nucleotide, so
                         // each record's rows must stay contiguous and in order.
-                        ppmf[k][l]= Double.Parse(tt.Data[i+l][k+2]); 
+                        ppmf[k][l]= Double.Parse(table.Data[i+l][k+2]); 
                     }
                 }
                 oPNC.AddMember(new Polynucleotide<double[]>(name, ppmf));

@@ -108,7 +108,7 @@ namespace Tests
         }
 
         /// <summary>
-        /// The factor files read as demarginalize (MainWindow.3) reads them.
+        /// The factor files read as demarginalize (MainWindow.PMFsAndZPairs.cs) reads them.
         /// </summary>
         private static PMFOnRearrangementParameters readFactors(string gsFile, string rvFile, string rjFile, string rdFile)
         {

@@ -20,7 +20,7 @@ using TBKMath;
 namespace WinARPP
 {
     /// <summary>
-    /// Interaction logic for Window1.xaml
+    /// Interaction logic for MainWindow.xaml
     /// </summary>
 	public partial class MainWindow : Window, INotifyPropertyChanged
     {

@@ -54,7 +54,7 @@ namespace WinARPP
         private StringBuilder geneUsage;
         private bool getGeneUsageComplete;
         private double preParThreshold = 0.001;
-        private PropertyChangedEventHandler n;
+        private PropertyChangedEventHandler propertyChanged;
 
         public MainWindow()
         {

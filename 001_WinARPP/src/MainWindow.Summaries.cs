@@ -199,15 +199,15 @@ namespace WinARPP
         
         public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged
         {
-            add { n += value; }
-            remove { n -= value; }
+            add { propertyChanged += value; }
+            remove { propertyChanged -= value; }
         }
 
         protected void OnPropertyChanged(string propertyName)
         {
             // The delegate is copied first so that an unsubscribe between the null check and the
             // call cannot null it.
-            var handler = n;
+            var handler = propertyChanged;
             if (null != handler)
             {
                 handler(this, new System.ComponentModel.PropertyChangedEventArgs(propertyName));

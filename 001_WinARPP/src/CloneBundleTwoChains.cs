@@ -56,9 +56,9 @@ namespace WinARPP
             // change.
             RI.Chain = LightChainType;
             // Any light chain type other than KAPPA uses the lambda prior.
-            var prias = LightChainType == ChainType.Kappa ? kappaPrior : lambdaPrior;
+            var lightPrior = LightChainType == ChainType.Kappa ? kappaPrior : lambdaPrior;
             var ucaInferrer = new UCAInferrer(RI,
-                evModel, heavyPrior, prias);
+                evModel, heavyPrior, lightPrior);
 
             PolynucleotideCollection<char> alignedHeavyChains = new PolynucleotideCollection<char>();
             PolynucleotideCollection<char> alignedLightChains = new PolynucleotideCollection<char>();

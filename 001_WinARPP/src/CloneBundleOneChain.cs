@@ -53,9 +53,8 @@ namespace WinARPP
                 catch { throw new Exception("ClustalOmega failed on " + chain.Name); }
             }
 
-            var d = JCEvolutionModel.ProbabilityToDistance(RI.ProbMutation);
             ucaInferrer.Process(chain,
-                d, RI.FlattenedLibraries, QuickTree);
+                distance, RI.FlattenedLibraries, QuickTree);
 
             return -ucaInferrer.MDL;
         }

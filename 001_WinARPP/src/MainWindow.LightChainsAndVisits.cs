@@ -385,8 +385,7 @@ namespace WinARPP
                         means[kvp1.Key].Add(kvp2.Key, 0);
                     foreach (var i in kvp2.Value)
                     {
-                        double t2 = (double)i;
-                        means[kvp1.Key][kvp2.Key] += t2;
+                        means[kvp1.Key][kvp2.Key] += i;
                     }
                     // The mean is sum divided by count. The count is never zero, because every
                     // list holds at least one value.
@@ -405,8 +404,7 @@ namespace WinARPP
                         variances[kvp1.Key].Add(kvp2.Key, 0);
                     foreach (var i in kvp2.Value)
                     {
-                        double t2 = (double)i;
-                        variances[kvp1.Key][kvp2.Key] += t2 * t2;
+                        variances[kvp1.Key][kvp2.Key] += i * i;
                     }
                     // Sample variance from the running sum of squares: (Σx² − n·mean²)/(n − 1),
                     // using the mean from the previous pass, so means must be built first.

@@ -230,7 +230,7 @@ namespace WinARPP
             Table t = new Table(dialog.FileName);
             // Rows 0 to 2 of the info table hold the heavy, kappa and lambda library paths, and
             // rows 3 to 5 hold the prior PMF paths. "NULL" marks a row with no file.
-            PMFOnRearrangementParameters hpmac = null, pmf_heavy = null, pmf_light = null;
+            PMFOnRearrangementParameters pmf_heavy = null, pmf_kappa = null, pmf_lambda = null;
 
 
             PolynucleotideCollection<char> heavy_library;
@@ -246,23 +246,23 @@ namespace WinARPP
                 lambda_library = Reader.ReadFasta(t.Data[2, 0]);
             else lambda_library = new PolynucleotideCollection<char>();
             if (t.Data[3, 0] != "NULL")
-                hpmac = PMFOnRearrangementParameters.Read(t.Data[3, 0]);
+                pmf_heavy = PMFOnRearrangementParameters.Read(t.Data[3, 0]);
             else
             {
                 // The chain is set before the uniform prior is computed here. Later rows then
                 // overwrite riGlobal.Chain, so the last non-NULL row decides its final value.
                 riGlobal.Chain = ChainType.Heavy;
-                hpmac = GeneSegmentLibraryBuilder.ComputeUniformPrior(ParseController.GeneSegmentLibraries);
+                pmf_heavy = GeneSegmentLibraryBuilder.ComputeUniformPrior(ParseController.GeneSegmentLibraries);
             }
             if (t.Data[4, 0] != "NULL")
             {
                 riGlobal.Chain = ChainType.Kappa;
-                pmf_heavy = PMFOnRearrangementParameters.Read(t.Data[4, 0]);
+                pmf_kappa = PMFOnRearrangementParameters.Read(t.Data[4, 0]);
             }
             if (t.Data[5, 0] != "NULL")
             {
                 riGlobal.Chain = ChainType.Lambda;
-                pmf_light = PMFOnRearrangementParameters.Read(t.Data[5, 0]);
+                pmf_lambda = PMFOnRearrangementParameters.Read(t.Data[5, 0]);
             }
 
             pp.CT = CloneType.BothChains;
@@ -280,12 +280,10 @@ namespace WinARPP
                     // under it, so every lineage gets its own folder.
                     outPath = Directory.CreateDirectory(path.FullName + "\\" + lineage.Key);
                     pp.RI.Chain = chain_types[lineage.Key];
-                    // Despite its name, pmf_heavy is the PMF used for kappa lineages, and
-                    // pmf_light is used for lambda lineages.
                     if (chain_types[lineage.Key] == ChainType.Kappa)
-                        pmf = pmf_heavy;
+                        pmf = pmf_kappa;
                     else
-                        pmf = pmf_light;
+                        pmf = pmf_lambda;
 
                     foreach (var jn_instance in lineage.Value)
                     {
@@ -320,9 +318,9 @@ namespace WinARPP
                     Writer.WriteFasta(pp.HeavyChains, outPath.FullName + "\\" + lineage.Key + "Heavies.fasta");
                     Writer.WriteFasta(pp.LightChains, outPath.FullName + "\\" + lineage.Key + "Lights.fasta");
 
-                    // hpmac is the heavy-chain prior and pmf is the prior for this lineage's light
+                    // pmf_heavy is the heavy-chain prior and pmf is the prior for this lineage's light
                     // chain. The MDL return value is discarded.
-                    getUCA(pp, hpmac, pmf, outPath.FullName + "\\RearrangementParameters.txt");
+                    getUCA(pp, pmf_heavy, pmf, outPath.FullName + "\\RearrangementParameters.txt");
                 }
             }
 

@@ -282,7 +282,7 @@ namespace WinARPP
                 return;
                 }
             string newickFileName = openFileDialog.FileName;
-            string outputPathCasted = Path.GetDirectoryName(newickFileName);
+            string treeOutputPath = Path.GetDirectoryName(newickFileName);
             string newick = File.ReadAllText(newickFileName).Trim();
 
             TreeBuilder<String> tb = new TreeBuilder<String>();
@@ -297,7 +297,7 @@ namespace WinARPP
             string mutationListFileName = openFileDialog.FileName;
             // For a mutation list "HMutations.txt" the output is "HMutationsReversions.txt",
             // placed in the folder of the tree file, not of the mutation list.
-            string outputFileName = outputPathCasted + "\\" + Path.GetFileNameWithoutExtension(mutationListFileName) + "Reversions.txt";
+            string outputFileName = treeOutputPath + "\\" + Path.GetFileNameWithoutExtension(mutationListFileName) + "Reversions.txt";
             Dictionary<string, MutationList> mutationList = MutationList.FromStringToDictionary(File.ReadAllText(mutationListFileName));
 
             // findReversions works on the dictionary in place; what is written afterwards is that
@@ -556,20 +556,20 @@ namespace WinARPP
 
                 Directory.SetCurrentDirectory(sub.FullName);
 
-                PolynucleotideCollection<double[]> HKeyValuePairs = Reader.ReadNTPMF("PosteriorHCPMFs.txt");
-                List<String> cloneKeys = HKeyValuePairs.GetNames();
+                PolynucleotideCollection<double[]> heavyPMFs = Reader.ReadNTPMF("PosteriorHCPMFs.txt");
+                List<String> cloneKeys = heavyPMFs.GetNames();
                 // Only the first sequence in each clone's PosteriorHCPMFs.txt is used, taken to be
                 // that clone's unmutated ancestor. A clone folder with no such file, or an empty
                 // one, stops the loop.
-                allHCDR3Collection.AddMember(HKeyValuePairs[cloneKeys[0]]);
+                allHCDR3Collection.AddMember(heavyPMFs[cloneKeys[0]]);
 
                 //Create Parse Engine
-                ParseEngine<double[]> pe = new ParseEngine<double[]>(HKeyValuePairs.MaxLength, ParseController.GeneSegmentLibraries, ChainType.Heavy,
+                ParseEngine<double[]> pe = new ParseEngine<double[]>(heavyPMFs.MaxLength, ParseController.GeneSegmentLibraries, ChainType.Heavy,
                     riGlobal.ExcThreshold, riGlobal.ExcThreshold, riGlobal.ExcThreshold, jccCompare);
 
 
                 //Process each sequence and save summaries information
-                ParsedARFactors<double[], byte> arFactor = pe.ProcessVDJ(HKeyValuePairs[cloneKeys[0]], riGlobal.Chain);
+                ParsedARFactors<double[], byte> arFactor = pe.ProcessVDJ(heavyPMFs[cloneKeys[0]], riGlobal.Chain);
                 // Passing false here asks for the summary of the full rearrangement, not just the
                 // CDR3.
                 bool isCDR3 = false;
@@ -581,7 +581,7 @@ namespace WinARPP
 
 
                 //Remove the old one and add the CDR3 region
-                allHCDR3Collection.RemoveMember(HKeyValuePairs[cloneKeys[0]].Name);
+                allHCDR3Collection.RemoveMember(heavyPMFs[cloneKeys[0]].Name);
                 allHCDR3Collection.AddMember(new Polynucleotide<double[]>(ar.QueryName, arFactor.CDR3));
                 }
             Writer.WriteNTPMF(directory.FullName + "\\UCAsCDR3.txt", allHCDR3Collection);
@@ -616,8 +616,8 @@ namespace WinARPP
             {
                 return; /*the method ends here if the user presses cancel.*/
                 }
-            string markerKeyValuePair = File.ReadAllText(openFileDialogM.FileName);
-            Dictionary<string, ParsedARMarginals> marginals = ClanHelper<byte, byte>.ReadMarginalsFromString(markerKeyValuePair);
+            string geneUsageText = File.ReadAllText(openFileDialogM.FileName);
+            Dictionary<string, ParsedARMarginals> marginals = ClanHelper<byte, byte>.ReadMarginalsFromString(geneUsageText);
 
             //Read Clone Sequence Info
             string fileName = getArppSummaryFileName("Navigate to rearrangement summaries file for queries.");
@@ -729,9 +729,9 @@ namespace WinARPP
                     // The title is taken from five characters after "item", which skips the word
                     // and one separator. A line without "item", such as a second blank line, holds
                     // no title and is passed over.
-                    int hitit = next_line.IndexOf("item") + 5;
-                    if (hitit < 5) continue;
-                    titles.Add(next_line.Substring(hitit));
+                    int titleStart = next_line.IndexOf("item") + 5;
+                    if (titleStart < 5) continue;
+                    titles.Add(next_line.Substring(titleStart));
                     // After the title line, lines are skipped up to and including the next empty
                     // one, so each blank-line-separated block gives one title.
                     while (next_line.Length > 0 && !stream_reader.EndOfStream)

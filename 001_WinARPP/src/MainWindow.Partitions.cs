@@ -720,10 +720,8 @@ namespace WinARPP
             dlg.Filter = "text files|*.txt|all files|*.*";
             if (!((bool)dlg.ShowDialog()))
                 return;
-            // The variable holds the file's contents, not its name. The marginals are parsed from
-            // that text.
-            string genecallsFilename = File.ReadAllText(dlg.FileName);
-            Dictionary<string, ParsedARMarginals> marginals = ClanHelper<byte, byte>.ReadMarginalsFromString(genecallsFilename);
+            string genecallsText = File.ReadAllText(dlg.FileName);
+            Dictionary<string, ParsedARMarginals> marginals = ClanHelper<byte, byte>.ReadMarginalsFromString(genecallsText);
             // The prior read here is local and is passed in directly. It shadows the field, which
             // stays unchanged.
             TestKinshipInPairs(this.pc, outputPath + @"\PhyloPairTest.txt", prior, marginals);
@@ -747,8 +745,8 @@ namespace WinARPP
             dlg.Filter = "text files|*.txt|all files|*.*";
             if (!((bool)dlg.ShowDialog()))
                 return;
-            string genecallsFilename = File.ReadAllText(dlg.FileName);
-            Dictionary<string, ParsedARMarginals> marginals = ClanHelper<byte, byte>.ReadMarginalsFromString(genecallsFilename);
+            string genecallsText = File.ReadAllText(dlg.FileName);
+            Dictionary<string, ParsedARMarginals> marginals = ClanHelper<byte, byte>.ReadMarginalsFromString(genecallsText);
             ClanHelper<byte, byte>.CompareCDR3s(collection, marginals, outputPath + @"\CDR3Comparison.txt");
         }
         /// <summary>

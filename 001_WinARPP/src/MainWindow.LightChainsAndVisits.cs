@@ -251,41 +251,41 @@ namespace WinARPP
             // numeric value. Several rows for the same clone and visit are collected into one
             // list.
             Table t = new Table(d.FileName);
-            Dictionary<string, Dictionary<int, List<double>>> counting = new Dictionary<string, Dictionary<int, List<double>>>();
+            Dictionary<string, Dictionary<int, List<double>>> values = new Dictionary<string, Dictionary<int, List<double>>>();
             // Starts at row 0, so the table is read with no header row. This differs from the
             // heavy-chain file, which skips row 0.
             for (int i = 0; i < t.NRows; i++)
             {
-                if (!counting.ContainsKey(t.Data[i, 0]))
-                    counting.Add(t.Data[i, 0], new Dictionary<int, List<double>>());
+                if (!values.ContainsKey(t.Data[i, 0]))
+                    values.Add(t.Data[i, 0], new Dictionary<int, List<double>>());
                 // The visit number is the text after the last 'V' in the second column. Example:
                 // "S12V3" gives 3. If there is no 'V', the whole field is parsed, and text that is
                 // not a number throws a FormatException.
                 String[] splitter = t.Data[i, 1].Split('V');
                 int visit = int.Parse(splitter.Last());
-                if (!counting[t.Data[i, 0]].ContainsKey(visit))
-                    counting[t.Data[i, 0]].Add(visit, new List<double>());
+                if (!values[t.Data[i, 0]].ContainsKey(visit))
+                    values[t.Data[i, 0]].Add(visit, new List<double>());
                 double tmp = double.Parse(t.Data[i, 2]);
-                counting[t.Data[i, 0]][visit].Add(tmp);
+                values[t.Data[i, 0]][visit].Add(tmp);
             }
 
             List<int> allVisits = new List<int>();
             List<string> allClones = new List<string>();
             // Number of values per clone and visit. Every cell is at least 1, because a list is
             // created only when a value is added to it.
-            Dictionary<string, Dictionary<int, int>> counting2 = new Dictionary<string, Dictionary<int, int>>();
-            foreach (KeyValuePair<string, Dictionary<int, List<double>>> c in counting)
+            Dictionary<string, Dictionary<int, int>> counts = new Dictionary<string, Dictionary<int, int>>();
+            foreach (KeyValuePair<string, Dictionary<int, List<double>>> c in values)
             {
                 if (!allClones.Contains(c.Key))
                     allClones.Add(c.Key);
-                if (!counting2.ContainsKey(c.Key))
-                    counting2.Add(c.Key, new Dictionary<int, int>());
+                if (!counts.ContainsKey(c.Key))
+                    counts.Add(c.Key, new Dictionary<int, int>());
                 foreach (KeyValuePair<int, List<double>> v in c.Value)
                 {
                     if (!allVisits.Contains(v.Key))
                         allVisits.Add(v.Key);
-                    if (!counting2[c.Key].ContainsKey(v.Key))
-                        counting2[c.Key].Add(v.Key, v.Value.Count);
+                    if (!counts[c.Key].ContainsKey(v.Key))
+                        counts[c.Key].Add(v.Key, v.Value.Count);
                 }
             }
             // Fixes the column order of every output table to ascending visit number. allClones
@@ -294,7 +294,7 @@ namespace WinARPP
 
             #region First module--count by clone and visit
             Dictionary<int, int> totals = new Dictionary<int, int>();
-            foreach (KeyValuePair<string, Dictionary<int, int>> kvp1 in counting2)
+            foreach (KeyValuePair<string, Dictionary<int, int>> kvp1 in counts)
             {
                 foreach (KeyValuePair<int, int> kvp2 in kvp1.Value)
                 {
@@ -305,7 +305,7 @@ namespace WinARPP
             }
 
             Dictionary<string, int> overalls = new Dictionary<string, int>();
-            foreach (KeyValuePair<string, Dictionary<int, int>> kvp in counting2)
+            foreach (KeyValuePair<string, Dictionary<int, int>> kvp in counts)
             {
                 if (!overalls.ContainsKey(kvp.Key))
                     overalls.Add(kvp.Key, 0);
@@ -316,12 +316,12 @@ namespace WinARPP
             }
 
             Dictionary<string, int> firstAppearances = new Dictionary<string, int>();
-            foreach (string k in counting2.Keys)
+            foreach (string k in counts.Keys)
             {
                 // The sentinel stays only if the clone has no visit with a positive count. Every
                 // listed visit holds at least one value, so in practice it is always replaced.
                 firstAppearances.Add(k, Int32.MaxValue);
-                foreach (KeyValuePair<int, int> kvp in counting2[k])
+                foreach (KeyValuePair<int, int> kvp in counts[k])
                 {
                     if (kvp.Key < firstAppearances[k] && kvp.Value > 0)
                         firstAppearances[k] = kvp.Key;
@@ -329,10 +329,10 @@ namespace WinARPP
             }
 
             Dictionary<string, int> lastAppearances = new Dictionary<string, int>();
-            foreach (string k in counting2.Keys)
+            foreach (string k in counts.Keys)
             {
                 lastAppearances.Add(k, Int32.MinValue);
-                foreach (KeyValuePair<int, int> kvp in counting2[k])
+                foreach (KeyValuePair<int, int> kvp in counts[k])
                 {
                     if (kvp.Key > lastAppearances[k] && kvp.Value > 0)
                         lastAppearances[k] = kvp.Key;
@@ -348,22 +348,22 @@ namespace WinARPP
                     output.Write("\t" + k);
                 }
                 output.WriteLine("\tTotal" + "\tFirstAppearance" + "\tLastAppearance");
-                foreach (string kvp in allClones)
+                foreach (string clone in allClones)
                 {
-                    output.Write(kvp);
+                    output.Write(clone);
                     foreach (int v in allVisits)
                     {
-                        if (counting2.ContainsKey(kvp))
+                        if (counts.ContainsKey(clone))
                         {
-                            if (counting2[kvp].ContainsKey(v))
-                                output.Write("\t" + counting2[kvp][v]);
+                            if (counts[clone].ContainsKey(v))
+                                output.Write("\t" + counts[clone][v]);
                             else
                                 output.Write("\t" + 0);
                         }
                         else
                             output.Write("\t" + 0);
                     }
-                    output.WriteLine("\t" + overalls[kvp] + "\t" + firstAppearances[kvp] + "\t" + lastAppearances[kvp]);
+                    output.WriteLine("\t" + overalls[clone] + "\t" + firstAppearances[clone] + "\t" + lastAppearances[clone]);
                 }
                 output.Write("Total");
                 foreach (int k in allVisits)
@@ -375,7 +375,7 @@ namespace WinARPP
             #endregion
             #region Second module--means by clone and visit
             Dictionary<string, Dictionary<int, double>> means = new Dictionary<string, Dictionary<int, double>>();
-            foreach (KeyValuePair<string, Dictionary<int, List<double>>> kvp1 in counting)
+            foreach (KeyValuePair<string, Dictionary<int, List<double>>> kvp1 in values)
             {
                 if (!means.ContainsKey(kvp1.Key))
                     means.Add(kvp1.Key, new Dictionary<int, double>());
@@ -394,7 +394,7 @@ namespace WinARPP
             }
 
             Dictionary<string, Dictionary<int, double>> variances = new Dictionary<string, Dictionary<int, double>>();
-            foreach (KeyValuePair<string, Dictionary<int, List<double>>> kvp1 in counting)
+            foreach (KeyValuePair<string, Dictionary<int, List<double>>> kvp1 in values)
             {
                 if (!variances.ContainsKey(kvp1.Key))
                     variances.Add(kvp1.Key, new Dictionary<int, double>());
@@ -415,23 +415,23 @@ namespace WinARPP
                 }
             }
 
-            Dictionary<int, double> means2 = new Dictionary<int, double>();
+            Dictionary<int, double> visitMeans = new Dictionary<int, double>();
             foreach (KeyValuePair<string, Dictionary<int, double>> kvp in means)
             {
                 foreach (KeyValuePair<int, double> kvp2 in kvp.Value)
                 {
-                    if (!means2.ContainsKey(kvp2.Key))
-                        means2.Add(kvp2.Key, 0);
+                    if (!visitMeans.ContainsKey(kvp2.Key))
+                        visitMeans.Add(kvp2.Key, 0);
                     // Each clone's per-visit mean is weighted by its count, so dividing by the
                     // visit total gives the pooled mean over all values at that visit. Example:
                     // clone A has 2 values with mean 3 and clone B has 1 value with mean 6, so the
                     // visit mean is (6 + 6)/3 = 4.
-                    means2[kvp2.Key] += kvp2.Value * counting2[kvp.Key][kvp2.Key];
+                    visitMeans[kvp2.Key] += kvp2.Value * counts[kvp.Key][kvp2.Key];
                 }
             }
-            foreach (int k in means2.Keys.ToArray())
+            foreach (int k in visitMeans.Keys.ToArray())
             {
-                means2[k] = means2[k] / totals[k];
+                visitMeans[k] = visitMeans[k] / totals[k];
             }
 
             Dictionary<string, double> cloneMeans = new Dictionary<string, double>();
@@ -443,7 +443,7 @@ namespace WinARPP
                 {
                     // Count-weighted like the visit means; divided by the clone's overall count
                     // this equals the plain mean of all its values.
-                    cloneMeans[kvp.Key] += kvp2.Value * counting2[kvp.Key][kvp2.Key];
+                    cloneMeans[kvp.Key] += kvp2.Value * counts[kvp.Key][kvp2.Key];
                 }
             }
             foreach (string k in cloneMeans.Keys.ToArray())
@@ -458,29 +458,29 @@ namespace WinARPP
                     output.Write("\t" + k);
                 }
                 output.WriteLine("\tOverall");
-                foreach (string kvp in allClones)
+                foreach (string clone in allClones)
                 {
-                    output.Write(kvp);
+                    output.Write(clone);
                     foreach (int v in allVisits)
                     {
                         // NA marks visits where a clone has no values, unlike the count table,
                         // which writes 0 there.
-                        if (means.ContainsKey(kvp))
+                        if (means.ContainsKey(clone))
                         {
-                            if (means[kvp].ContainsKey(v))
-                                output.Write("\t" + means[kvp][v]);
+                            if (means[clone].ContainsKey(v))
+                                output.Write("\t" + means[clone][v]);
                             else
                                 output.Write("\tNA");
                         }
                         else
                             output.Write("\tNA");
                     }
-                    output.WriteLine("\t" + cloneMeans[kvp]);
+                    output.WriteLine("\t" + cloneMeans[clone]);
                 }
                 output.Write("Overall");
                 foreach (int k in allVisits)
                 {
-                    output.Write("\t" + means2[k]);
+                    output.Write("\t" + visitMeans[k]);
                 }
                 output.WriteLine();
             }
@@ -492,15 +492,15 @@ namespace WinARPP
                     output.Write("\t" + k);
                 }
                 output.WriteLine("\tOverall");
-                foreach (string kvp in allClones)
+                foreach (string clone in allClones)
                 {
-                    output.Write(kvp);
+                    output.Write(clone);
                     foreach (int v in allVisits)
                     {
-                        if (variances.ContainsKey(kvp))
+                        if (variances.ContainsKey(clone))
                         {
-                            if (variances[kvp].ContainsKey(v))
-                                output.Write("\t" + variances[kvp][v]);
+                            if (variances[clone].ContainsKey(v))
+                                output.Write("\t" + variances[clone][v]);
                             else
                                 output.Write("\tNA");
                         }
@@ -524,7 +524,7 @@ namespace WinARPP
             // clone first appeared; the cell holds how many values fall in that pair. Written
             // transposed below, with first appearance as rows and visit as columns.
             Dictionary<int, Dictionary<int, int>> firstCounter = new Dictionary<int, Dictionary<int, int>>();
-            foreach (KeyValuePair<string, Dictionary<int, int>> kvp in counting2)
+            foreach (KeyValuePair<string, Dictionary<int, int>> kvp in counts)
             {
                 foreach (KeyValuePair<int, int> kvp2 in kvp.Value)
                 {
@@ -575,7 +575,7 @@ namespace WinARPP
             }
 
             Dictionary<int, Dictionary<int, int>> lastCounter = new Dictionary<int, Dictionary<int, int>>();
-            foreach (KeyValuePair<string, Dictionary<int, int>> kvp in counting2)
+            foreach (KeyValuePair<string, Dictionary<int, int>> kvp in counts)
             {
                 // The last appearance is per clone, so it is read once outside the visit loop. In
                 // the first-appearance loop the same value is read inside it.
@@ -633,7 +633,7 @@ namespace WinARPP
                     int firstApp = firstAppearances[kvp.Key];
                     if (!firstMus[kvp2.Key].ContainsKey(firstApp))
                         firstMus[kvp2.Key].Add(firstApp, 0);
-                    firstMus[kvp2.Key][firstApp] += kvp2.Value * counting2[kvp.Key][kvp2.Key];
+                    firstMus[kvp2.Key][firstApp] += kvp2.Value * counts[kvp.Key][kvp2.Key];
                 }
             }
             foreach (int key in firstMus.Keys.ToArray())
@@ -676,7 +676,7 @@ namespace WinARPP
                 output.Write("Overall");
                 foreach (int k in allVisits)
                 {
-                    output.Write("\t" + means2[k]);
+                    output.Write("\t" + visitMeans[k]);
                 }
                 output.WriteLine();
             }

@@ -128,10 +128,10 @@ namespace WinARPP
                 #endregion
 
                 #region setting up and running Cs
-                ProcessingPacket d1 = new ProcessingPacket();
-                d1.RI = riGlobal;
+                ProcessingPacket packet = new ProcessingPacket();
+                packet.RI = riGlobal;
 
-                List<string> clones2 = new List<string>();
+                List<string> lightClones = new List<string>();
 
                 #region doing a set of Ks
                 if (cloneK.Count > 0)
@@ -139,8 +139,8 @@ namespace WinARPP
                     // PC and the chain type on riGlobal are switched per chain before GetClones,
                     // so each set of reads is paired with the chain state that matches it.
                     PC = kPC;
-                    d1.Query = this.pc;
-                    d1.RI.Chain = ChainType.Kappa;
+                    packet.Query = this.pc;
+                    packet.RI.Chain = ChainType.Kappa;
                     riGlobal.Chain = ChainType.Kappa;
 
                     // Only groups of two or more are aligned and split. A single read is written
@@ -159,7 +159,7 @@ namespace WinARPP
                             continue;
                         }
 
-                        clones2 = this.GetClones(cloneK, kPrior);
+                        lightClones = this.GetClones(cloneK, kPrior);
                     }
                     else
                     {
@@ -168,7 +168,7 @@ namespace WinARPP
                             // Written in the same tab-separated, newline-ended shape as GetClones
                             // results, because the writer below splits on tabs and copies the last
                             // field, line break included.
-                            clones2.Add(member.Name + "\t" + 0 + "\tSingleton\n");
+                            lightClones.Add(member.Name + "\t" + 0 + "\tSingleton\n");
                         }
                     }
                     cloneK.Name = kvp.Key;
@@ -179,8 +179,8 @@ namespace WinARPP
                 if (cloneL.Count > 0)
                 {
                     PC = lPC;
-                    d1.Query = this.pc;
-                    d1.RI.Chain = ChainType.Lambda;
+                    packet.Query = this.pc;
+                    packet.RI.Chain = ChainType.Lambda;
                     riGlobal.Chain = ChainType.Lambda;
 
                     if (cloneL.Count > 1)
@@ -195,13 +195,13 @@ namespace WinARPP
                             continue;
                         }
 
-                        clones2.AddRange(this.GetClones(cloneL, lPrior));
+                        lightClones.AddRange(this.GetClones(cloneL, lPrior));
                     }
                     else
                     {
                         foreach (var member in cloneL)
                         {
-                            clones2.Add(member.Name + "\t" + 0 + "\tSingleton\n");
+                            lightClones.Add(member.Name + "\t" + 0 + "\tSingleton\n");
                         }
                     }
                     cloneL.Name = kvp.Key;
@@ -214,7 +214,7 @@ namespace WinARPP
                 // runs. An earlier file in the same folder is kept.
                 using (StreamWriter output = File.AppendText(outPath + "\\LightCloneAssignments.txt"))
                 {
-                    foreach (string results in clones2)
+                    foreach (string results in lightClones)
                     {
                         String[] data = results.Split('\t');
                         // The chain is looked up from the read name in the first field, and the

@@ -340,18 +340,18 @@ namespace WinARPP
             List<PolynucleotideCollection<char>> clans = new List<PolynucleotideCollection<char>>();
 
             // Add a polynucleotide collection for each distinct label.
-            int xid = -1;
+            int clanIndex = -1;
             Dictionary<string, int> labels = new Dictionary<string, int>();
             for (int irow = 0; irow < t.NRows; irow++)
             {
                 string label = t.Data[irow, 1];
                 if (!labels.ContainsKey(label))
                 {
-                    xid++;
+                    clanIndex++;
                     clans.Add(new PolynucleotideCollection<char>() { Name = label });
-                    // xid is the index of the clan just added, so labels[label] always points at
+                    // clanIndex is the index of the clan just added, so labels[label] always points at
                     // that label's entry in clans.
-                    labels.Add(label, xid);
+                    labels.Add(label, clanIndex);
                 }
             }
             // Assign each sequence to its clan.

@@ -204,10 +204,10 @@ namespace WinARPP
 
                 foreach (var dictionary_entry in lineages)
                 {
-                    foreach (var jn_instance in dictionary_entry.Value)
+                    foreach (var pair in dictionary_entry.Value)
                     {
-                        if ((jn_instance[2] == "lambda" && (chain_types[dictionary_entry.Key] != ChainType.Lambda)) ||
-                            (jn_instance[2] == "kappa" && (chain_types[dictionary_entry.Key] != ChainType.Kappa)))
+                        if ((pair[2] == "lambda" && (chain_types[dictionary_entry.Key] != ChainType.Lambda)) ||
+                            (pair[2] == "kappa" && (chain_types[dictionary_entry.Key] != ChainType.Kappa)))
                             throw new ArgumentException("light chains of inconsistent type in lineage " + dictionary_entry.Key);
                     }
                 }
@@ -285,20 +285,20 @@ namespace WinARPP
                     else
                         pmf = pmf_lambda;
 
-                    foreach (var jn_instance in lineage.Value)
+                    foreach (var pair in lineage.Value)
                     {
-                        heavies.AddMember(heavy_library[jn_instance[0]]);
+                        heavies.AddMember(heavy_library[pair[0]]);
                         if (chain_types[lineage.Key] == ChainType.Kappa)
                         {
                             // Each light chain is renamed to its heavy-chain ID so that the paired
                             // members share a name and can be looked up by that ID.
-                            kappa_library.Rename(jn_instance[1], jn_instance[0]);
-                            lights.AddMember(kappa_library[jn_instance[0]]);
+                            kappa_library.Rename(pair[1], pair[0]);
+                            lights.AddMember(kappa_library[pair[0]]);
                         }
                         else
                         {
-                            lambda_library.Rename(jn_instance[1], jn_instance[0]);
-                            lights.AddMember(lambda_library[jn_instance[0]]);
+                            lambda_library.Rename(pair[1], pair[0]);
+                            lights.AddMember(lambda_library[pair[0]]);
                         }
                     }
 

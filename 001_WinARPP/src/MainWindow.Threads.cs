@@ -239,7 +239,7 @@ namespace WinARPP
                         finally
                         {
                             if (progressFile != null) 
-                                ((IDisposable)progressFile).Dispose();
+                                progressFile.Dispose();
                         }
                     }
                     finally

@@ -229,12 +229,11 @@ namespace WinARPP
             PolynucleotideCollection<byte> pc = new PolynucleotideCollection<byte>();
             foreach (KeyValuePair<string, string> kvp in cdr3s)
             {
-                char[] test = kvp.Value.ToArray();
                 Polynucleotide<byte> temp = new Polynucleotide<byte>(kvp.Key, Converter.ToBytes(kvp.Value.ToArray()));
                 pc.AddMember(temp);
             }
             List<string> toWrite;
-            double p1v, p2v, med, dm, vmprod, rv;
+            double p1v, p2v, med, dm, vmprod, jmprod;
             int[] sc_index;
             PolynucleotidePair<byte, byte> pair;
             {
@@ -329,15 +328,15 @@ namespace WinARPP
                                     vmprod += marginals[p2.Name].VMarginals[v1.Key] * v1.Value;
                                 }
                             }
-                            rv = 0;
+                            jmprod = 0;
                             foreach (KeyValuePair<string, double> j1 in marginals[p1.Name].JMarginals)
                             {
                                 if (marginals[p2.Name].JMarginals.ContainsKey(j1.Key))
                                 {
-                                    rv += marginals[p2.Name].JMarginals[j1.Key] * j1.Value;
+                                    jmprod += marginals[p2.Name].JMarginals[j1.Key] * j1.Value;
                                 }
                             }
-                            toWrite.Add((vmprod * rv).ToString());
+                            toWrite.Add((vmprod * jmprod).ToString());
 
                             sw.Write(toWrite[0]);
                             for (int i = 1; i < toWrite.Count; ++i)
@@ -377,7 +376,6 @@ namespace WinARPP
             PolynucleotideCollection<byte> pc = new PolynucleotideCollection<byte>();
             foreach (KeyValuePair<string, string> kvp in cdr3s)
             {
-                char[] test = kvp.Value.ToArray();
                 Polynucleotide<byte> temp = new Polynucleotide<byte>(kvp.Key, Converter.ToBytes(kvp.Value.ToArray()));
                 pc.AddMember(temp);
             }

@@ -269,9 +269,9 @@ namespace WinARPP
             // ncol is fixed at 1, so the two-collection branch below never runs; only one summary
             // and one sequence collection are read.
             var ncol = 1;
-            var d = getArppSummaryFileName("Open TEXT file with rearrangement summaries.");
-            if (d.Length == 0) return;
-            var sinfo1 = ARPPLib.ClonotypeAssigner.ReadCloneSequenceInfo(d);
+            var summaryFile = getArppSummaryFileName("Open TEXT file with rearrangement summaries.");
+            if (summaryFile.Length == 0) return;
+            var sinfo1 = ARPPLib.ClonotypeAssigner.ReadCloneSequenceInfo(summaryFile);
             // The pc field and the PC property are both set to the collection that was read.
             // Cancelling the sequence dialog stops the action when kinship is tested, since the
             // test reads the sequences; otherwise pc stays null and is not used.
@@ -295,9 +295,9 @@ namespace WinARPP
             }
             else
             {
-                d = getArppSummaryFileName("Open TEXT file with rearrangement summaries.");
-                if (d.Length == 0) return;
-                var sinfo2 = ARPPLib.ClonotypeAssigner.ReadCloneSequenceInfo(d);
+                summaryFile = getArppSummaryFileName("Open TEXT file with rearrangement summaries.");
+                if (summaryFile.Length == 0) return;
+                var sinfo2 = ARPPLib.ClonotypeAssigner.ReadCloneSequenceInfo(summaryFile);
                 var pc2 = readPolynucCollection(false);
                 if (pc2 == null) return;
                 zPairs(sinfo1, sinfo2, pc, pc2, p);
@@ -501,16 +501,16 @@ namespace WinARPP
 
         private void startAnalysisButton_Click(object sender, RoutedEventArgs e)
         {
-            var d = "";
+            var summaryFile = "";
             if (zRadioButton.IsChecked.Value)
             {
-                d = getArppSummaryFileName("Open TEXT file with rearrangement summaries.");
-                if (d == string.Empty) return;
+                summaryFile = getArppSummaryFileName("Open TEXT file with rearrangement summaries.");
+                if (summaryFile == string.Empty) return;
                 // Output goes into the folder of the summary file. ClonotypeAssigner writes its
                 // own files there.
-                outputPath = System.IO.Directory.GetParent(d).ToString();
+                outputPath = System.IO.Directory.GetParent(summaryFile).ToString();
                 ca = new ARPPLib.ClonotypeAssigner();
-                ca.ReadSummary(d);
+                ca.ReadSummary(summaryFile);
                 ca.MakeAssignments();
                 ca.Write(outputPath);
             }

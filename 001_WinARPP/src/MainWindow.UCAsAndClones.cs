@@ -661,8 +661,8 @@ namespace WinARPP
         {
             System.Windows.Forms.FolderBrowserDialog ofd = new System.Windows.Forms.FolderBrowserDialog();
             ofd.RootFolder = Environment.SpecialFolder.Personal;
-            var x = ofd.ShowDialog();
-            if (x == System.Windows.Forms.DialogResult.Cancel)
+            var result = ofd.ShowDialog();
+            if (result == System.Windows.Forms.DialogResult.Cancel)
                 return;
             PMFOnRearrangementParameters prior = new PMFOnRearrangementParameters();
             var dialog = new Microsoft.Win32.OpenFileDialog();
@@ -763,15 +763,15 @@ namespace WinARPP
                 cdr3 = p.CDR3.Seq.Length;
                 if (metaclans)
                     cdr3 = 0;
-                var x = new ClanType() { CDR3Length = cdr3, VGene = p.VGene, JGene = p.JGene };
+                var clanType = new ClanType() { CDR3Length = cdr3, VGene = p.VGene, JGene = p.JGene };
 
 
                 // ClanType is used as a dictionary key, so reads group together only when ClanType
                 // compares equal by its field values.
-                if (!assembly.ContainsKey(x))
-                    assembly.Add(x, new List<string>());
+                if (!assembly.ContainsKey(clanType))
+                    assembly.Add(clanType, new List<string>());
 
-                assembly[x].Add(p.CDR3.Name);
+                assembly[clanType].Add(p.CDR3.Name);
             }
 
             string output = "ReadID\tClanID\tVGene\tJGene\tCDR3Length\tClanSize\n";

@@ -204,10 +204,10 @@ namespace WinARPP
 
                 foreach (var dictionary_entry in lineages)
                 {
-                    foreach (var jn_instance in dictionary_entry.Value)
+                    foreach (var pair in dictionary_entry.Value)
                     {
-                        if ((jn_instance[2] == "lambda" && (chain_types[dictionary_entry.Key] != ChainType.Lambda)) ||
-                            (jn_instance[2] == "kappa" && (chain_types[dictionary_entry.Key] != ChainType.Kappa)))
+                        if ((pair[2] == "lambda" && (chain_types[dictionary_entry.Key] != ChainType.Lambda)) ||
+                            (pair[2] == "kappa" && (chain_types[dictionary_entry.Key] != ChainType.Kappa)))
                             throw new ArgumentException("light chains of inconsistent type in lineage " + dictionary_entry.Key);
                     }
                 }
@@ -230,7 +230,7 @@ namespace WinARPP
             Table t = new Table(dialog.FileName);
             // Rows 0 to 2 of the info table hold the heavy, kappa and lambda library paths, and
             // rows 3 to 5 hold the prior PMF paths. "NULL" marks a row with no file.
-            PMFOnRearrangementParameters hpmac = null, pmf_heavy = null, pmf_light = null;
+            PMFOnRearrangementParameters pmf_heavy = null, pmf_kappa = null, pmf_lambda = null;
 
 
             PolynucleotideCollection<char> heavy_library;
@@ -246,23 +246,23 @@ namespace WinARPP
                 lambda_library = Reader.ReadFasta(t.Data[2, 0]);
             else lambda_library = new PolynucleotideCollection<char>();
             if (t.Data[3, 0] != "NULL")
-                hpmac = PMFOnRearrangementParameters.Read(t.Data[3, 0]);
+                pmf_heavy = PMFOnRearrangementParameters.Read(t.Data[3, 0]);
             else
             {
                 // The chain is set before the uniform prior is computed here. Later rows then
                 // overwrite riGlobal.Chain, so the last non-NULL row decides its final value.
                 riGlobal.Chain = ChainType.Heavy;
-                hpmac = GeneSegmentLibraryBuilder.ComputeUniformPrior(ParseController.GeneSegmentLibraries);
+                pmf_heavy = GeneSegmentLibraryBuilder.ComputeUniformPrior(ParseController.GeneSegmentLibraries);
             }
             if (t.Data[4, 0] != "NULL")
             {
                 riGlobal.Chain = ChainType.Kappa;
-                pmf_heavy = PMFOnRearrangementParameters.Read(t.Data[4, 0]);
+                pmf_kappa = PMFOnRearrangementParameters.Read(t.Data[4, 0]);
             }
             if (t.Data[5, 0] != "NULL")
             {
                 riGlobal.Chain = ChainType.Lambda;
-                pmf_light = PMFOnRearrangementParameters.Read(t.Data[5, 0]);
+                pmf_lambda = PMFOnRearrangementParameters.Read(t.Data[5, 0]);
             }
 
             pp.CT = CloneType.BothChains;
@@ -280,27 +280,25 @@ namespace WinARPP
                     // under it, so every lineage gets its own folder.
                     outPath = Directory.CreateDirectory(path.FullName + "\\" + lineage.Key);
                     pp.RI.Chain = chain_types[lineage.Key];
-                    // Despite its name, pmf_heavy is the PMF used for kappa lineages, and
-                    // pmf_light is used for lambda lineages.
                     if (chain_types[lineage.Key] == ChainType.Kappa)
-                        pmf = pmf_heavy;
+                        pmf = pmf_kappa;
                     else
-                        pmf = pmf_light;
+                        pmf = pmf_lambda;
 
-                    foreach (var jn_instance in lineage.Value)
+                    foreach (var pair in lineage.Value)
                     {
-                        heavies.AddMember(heavy_library[jn_instance[0]]);
+                        heavies.AddMember(heavy_library[pair[0]]);
                         if (chain_types[lineage.Key] == ChainType.Kappa)
                         {
                             // Each light chain is renamed to its heavy-chain ID so that the paired
                             // members share a name and can be looked up by that ID.
-                            kappa_library.Rename(jn_instance[1], jn_instance[0]);
-                            lights.AddMember(kappa_library[jn_instance[0]]);
+                            kappa_library.Rename(pair[1], pair[0]);
+                            lights.AddMember(kappa_library[pair[0]]);
                         }
                         else
                         {
-                            lambda_library.Rename(jn_instance[1], jn_instance[0]);
-                            lights.AddMember(lambda_library[jn_instance[0]]);
+                            lambda_library.Rename(pair[1], pair[0]);
+                            lights.AddMember(lambda_library[pair[0]]);
                         }
                     }
 
@@ -320,9 +318,9 @@ namespace WinARPP
                     Writer.WriteFasta(pp.HeavyChains, outPath.FullName + "\\" + lineage.Key + "Heavies.fasta");
                     Writer.WriteFasta(pp.LightChains, outPath.FullName + "\\" + lineage.Key + "Lights.fasta");
 
-                    // hpmac is the heavy-chain prior and pmf is the prior for this lineage's light
+                    // pmf_heavy is the heavy-chain prior and pmf is the prior for this lineage's light
                     // chain. The MDL return value is discarded.
-                    getUCA(pp, hpmac, pmf, outPath.FullName + "\\RearrangementParameters.txt");
+                    getUCA(pp, pmf_heavy, pmf, outPath.FullName + "\\RearrangementParameters.txt");
                 }
             }
 
@@ -663,8 +661,8 @@ namespace WinARPP
         {
             System.Windows.Forms.FolderBrowserDialog ofd = new System.Windows.Forms.FolderBrowserDialog();
             ofd.RootFolder = Environment.SpecialFolder.Personal;
-            var x = ofd.ShowDialog();
-            if (x == System.Windows.Forms.DialogResult.Cancel)
+            var result = ofd.ShowDialog();
+            if (result == System.Windows.Forms.DialogResult.Cancel)
                 return;
             PMFOnRearrangementParameters prior = new PMFOnRearrangementParameters();
             var dialog = new Microsoft.Win32.OpenFileDialog();
@@ -765,15 +763,15 @@ namespace WinARPP
                 cdr3 = p.CDR3.Seq.Length;
                 if (metaclans)
                     cdr3 = 0;
-                var x = new ClanType() { CDR3Length = cdr3, VGene = p.VGene, JGene = p.JGene };
+                var clanType = new ClanType() { CDR3Length = cdr3, VGene = p.VGene, JGene = p.JGene };
 
 
                 // ClanType is used as a dictionary key, so reads group together only when ClanType
                 // compares equal by its field values.
-                if (!assembly.ContainsKey(x))
-                    assembly.Add(x, new List<string>());
+                if (!assembly.ContainsKey(clanType))
+                    assembly.Add(clanType, new List<string>());
 
-                assembly[x].Add(p.CDR3.Name);
+                assembly[clanType].Add(p.CDR3.Name);
             }
 
             string output = "ReadID\tClanID\tVGene\tJGene\tCDR3Length\tClanSize\n";

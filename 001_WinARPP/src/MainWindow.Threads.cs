@@ -20,7 +20,7 @@ using TBKMath;
 namespace WinARPP
 {
     /// <summary>
-    /// Interaction logic for Window1.xaml
+    /// Interaction logic for MainWindow.xaml
     /// </summary>
 	public partial class MainWindow : Window, INotifyPropertyChanged
     {
@@ -239,7 +239,7 @@ namespace WinARPP
                         finally
                         {
                             if (progressFile != null) 
-                                ((IDisposable)progressFile).Dispose();
+                                progressFile.Dispose();
                         }
                     }
                     finally

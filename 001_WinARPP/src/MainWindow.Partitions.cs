@@ -340,18 +340,18 @@ namespace WinARPP
             List<PolynucleotideCollection<char>> clans = new List<PolynucleotideCollection<char>>();
 
             // Add a polynucleotide collection for each distinct label.
-            int xid = -1;
+            int clanIndex = -1;
             Dictionary<string, int> labels = new Dictionary<string, int>();
             for (int irow = 0; irow < t.NRows; irow++)
             {
                 string label = t.Data[irow, 1];
                 if (!labels.ContainsKey(label))
                 {
-                    xid++;
+                    clanIndex++;
                     clans.Add(new PolynucleotideCollection<char>() { Name = label });
-                    // xid is the index of the clan just added, so labels[label] always points at
+                    // clanIndex is the index of the clan just added, so labels[label] always points at
                     // that label's entry in clans.
-                    labels.Add(label, xid);
+                    labels.Add(label, clanIndex);
                 }
             }
             // Assign each sequence to its clan.
@@ -720,10 +720,8 @@ namespace WinARPP
             dlg.Filter = "text files|*.txt|all files|*.*";
             if (!((bool)dlg.ShowDialog()))
                 return;
-            // The variable holds the file's contents, not its name. The marginals are parsed from
-            // that text.
-            string genecallsFilename = File.ReadAllText(dlg.FileName);
-            Dictionary<string, ParsedARMarginals> marginals = ClanHelper<byte, byte>.ReadMarginalsFromString(genecallsFilename);
+            string genecallsText = File.ReadAllText(dlg.FileName);
+            Dictionary<string, ParsedARMarginals> marginals = ClanHelper<byte, byte>.ReadMarginalsFromString(genecallsText);
             // The prior read here is local and is passed in directly. It shadows the field, which
             // stays unchanged.
             TestKinshipInPairs(this.pc, outputPath + @"\PhyloPairTest.txt", prior, marginals);
@@ -747,8 +745,8 @@ namespace WinARPP
             dlg.Filter = "text files|*.txt|all files|*.*";
             if (!((bool)dlg.ShowDialog()))
                 return;
-            string genecallsFilename = File.ReadAllText(dlg.FileName);
-            Dictionary<string, ParsedARMarginals> marginals = ClanHelper<byte, byte>.ReadMarginalsFromString(genecallsFilename);
+            string genecallsText = File.ReadAllText(dlg.FileName);
+            Dictionary<string, ParsedARMarginals> marginals = ClanHelper<byte, byte>.ReadMarginalsFromString(genecallsText);
             ClanHelper<byte, byte>.CompareCDR3s(collection, marginals, outputPath + @"\CDR3Comparison.txt");
         }
         /// <summary>

@@ -92,17 +92,13 @@ namespace ARPPLib
 
         public static void DetermineFunction(RearrangementMap<byte, byte> rMap, ARPPSummary summary)
         {
-            GeneFeatures gf1 = GeneFeatures.Cys1Start;
-            GeneFeatures gf2 = GeneFeatures.Cys2Start;
-            GeneFeatures gf3 = GeneFeatures.JInvStart;
-
             // Get V Info
-            if (rMap.VPair.Features.ContainsKey(gf1))
+            if (rMap.VPair.Features.ContainsKey(GeneFeatures.Cys1Start))
             {
                 // Feature values are alignment column indices into Index, not sequence positions.
                 // Index[col][0] is the query position for that column, or -1 where the query has a
                 // gap.
-                int cys1Position = rMap.VPair.Features[gf1];
+                int cys1Position = rMap.VPair.Features[GeneFeatures.Cys1Start];
 
                 // A codon is read only if all three columns exist and none is a query gap;
                 // otherwise the residue is reported as "X".
@@ -129,19 +125,19 @@ namespace ARPPLib
             }
 
             // Get V Info
-            if (rMap.VPair.Features.ContainsKey(gf2))
+            if (rMap.VPair.Features.ContainsKey(GeneFeatures.Cys2Start))
             {
-                int cys1Position = rMap.VPair.Features[gf2];
+                int cys2Position = rMap.VPair.Features[GeneFeatures.Cys2Start];
 
-                if (cys1Position > -1
-                    && cys1Position + 2 < rMap.VPair.Index.Length
-                    && rMap.VPair.Index[cys1Position][0] > -1
-                    && rMap.VPair.Index[cys1Position + 1][0] > -1
-                    && rMap.VPair.Index[cys1Position + 2][0] > -1)
+                if (cys2Position > -1
+                    && cys2Position + 2 < rMap.VPair.Index.Length
+                    && rMap.VPair.Index[cys2Position][0] > -1
+                    && rMap.VPair.Index[cys2Position + 1][0] > -1
+                    && rMap.VPair.Index[cys2Position + 2][0] > -1)
                 {
-                    string codon = String.Concat(NucleotideChars.Symbols[rMap.VPair.PolyNuc0.Seq[rMap.VPair.Index[cys1Position][0]]]
-                        , NucleotideChars.Symbols[rMap.VPair.PolyNuc0.Seq[rMap.VPair.Index[cys1Position + 1][0]]]
-                        , NucleotideChars.Symbols[rMap.VPair.PolyNuc0.Seq[rMap.VPair.Index[cys1Position + 2][0]]]);
+                    string codon = String.Concat(NucleotideChars.Symbols[rMap.VPair.PolyNuc0.Seq[rMap.VPair.Index[cys2Position][0]]]
+                        , NucleotideChars.Symbols[rMap.VPair.PolyNuc0.Seq[rMap.VPair.Index[cys2Position + 1][0]]]
+                        , NucleotideChars.Symbols[rMap.VPair.PolyNuc0.Seq[rMap.VPair.Index[cys2Position + 2][0]]]);
 
                     summary.AAatCys2 = Translator.Translate(codon).ToString();
                 }
@@ -156,9 +152,9 @@ namespace ARPPLib
             }
 
             // Get J Info
-            if (rMap.JPair != null && rMap.JPair.Features.ContainsKey(gf3))
+            if (rMap.JPair != null && rMap.JPair.Features.ContainsKey(GeneFeatures.JInvStart))
             {
-                int trpPosition = rMap.JPair.Features[gf3];
+                int trpPosition = rMap.JPair.Features[GeneFeatures.JInvStart];
 
                 if (trpPosition > -1
                     && trpPosition + 2 < rMap.JPair.Index.Length
@@ -759,7 +755,7 @@ namespace ARPPLib
                 DictionarySorter<string>.SortDictionary(parm.JMarginals);
                 KeyValuePair<string, double> best = parm.JMarginals.First();
                 string[] names = GeneSegmentLibraryBuilder.ParseName(best.Key);
-                string segVJ = names[0];
+                string segJ = names[0];
                 string alJ = names[1];
                 // The J array has only two slots: [0] the best entry and [1] the sum over the same
                 // segment. There is no per-allele total.
@@ -768,7 +764,7 @@ namespace ARPPLib
                 foreach (KeyValuePair<string, double> kvp in parm.JMarginals)
                 {
                     names = GeneSegmentLibraryBuilder.ParseName(kvp.Key);
-                    if (names[0] == segVJ)
+                    if (names[0] == segJ)
                     {
                         valJ[1] += kvp.Value;
                     }

@@ -116,11 +116,11 @@ namespace ARPPLib
             // field count or position.
             StringBuilder sb = new StringBuilder();
 
-            foreach (KeyValuePair<string, Dictionary<int, double>> kvpJ in pmf.VRVPMF)
+            foreach (KeyValuePair<string, Dictionary<int, double>> kvpV in pmf.VRVPMF)
             {
-                foreach (KeyValuePair<int, double> kvpRv in kvpJ.Value)
+                foreach (KeyValuePair<int, double> kvpRv in kvpV.Value)
                 {
-                    sb.AppendLine(kvpJ.Key
+                    sb.AppendLine(kvpV.Key
                         + "\t" + kvpRv.Key
                         + "\t" + kvpRv.Value);
                 }
@@ -205,11 +205,11 @@ namespace ARPPLib
             StringBuilder sbRv = new StringBuilder();
             if (pmf.RVonVPMF != null)
             {
-                foreach (KeyValuePair<string, Dictionary<int, double>> kvpJ in pmf.RVonVPMF)
+                foreach (KeyValuePair<string, Dictionary<int, double>> kvpV in pmf.RVonVPMF)
                 {
-                    foreach (KeyValuePair<int, double> kvpRv in kvpJ.Value)
+                    foreach (KeyValuePair<int, double> kvpRv in kvpV.Value)
                     {
-                        sbRv.AppendLine(kvpJ.Key
+                        sbRv.AppendLine(kvpV.Key
                             + "\t" + kvpRv.Key
                             + "\t" + kvpRv.Value);
                     }
@@ -609,27 +609,27 @@ namespace ARPPLib
             {
                 // The gene name is the text before the first '*'. A name without '*' is kept
                 // whole, and its entries merge with alleles of that gene.
-                string sAllele = kvp.Key.Split('*')[0];
-                if (!m.VRVPMF.ContainsKey(sAllele))
-                    m.VRVPMF.Add(sAllele, new Dictionary<int, double>());
+                string gene = kvp.Key.Split('*')[0];
+                if (!m.VRVPMF.ContainsKey(gene))
+                    m.VRVPMF.Add(gene, new Dictionary<int, double>());
                 foreach (KeyValuePair<int, double> kvp2 in kvp.Value)
                 {
-                    if (!m.VRVPMF[sAllele].ContainsKey(kvp2.Key))
-                        m.VRVPMF[sAllele].Add(kvp2.Key, 0.0);
-                    m.VRVPMF[sAllele][kvp2.Key] += kvp2.Value;
+                    if (!m.VRVPMF[gene].ContainsKey(kvp2.Key))
+                        m.VRVPMF[gene].Add(kvp2.Key, 0.0);
+                    m.VRVPMF[gene][kvp2.Key] += kvp2.Value;
                 }
             }
             // J
             foreach (KeyValuePair<string, Dictionary<int, double>> kvp in p.JRJPMF)
             {
-                string sAllele = kvp.Key.Split('*')[0];
-                if (!m.JRJPMF.ContainsKey(sAllele))
-                    m.JRJPMF.Add(sAllele, new Dictionary<int, double>());
+                string gene = kvp.Key.Split('*')[0];
+                if (!m.JRJPMF.ContainsKey(gene))
+                    m.JRJPMF.Add(gene, new Dictionary<int, double>());
                 foreach (KeyValuePair<int, double> kvp2 in kvp.Value)
                 {
-                    if (!m.JRJPMF[sAllele].ContainsKey(kvp2.Key))
-                        m.JRJPMF[sAllele].Add(kvp2.Key, 0.0);
-                    m.JRJPMF[sAllele][kvp2.Key] += kvp2.Value;
+                    if (!m.JRJPMF[gene].ContainsKey(kvp2.Key))
+                        m.JRJPMF[gene].Add(kvp2.Key, 0.0);
+                    m.JRJPMF[gene][kvp2.Key] += kvp2.Value;
                 }
             }
             // D
@@ -637,18 +637,18 @@ namespace ARPPLib
             {
                 foreach (KeyValuePair<string, Dictionary<int, Dictionary<int, double>>> kvp in p.DRDPMF)
                 {
-                    string sAllele = kvp.Key.Split('*')[0];
-                    if (!m.DRDPMF.ContainsKey(sAllele))
-                        m.DRDPMF.Add(sAllele, new Dictionary<int, Dictionary<int, double>>());
+                    string gene = kvp.Key.Split('*')[0];
+                    if (!m.DRDPMF.ContainsKey(gene))
+                        m.DRDPMF.Add(gene, new Dictionary<int, Dictionary<int, double>>());
                     foreach (KeyValuePair<int, Dictionary<int, double>> kvp2 in kvp.Value)
                     {
-                        if (!m.DRDPMF[sAllele].ContainsKey(kvp2.Key))
-                            m.DRDPMF[sAllele].Add(kvp2.Key, new Dictionary<int, double>());
+                        if (!m.DRDPMF[gene].ContainsKey(kvp2.Key))
+                            m.DRDPMF[gene].Add(kvp2.Key, new Dictionary<int, double>());
                         foreach (KeyValuePair<int, double> kvp3 in kvp2.Value)
                         {
-                            if (!m.DRDPMF[sAllele][kvp2.Key].ContainsKey(kvp3.Key))
-                                m.DRDPMF[sAllele][kvp2.Key].Add(kvp3.Key, 0.0);
-                            m.DRDPMF[sAllele][kvp2.Key][kvp3.Key] += kvp3.Value;
+                            if (!m.DRDPMF[gene][kvp2.Key].ContainsKey(kvp3.Key))
+                                m.DRDPMF[gene][kvp2.Key].Add(kvp3.Key, 0.0);
+                            m.DRDPMF[gene][kvp2.Key][kvp3.Key] += kvp3.Value;
                         }
                     }
                 }

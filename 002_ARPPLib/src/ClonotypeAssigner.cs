@@ -323,14 +323,14 @@ namespace ARPPLib
                 info.VGene = tbl.Data[i, columns["VGene"]].Split(new char[] { '*' })[0];
                 info.JGene = tbl.Data[i, columns["JGene"]].Split(new char[] { '*' })[0];
 
-                int d1, d2;
+                int vhBases, vhSubstitutions;
 
                 // Unparsable counts leave 0, so mu falls back to 1/10.
-                int.TryParse(tbl.Data[i, columns["#VHBases"]], out d1);
-                int.TryParse(tbl.Data[i, columns["#VHSubstitutions"]], out d2);
+                int.TryParse(tbl.Data[i, columns["#VHBases"]], out vhBases);
+                int.TryParse(tbl.Data[i, columns["#VHSubstitutions"]], out vhSubstitutions);
                 // This is a smoothed substitution rate. For 290 bases with 14 substitutions,
                 // (14+1)/(290+10) = 0.05.
-                info.Mu = (d2 + 1) / (d1 + 10d);
+                info.Mu = (vhSubstitutions + 1) / (vhBases + 10d);
 
                 try
                 {

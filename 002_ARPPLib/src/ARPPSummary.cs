@@ -365,22 +365,20 @@ namespace ARPPLib
             // every line has as many columns as the header.
             if (summary.RearrangPars == null || summary.RearrangPars.VGeneSegmentName == "")
             {
-                string sm2 = summary.QueryName + "\t" + "\t" + "\t" + "\t" + "\t" + "\t" + "\t" +
+                return summary.QueryName + "\t" + "\t" + "\t" + "\t" + "\t" + "\t" + "\t" +
                 "\t" + "\t" + "\t" + "\t" + "\t" + "\t" + "\t" +
                 "\t" + "\t" + "\t" + "\t" + "\t" + "\t" + "\t" + "\t" + "\t" + "\t" + "\t" +
                 "\t" +
                 "\t" + "\t" + "\t";
-                return sm2;
             }
             if (summary.VProbs == null)
             {
                 // This is the V-only case: the query name and V gene are followed by 28 more tabs,
                 // again giving 30 columns.
-                string sm2 = summary.QueryName + "\t" + summary.RearrangPars.VGeneSegmentName + "\t" + "\t" + "\t" + "\t" + "\t" + "\t" 
+                return summary.QueryName + "\t" + summary.RearrangPars.VGeneSegmentName + "\t" + "\t" + "\t" + "\t" + "\t" + "\t" 
                     + "\t" + "\t" + "\t" + "\t" + "\t" + "\t" + "\t" + "\t" 
                     +"\t"+"\t"+"\t"+ "\t" + "\t" + "\t" + "\t" + "\t" + "\t" + "\t"  + "\t"
                     + "\t" + "\t"+"\t";
-                return sm2;
             }
 
             StringBuilder sb = new StringBuilder();
@@ -390,17 +388,17 @@ namespace ARPPLib
             // have three entries and J two, or the columns drift out of line with the header.
             foreach (double dProb in summary.VProbs)
             {
-                sb.Append("\t" + (double)dProb);
+                sb.Append("\t" + dProb);
             }
             sb.Append("\t" + summary.RearrangPars.DGeneSegmentName);
             foreach (double dProb in summary.DProbs)
             {
-                sb.Append("\t" + (double)dProb);
+                sb.Append("\t" + dProb);
             }
             sb.Append("\t" + summary.RearrangPars.JGeneSegmentName);
             foreach (double dProb in summary.JProbs)
             {
-                sb.Append("\t" + (double)dProb);
+                sb.Append("\t" + dProb);
             }
             sb.Append("\t" + summary.RearrangPars.RV + "\t" + summary.RearrangPars.RD1 + "\t" +
                 summary.RearrangPars.RD2 + "\t" + summary.RearrangPars.RJ);

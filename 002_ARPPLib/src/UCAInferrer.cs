@@ -495,7 +495,7 @@ namespace ARPPLib
 
                 string[] input = PhylipWrapper.RunDNAML(totMembersChar, options, gaps.ToString());
                 newick = input[0];
-                newick = newick = rerootNewick(newick);
+                newick = rerootNewick(newick);
                 // since aligning heavy and light simultaneously goes badly, repeat alignment and discovery of MRCA separately for heavy and light
                 // heavy
                 inputTree = this.placeSequencesOnTree(newick, members);
@@ -658,7 +658,7 @@ namespace ARPPLib
 
                 foreach (var kvp in dict)
                 {
-                    for (int i = 0; i < 5; ++i) // 5 bases per site (one is "gap")
+                    for (int i = 0; i < NucleotidePMFs.Dim; ++i) // 5 bases per site (one is "gap")
                     {
                         // The states are bit flags 1, 2, 4, 8 and 16, and the symbol for each
                         // comes from its flag value.
@@ -1032,7 +1032,7 @@ namespace ARPPLib
                     // residue, so all members keep one shared length.
                     for (int j = 0; j < query.Count; ++j)
                     {
-                        newQuery[j].Add((byte)16); // gap
+                        newQuery[j].Add(16); // gap
                     }
                 }
                 if (pair.Index[i][1] > -1)

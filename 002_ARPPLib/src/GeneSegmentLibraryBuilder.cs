@@ -201,9 +201,9 @@ namespace ARPPLib
                         gsl.MaxLength = gs.Pn.Seq.Length;
                     if (gsl.GeneSegmentTree[2].ContainsKey(gs.Pn.Name))
                     {
-                        foreach (GeneSegment<byte> gsl2 in gsl.GeneSegmentTree[2][gs.Pn.Name])
-                            if (gsl2.Pn.Seq.Length > gsl.MaxLength)
-                                gsl.MaxLength = gsl2.Pn.Seq.Length;
+                        foreach (GeneSegment<byte> child in gsl.GeneSegmentTree[2][gs.Pn.Name])
+                            if (child.Pn.Seq.Length > gsl.MaxLength)
+                                gsl.MaxLength = child.Pn.Seq.Length;
                     }
                 }
             }

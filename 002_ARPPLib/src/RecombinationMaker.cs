@@ -58,9 +58,9 @@ namespace ARPPLib
                     sequences.Add(gs.Pn.Name, gs);
                     if (gslc.GeneSegmentLibraries[SegmentType.V].GeneSegmentTree[2].ContainsKey(gs.Pn.Name))
                     {
-                        foreach (var pc in gslc.GeneSegmentLibraries[SegmentType.V].GeneSegmentTree[2][gs.Pn.Name])
+                        foreach (var child in gslc.GeneSegmentLibraries[SegmentType.V].GeneSegmentTree[2][gs.Pn.Name])
                         {
-                            sequences.Add(pc.Pn.Name, pc);
+                            sequences.Add(child.Pn.Name, child);
                         }
                     }
                 }
@@ -72,9 +72,9 @@ namespace ARPPLib
                     sequences.Add(gs.Pn.Name, gs);
                     if (gslc.GeneSegmentLibraries[SegmentType.J].GeneSegmentTree[2].ContainsKey(gs.Pn.Name))
                     {
-                        foreach (var pc in gslc.GeneSegmentLibraries[SegmentType.J].GeneSegmentTree[2][gs.Pn.Name])
+                        foreach (var child in gslc.GeneSegmentLibraries[SegmentType.J].GeneSegmentTree[2][gs.Pn.Name])
                         {
-                            sequences.Add(pc.Pn.Name, pc);
+                            sequences.Add(child.Pn.Name, child);
                         }
                     }
                 }
@@ -90,9 +90,9 @@ namespace ARPPLib
                         sequences.Add(gs.Pn.Name, gs);
                         if (gslc.GeneSegmentLibraries[SegmentType.D].GeneSegmentTree[2].ContainsKey(gs.Pn.Name))
                         {
-                            foreach (var pc in gslc.GeneSegmentLibraries[SegmentType.D].GeneSegmentTree[2][gs.Pn.Name])
+                            foreach (var child in gslc.GeneSegmentLibraries[SegmentType.D].GeneSegmentTree[2][gs.Pn.Name])
                             {
-                                sequences.Add(pc.Pn.Name, pc);
+                                sequences.Add(child.Pn.Name, child);
                             }
                         }
                     }
@@ -142,10 +142,10 @@ namespace ARPPLib
             {
                 List<int> rval = new List<int>();
                 List<double> probabs = new List<double>();
-                foreach (var dud in v.Value)
+                foreach (var trim in v.Value)
                 {
-                    rval.Add(dud.Key);
-                    probabs.Add(dud.Value);
+                    rval.Add(trim.Key);
+                    probabs.Add(trim.Value);
                 }
                 // A segment with an empty trim table gets no entry here. Drawing that segment
                 // later makes the trim lookup throw.
@@ -160,10 +160,10 @@ namespace ARPPLib
             {
                 List<int> rval = new List<int>();
                 List<double> probabs = new List<double>();
-                foreach (var dud in v.Value)
+                foreach (var trim in v.Value)
                 {
-                    rval.Add(dud.Key);
-                    probabs.Add(dud.Value);
+                    rval.Add(trim.Key);
+                    probabs.Add(trim.Value);
                 }
                 if (rval.Count > 0)
                 {
@@ -181,12 +181,12 @@ namespace ARPPLib
                     // element 1 as RD2.
                     List<int[]> rval = new List<int[]>();
                     List<double> probabs = new List<double>();
-                    foreach (var dud in v.Value)
+                    foreach (var rd1 in v.Value)
                     {
-                        foreach (var jdud in dud.Value)
+                        foreach (var rd2 in rd1.Value)
                         {
-                            rval.Add(new int[] { dud.Key, jdud.Key });
-                            probabs.Add(jdud.Value);
+                            rval.Add(new int[] { rd1.Key, rd2.Key });
+                            probabs.Add(rd2.Value);
                         }
                     }
                     if (rval.Count > 0)

@@ -166,11 +166,9 @@ namespace ARPPLib
             {
                 return new ParsedARFactors<T, byte>();
             }
-            ParsedARFactors<T, byte> factors = new ParsedARFactors<T, byte>();
             // Libraries are re-added to the engine before every parse.
             pEngine.AddLibraries(GeneSegmentLibraries);
-            factors = pEngine.ProcessVDJ(pn, chain);
-            return factors;
+            return pEngine.ProcessVDJ(pn, chain);
         }
 
         public PolynucleotidePair<T, byte> AlignToVH(Polynucleotide<T> pn)

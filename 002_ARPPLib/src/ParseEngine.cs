@@ -479,8 +479,7 @@ namespace ARPPLib
                             _defaultScores1[counter] = _defaultScores1[counter - 1] + _defaultScores0[counter] - _defaultScores0[counter - 1];
                         }
 
-                        ScoreKeeper<QueryGermlineGenePair<T, byte>> dScores2 = new ScoreKeeper<QueryGermlineGenePair<T, byte>>();
-                        dScores2 = evaluateSegments(NewPol2, dLib, _defaultScores1, dDeltaThreshold);
+                        ScoreKeeper<QueryGermlineGenePair<T, byte>> dScores2 = evaluateSegments(NewPol2, dLib, _defaultScores1, dDeltaThreshold);
                         dScores2.Purge(dDeltaThreshold);
 
 

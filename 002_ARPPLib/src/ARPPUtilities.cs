@@ -316,17 +316,17 @@ namespace ARPPLib
                 sbJ.Append(">No J");
             }
 
-            int cys1Position = -1;
+            int cys2EndColumn = -1;
 
             if (rm.VPair.Features.ContainsKey(GeneFeatures.Cys2Start))
             {
                 // The +2 here and the -1 on the next use place vStart one past the query position
                 // in column Cys2Start+1.
-                cys1Position = rm.VPair.Features[GeneFeatures.Cys2Start] + 2;
+                cys2EndColumn = rm.VPair.Features[GeneFeatures.Cys2Start] + 2;
             }
 
             // Without Cys2Start there is no cut after the cysteine, and vStart stays 0.
-            int vStart = cys1Position > 0 ? rm.VPair.Index[cys1Position - 1][0] + 1 : 0;
+            int vStart = cys2EndColumn > 0 ? rm.VPair.Index[cys2EndColumn - 1][0] + 1 : 0;
             // vEnd is the larger of the first aligned query and germline positions. vOffset and
             // vOffsetAligned pad the shorter leading overhang with '-' so both rows start in the
             // same column.
@@ -525,16 +525,16 @@ namespace ARPPLib
 
             s += "\r\n";
 
-            int cys1Position = -1;
+            int cys2EndColumn = -1;
 
             if (rm.VPair.Features.ContainsKey(GeneFeatures.Cys2Start))
             {
-                cys1Position = rm.VPair.Features[GeneFeatures.Cys2Start] + 2;
+                cys2EndColumn = rm.VPair.Features[GeneFeatures.Cys2Start] + 2;
             }
 
             // vStart uses the same Cys2Start position as the byte overload, so the D and J padding
             // below matches that layout.
-            int vStart = cys1Position > 0 ? rm.VPair.Index[cys1Position - 1][0] + 1 : 0;
+            int vStart = cys2EndColumn > 0 ? rm.VPair.Index[cys2EndColumn - 1][0] + 1 : 0;
             // D gene
             if (rm.DPair != null && rm.DPair.Index.Length > 1)
             {

@@ -251,7 +251,7 @@ namespace ARPPLib
                 return ans;
             }
 
-            int cys1Pos, cys2Pos;
+            int cys2QueryStart, cys2EndColumn;
 
             // When the cysteine index falls inside the alignment, its query position is read
             // directly. Otherwise it is extrapolated one-to-one from the last aligned pair; for
@@ -260,11 +260,11 @@ namespace ARPPLib
             if (vScores.TopItem.PolynucleotidePair.Features[GeneFeatures.Cys2Start] < vScores.TopItem.PolynucleotidePair.Index.Length
                                 && vScores.TopItem.PolynucleotidePair.Features[GeneFeatures.Cys2Start] > -1)
             {
-                cys1Pos = vScores.TopItem.PolynucleotidePair.Index[vScores.TopItem.PolynucleotidePair.Features[GeneFeatures.Cys2Start]][0];
+                cys2QueryStart = vScores.TopItem.PolynucleotidePair.Index[vScores.TopItem.PolynucleotidePair.Features[GeneFeatures.Cys2Start]][0];
             }
             else
             {
-                cys1Pos = vScores.TopItem.PolynucleotidePair.Features[GeneFeatures.Cys2Start]
+                cys2QueryStart = vScores.TopItem.PolynucleotidePair.Features[GeneFeatures.Cys2Start]
                                 + vScores.TopItem.PolynucleotidePair.Index.Last()[0] - (vScores.TopItem.PolynucleotidePair.Index.Length - 1);
             }
             
@@ -272,7 +272,7 @@ namespace ARPPLib
 
 
             // A cysteine past the end of the read leaves no room for a junction.
-            if (cys1Pos > pb.Seq.Length - 1)
+            if (cys2QueryStart > pb.Seq.Length - 1)
             {
                 vScores.Purge(vDeltaThreshold);
                 ans.VScores = vScores;
@@ -287,18 +287,18 @@ namespace ARPPLib
 
 
 
-            // cys2Pos is an alignment column, not a query position; it marks the column two past
+            // cys2EndColumn is an alignment column, not a query position; it marks the column two past
             // the cysteine, where the V score is read as Q1.
-            cys2Pos = vScores.TopItem.PolynucleotidePair.Features[GeneFeatures.Cys2Start] + 2;
+            cys2EndColumn = vScores.TopItem.PolynucleotidePair.Features[GeneFeatures.Cys2Start] + 2;
 
 
 
 
             Polynucleotide<T> NewPol;
-            // The query is cut at cys1Pos + 2, so NewPol starts on the cysteine codon's last base.
+            // The query is cut at cys2QueryStart + 2, so NewPol starts on the cysteine codon's last base.
             // At least 6 bases must remain for the J search.
-            int trimmed = vScores.TopItem.Query.Seq.Length - (cys1Pos + 2);
-            if (trimmed < 6 || cys2Pos < 1)
+            int trimmed = vScores.TopItem.Query.Seq.Length - (cys2QueryStart + 2);
+            if (trimmed < 6 || cys2EndColumn < 1)
             {
                 ans.VScores = vScores;
                 ans.DScores = new ScoreKeeper<QueryGermlineGenePair<T, byte>>();
@@ -309,7 +309,7 @@ namespace ARPPLib
 
 
             NewPol = new Polynucleotide<T>(pb.Name, trimmed);
-            Array.Copy(pb.Seq, cys1Pos + 2, NewPol.Seq, 0, trimmed);
+            Array.Copy(pb.Seq, cys2QueryStart + 2, NewPol.Seq, 0, trimmed);
 
             double[] _defaultScores0 = new double[NewPol.Seq.Length];
 
@@ -320,15 +320,15 @@ namespace ARPPLib
 
             // Past the last scored column, the missing columns are filled with LogPi each, the
             // per-base background score.
-            if (vScores.TopItem.PolynucleotidePair.Score.Length > cys2Pos - 1)
-                Q1 = vScores.TopItem.PolynucleotidePair.Score[cys2Pos - 1];
+            if (vScores.TopItem.PolynucleotidePair.Score.Length > cys2EndColumn - 1)
+                Q1 = vScores.TopItem.PolynucleotidePair.Score[cys2EndColumn - 1];
             else
-                Q1 = vScores.TopItem.PolynucleotidePair.Score.Last() + (cys2Pos - vScores.TopItem.PolynucleotidePair.Score.Length) * NucleotideEncoding<byte>.LogPi;
+                Q1 = vScores.TopItem.PolynucleotidePair.Score.Last() + (cys2EndColumn - vScores.TopItem.PolynucleotidePair.Score.Length) * NucleotideEncoding<byte>.LogPi;
 
             // The V score path after the cut, taken relative to Q1, seeds the J aligner's first
             // column so J competes against the V extension. Columns with a negative query index
             // are gaps and are skipped.
-            for (int i = cys2Pos; i < vScores.TopItem.PolynucleotidePair.Score.Length; i++)
+            for (int i = cys2EndColumn; i < vScores.TopItem.PolynucleotidePair.Score.Length; i++)
             {
                 if (vScores.TopItem.PolynucleotidePair.Index[i][0] >= 0)
                 {
@@ -342,7 +342,7 @@ namespace ARPPLib
             // base after the cut, as the running sum below gives each later one.
             if (counter == 0)
             {
-                _defaultScores0[0] = comparer.DefaultQueryScore(cys1Pos + 2);
+                _defaultScores0[0] = comparer.DefaultQueryScore(cys2QueryStart + 2);
                 counter++;
             }
 

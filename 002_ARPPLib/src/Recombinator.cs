@@ -69,18 +69,18 @@ namespace ARPPLib
                 rearangementParameters.JGeneSegmentName = "No J";
 
             // NDN lengths
-            int nLength_stopcodon = 0;
+            int cys2EndColumn = 0;
             // Cys2Start was already checked above, so the else branch only guards against the
             // dictionary changing. The stored value x stands for index x-2, which is why 2 is
             // added back.
             if (vPair.PolynucleotidePair.Features.ContainsKey(GeneFeatures.Cys2Start))
             {   // Coded feature = x  represents index x-2
-                nLength_stopcodon = vPair.PolynucleotidePair.Features[GeneFeatures.Cys2Start] + 2;
+                cys2EndColumn = vPair.PolynucleotidePair.Features[GeneFeatures.Cys2Start] + 2;
             }
             else return;
 
             // A value below 1 would start the V scan at a negative index, so it is rejected here.
-            if (nLength_stopcodon < 1)
+            if (cys2EndColumn < 1)
                 return;
 
             // This gives characteristic length for unmutated V segments based on CDR3-start codon (in J)
@@ -104,9 +104,9 @@ namespace ARPPLib
             }
 
             // Each vScoreii is a candidate last base kept from V. The scan starts at Cys2Start+1
-            // (nLength_stopcodon-1), so V is never cut before the CDR3 start codon. Score and
+            // (cys2EndColumn-1), so V is never cut before the CDR3 start codon. Score and
             // Index are indexed together and are assumed to have the same length.
-            for (int vScoreii = nLength_stopcodon - 1; vScoreii < vPair.PolynucleotidePair.Score.Length; vScoreii++)
+            for (int vScoreii = cys2EndColumn - 1; vScoreii < vPair.PolynucleotidePair.Score.Length; vScoreii++)
             {
                 // A negative query or germline coordinate marks a gap in the alignment. No cut
                 // point is placed there.
@@ -467,8 +467,8 @@ namespace ARPPLib
 
             // NDN lengths
             // Coded feature = x  represents index x-2
-            int nLength_stopcodon = vPair.PolynucleotidePair.Features[GeneFeatures.Cys2Start] + 2;
-            if (nLength_stopcodon < 1)
+            int cys2EndColumn = vPair.PolynucleotidePair.Features[GeneFeatures.Cys2Start] + 2;
+            if (cys2EndColumn < 1)
                 return;
 
             // This gives characteristic length for unmutated V segments based on CDR3-start codon (in J)
@@ -485,7 +485,7 @@ namespace ARPPLib
                                     (vPair.PolynucleotidePair.Index.Length - 1) + 2;
             }
 
-            for (int vScoreii = nLength_stopcodon - 1; vScoreii < vPair.PolynucleotidePair.Score.Length; vScoreii++)
+            for (int vScoreii = cys2EndColumn - 1; vScoreii < vPair.PolynucleotidePair.Score.Length; vScoreii++)
             {
                 if (vPair.PolynucleotidePair.Index[vScoreii][1] >= 0 && vPair.PolynucleotidePair.Index[vScoreii][0] >= 0)
                 {
@@ -753,8 +753,8 @@ namespace ARPPLib
 
             // NDN lengths
             // Coded feature = x  represents index x-2
-            int nLength_stopcodon = vPair.PolynucleotidePair.Features[GeneFeatures.Cys2Start] + 2;
-            if (nLength_stopcodon < 1)
+            int cys2EndColumn = vPair.PolynucleotidePair.Features[GeneFeatures.Cys2Start] + 2;
+            if (cys2EndColumn < 1)
                 return;
 
             // This gives characteristic length for unmutated V segments based on CDR3-start codon (in J)
@@ -771,7 +771,7 @@ namespace ARPPLib
                                     (vPair.PolynucleotidePair.Index.Length - 1) + 2;
             }
 
-            for (int vScoreii = nLength_stopcodon - 1; vScoreii < vPair.PolynucleotidePair.Score.Length; vScoreii++)
+            for (int vScoreii = cys2EndColumn - 1; vScoreii < vPair.PolynucleotidePair.Score.Length; vScoreii++)
             {
                 if (vPair.PolynucleotidePair.Index[vScoreii][1] >= 0 && vPair.PolynucleotidePair.Index[vScoreii][0] >= 0)
                 {

@@ -212,10 +212,8 @@ namespace WinARPP
                         continue;
                     pmf = RearrangementParameters.ComputePosteriorsOnRearragementParameters(recomb.LogLikelihoods, priorPMF);
 
-                    bool lockTaken = false;
-                    try
+                    lock (computePosteriorLock)
                     {
-                        Monitor.Enter(computePosteriorLock, ref lockTaken);
                         processedCount += 1;
                         // Running average of per-sequence posteriors: the n-th sequence gets
                         // weight 1/n and the old mean keeps (n-1)/n. For example, at n=4 the
@@ -231,22 +229,10 @@ namespace WinARPP
                         else grandPMF = PMFOnRearrangementParameters.WeightedMean(grandPMF, pmf, aggregateArray);
                         // The progress file is rewritten inside the lock so its count matches the
                         // grandPMF update it reports. A later thread's write replaces it.
-                        StreamWriter progressFile = File.CreateText(outputPath + "\\progress.txt");
-                        try
+                        using (StreamWriter progressFile = File.CreateText(outputPath + "\\progress.txt"))
                         {
                             progressFile.WriteLine(processedCount);
                         }
-                        finally
-                        {
-                            if (progressFile != null) 
-                                progressFile.Dispose();
-                        }
-                    }
-                    finally
-                    {
-                        // The lock is released only if Enter actually took it. The ref flag
-                        // prevents exiting a monitor that was never entered.
-                        if (lockTaken) Monitor.Exit(computePosteriorLock);
                     }
 
                     // Setting parsedCount blocks on a UI dispatcher call, so it stays outside the

@@ -309,10 +309,12 @@ namespace WinARPP
             foreach (HashSet<string> b in manager.AggregatedResults)
                 sp.AddBlock(b);
             // The workers do not report the names they could not place; a name of the chain
-            // collections that is in no returned block is one of them.
+            // collections that is in no returned block is one of them. Each such name is added
+            // to placed when first met, so it is listed once.
+            HashSet<string> placed = new HashSet<string>(sp.Blocks.SelectMany(b => b));
             foreach (PolynucleotideCollection<char>[] bundle in cloneBundlesHK)
                 foreach (var p in bundle[0])
-                    if (!failed.Contains(p.Name) && !sp.Blocks.Any(b => b.Contains(p.Name)))
+                    if (placed.Add(p.Name))
                         failed.Add(p.Name);
             
             if (failed.Count > 0)
